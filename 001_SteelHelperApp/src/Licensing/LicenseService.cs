@@ -16,6 +16,14 @@ public sealed class KeyLicenseService : ILicenseService
 
     public bool CanPurchase => false;
 
+    public bool CanPrint => IsPurchased;
+
+    public bool CanExport => IsPurchased;
+
+    /// <summary>キー版に購入の経路はない。</summary>
+    public Task<PurchaseOutcome> PurchaseAsync(IntPtr ownerHandle) =>
+        Task.FromResult(new PurchaseOutcome(false, "ライセンスキーを入力してください。"));
+
     public string? Key => _key;
 
     public int? Serial => LicenseKey.TryParse(_key, out int s) ? s : null;

@@ -23,6 +23,8 @@ public sealed class StoreLicenseService : ILicenseService
     private bool _isPurchased;
     public bool IsPurchased => _isPurchased;
     public bool CanPurchase => true;
+    public bool CanPrint => _isPurchased;
+    public bool CanExport => _isPurchased;
     public string? LastError { get; private set; }
 
     public async Task RefreshAsync()

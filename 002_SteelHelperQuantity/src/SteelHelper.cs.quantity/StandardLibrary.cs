@@ -31,7 +31,7 @@ public static class StandardLibrary
         model.InvalidateLookups();
     }
 
-    private static bool IsBeamSection(Section section) => section.Shape == SteelShape.Round && section.A >= 150;
+    private static bool IsBeamSection(Section section) => section.Shape == SectionShape.H && section.A >= 150;
 
     public static SpliceType CreateSplice(Section section, JointClass joint, ProjectSettings settings, Guid? gradeId)
     {

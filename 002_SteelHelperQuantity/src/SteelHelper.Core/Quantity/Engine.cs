@@ -141,7 +141,7 @@ public static class QuantityEngine
 
         r.ProductLength = Math.Max(0, product);
         r.RawLength = model.Settings.Basis == LengthBasis.Product ? r.ProductLength : r.CenterLength;
-        if (model.Settings.Basis == LengthBasis.Center)
+        if (model.Settings.Basis == LengthBasis.CenterToCenter)
         {
             r.Terms.RemoveAll(t => t.Millimeters < 0);
         }
@@ -369,7 +369,7 @@ public static class QuantityEngine
     private static void ComputeTotals(SteelModel model, CalcResult result)
     {
         var settings = model.Settings;
-        result.AttachmentAllowance = settings.Mode == CalcMode.ShopDrawing
+        result.AttachmentAllowance = settings.Mode == PickupMode.BodyOnly
             ? result.BodyWeight * (settings.AttachmentFactor - 1)
             : 0;
         var total = result.Ordered.Sum(r => r.RequiredWeight);

@@ -116,7 +116,7 @@ internal static class AttachmentEngine
     {
         foreach (var beam in result.Ordered)
         {
-            if (beam.Role is not (KindRole.Beam or KindRole.Cantilever)
+            if (beam.Role is not (KindRole.Beam or KindRole.Girder)
                 || !beam.Member.ParticipatesInNodes || beam.Section is null) continue;
             var joint = DefaultJointClass(beam.Role);
             var splice = ResolveSpliceType(model, beam, joint);

@@ -2,9 +2,6 @@
 
 namespace SteelHelper.Quantity;
 
-/// <summary>附属部材の種別</summary>
-public enum AttachmentKind { Joint, Splice, ColumnBase, Gusset }
-
 /// <summary>附属部材。ダイアフラム・梁継手・柱脚・ブレースのガセット。
 /// 算定で自動生成し、手動のものは生成で置き換えずに残す</summary>
 public sealed class Attachment

@@ -6,12 +6,12 @@ namespace SteelHelper.Quantity;
 public sealed class ProjectSettings
 {
     /// <summary>ピックアップの方針</summary>
-    public PickupMode Mode { get; set; } = PickupMode.Allocate;
+    public PickupMode Mode { get; set; } = PickupMode.AutoAttachments;
 
     /// <summary>付属品の正味率</summary>
     public double AttachmentFactor { get; set; } = 1.0;
 
-    public LengthBasis Basis { get; set; } = LengthBasis.Centerline;
+    public LengthBasis Basis { get; set; } = LengthBasis.CenterToCenter;
     public LengthRounding Rounding { get; set; } = LengthRounding.None;
     public double RoundingUnit { get; set; } = 100;
 
@@ -28,7 +28,7 @@ public sealed class ProjectSettings
 
     public int DiaphragmRankUp { get; set; } = 1;
     public double DiaphragmOverhang { get; set; } = 25;
-    public DiaphragmForm DiaphragmForm { get; set; } = DiaphragmForm.Both;
+    public DiaphragmForm DiaphragmForm { get; set; } = DiaphragmForm.Through;
 
     public List<int> PlateRanks { get; set; } = [3];
 
@@ -37,7 +37,7 @@ public sealed class ProjectSettings
     public double MaxBeamLength { get; set; } = 6000;
 
     /// <summary>付属品を作るか</summary>
-    public bool GenerateAttachments => Mode != PickupMode.None;
+    public bool GenerateAttachments => Mode != PickupMode.BodyOnly;
 
     /// <summary>付属品を検討対象として表示するか</summary>
     public bool AttachmentsNeedReview => Mode == PickupMode.ReviewAttachments;
