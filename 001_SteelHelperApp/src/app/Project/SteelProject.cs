@@ -68,8 +68,7 @@ public sealed class SteelProject
 
     static Guid DeriveSpace(Guid drawingId, int page)
     {
-        Span<byte> bytes = stackalloc byte[16];
-        drawingId.TryWriteBytes(bytes);
+        var bytes = drawingId.ToByteArray();
         bytes[15] ^= (byte)page;
         return new Guid(bytes);
     }
@@ -159,8 +158,8 @@ public sealed class SteelProject
         if (!calibration.IsCalibrated || !calibration.IsAligned) return null;
         if (PageBuildingBounds(calibration, pageSize) is not { } bounds) return null;
         var (min, max) = bounds;
-        var a = grid.Axis == GridAxis.Vertical ? new Pt(grid.Coordinate, min.Y) : new Pt(min.X, grid.Coordinate);
-        var b = grid.Axis == GridAxis.Vertical ? new Pt(grid.Coordinate, max.Y) : new Pt(max.X, grid.Coordinate);
+        var a = grid.Axis == GridAxis.X ? new Pt(grid.Coordinate, min.Y) : new Pt(min.X, grid.Coordinate);
+        var b = grid.Axis == GridAxis.X ? new Pt(grid.Coordinate, max.Y) : new Pt(max.X, grid.Coordinate);
         return FromBuilding(calibration, a) is { } pa && FromBuilding(calibration, b) is { } pb ? (pa, pb) : null;
     }
 
