@@ -111,14 +111,14 @@ namespace SteelHelper.Quantity
                 double len = b.LengthM;
                 if (len <= 0) continue;
 
-                if (len < s.MinBeamLength)
+                if (len * 1000 < s.MinBeamLength)
                 {
                     result.Warnings.Add(new Warning(
                         WarningKind.OddLength,
                         $"「{Label(b)}」の長さが {len:0.000}m と極端に短いです",
                         b.Member.Id));
                 }
-                else if (len > s.MaxBeamLength)
+                else if (len * 1000 > s.MaxBeamLength)
                 {
                     result.Warnings.Add(new Warning(
                         WarningKind.OddLength,

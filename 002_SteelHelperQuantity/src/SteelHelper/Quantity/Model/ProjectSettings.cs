@@ -30,7 +30,7 @@ public sealed class ProjectSettings
     public double DiaphragmOverhang { get; set; } = 25;
     public DiaphragmForm DiaphragmForm { get; set; } = DiaphragmForm.Through;
 
-    public List<int> PlateRanks { get; set; } = [3];
+    public List<int> PlateRanks { get; set; } = [.. SectionLibrary.DefaultPlateRanks];
 
     public double BracketLength { get; set; } = 50;
     public double MinBeamLength { get; set; } = 800;
