@@ -87,9 +87,9 @@ public class EngineTests
         Assert.True(r.Bolts.Values.Sum() > 0);
         Assert.True(r.TotalRequiredWeight > r.BodyWeight);
 
-        // 符号のない部材は警告。6 m の梁は長さの警告を出さない
+        // 符号のない部材は警告。長さの警告は最大 6 m を超える 8 m の小梁だけ
         Assert.Contains(r.Warnings, w => w.Kind == WarningKind.NoMark && w.MemberId == m["no-mark"].Id);
-        Assert.DoesNotContain(r.Warnings, w => w.Kind == WarningKind.OddLength);
+        Assert.Equal([m["B-a"].Id], r.Warnings.Where(w => w.Kind == WarningKind.OddLength).Select(w => w.MemberId!.Value));
     }
 
     [Theory]
