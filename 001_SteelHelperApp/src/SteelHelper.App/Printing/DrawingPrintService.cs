@@ -1,4 +1,3 @@
-using SteelHelper.App.Grasp;
 using SteelHelper.App.Project;
 using SteelHelper.App.Reporting;
 

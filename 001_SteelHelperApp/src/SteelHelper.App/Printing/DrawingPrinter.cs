@@ -99,7 +99,8 @@ public sealed class DrawingPrinter : IDisposable
     private void OnBeginPrint(object? sender, PrintEventArgs e)
     {
         _index = 0;
-        if (e.PrintAction is PrintAction.PrintToPreview || _license.CanPrint)
+        // Mono はプレビューでも PrintToFile を渡すため、プレビューかはコントローラーでも見る
+        if (e.PrintAction is PrintAction.PrintToPreview || Document.PrintController is { IsPreview: true } || _license.CanPrint)
             return;
 
         e.Cancel = true;
