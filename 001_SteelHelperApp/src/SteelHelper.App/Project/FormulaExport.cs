@@ -69,9 +69,9 @@ public static class FormulaExport
             var floor = model.FloorById.TryGetValue(g.Key.FloorId, out var f) ? f.Name : "";
             var kind = g.Key.Kind switch
             {
-                AttachmentKind.Dia => "ダイア",
+                AttachmentKind.Joint => "ダイア",
                 AttachmentKind.Splice => "継手SPL",
-                AttachmentKind.Anchor => "柱脚",
+                AttachmentKind.ColumnBase => "柱脚",
                 _ => "ガセット"
             };
             sb.AppendLine($"+{g.Sum(a => a.Weight) / 1000.0:0.0000}[{floor} {kind} t]");
@@ -90,7 +90,7 @@ public static class FormulaExport
         var sb = new StringBuilder();
         foreach (var g in result.Attachments
             .Where(a => a.Bolts > 0 && a.BoltName.Length > 0)
-            .GroupBy(a => (a.BoltName, Kind: a.Kind == AttachmentKind.Anchor ? "アンカーボルト" : "高力ボルト"))
+            .GroupBy(a => (a.BoltName, Kind: a.Kind == AttachmentKind.ColumnBase ? "アンカーボルト" : "高力ボルト"))
             .OrderBy(g => g.Key.Kind).ThenBy(g => g.Key.BoltName))
             sb.AppendLine($"+{g.Sum(a => a.Bolts)}[{g.Key.Kind} {g.Key.BoltName} 本]");
         return sb.ToString();
@@ -114,7 +114,7 @@ public static class FormulaExport
             .GroupBy(r => (r.Member.FloorId, r.Fireproof)))
         {
             var floor = model.FloorById.TryGetValue(g.Key.FloorId, out var f) ? f.Name : "";
-            var kind = g.Key.Fireproof == FireproofKind.Spray ? "吹付ロックウール" : "耐火板";
+            var kind = g.Key.Fireproof == FireproofKind.SprayedRockwool ? "吹付ロックウール" : "耐火板";
             sb.AppendLine($"+{g.Sum(r => r.FireproofArea):0.00}[{floor} 耐火被覆 {kind} m2]");
         }
 
