@@ -1,4 +1,3 @@
-using SteelHelper.App.UI;
 using System.Windows.Forms;
 using SteelHelper.App.Project;
 using SteelHelper.Quantity;

@@ -1,7 +1,6 @@
 using SteelHelper.App.Pdf;
 using System.Windows.Forms;
 using SteelHelper.App.Project;
-using SteelHelper.App.UI;
 using SteelHelper.Quantity;
 
 namespace SteelHelper.App.Dialogs;

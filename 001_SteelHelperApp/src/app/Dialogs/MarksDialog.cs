@@ -130,7 +130,7 @@ public sealed class MarksDialog : DpiAwareForm
 
     private static string SteelReportsName(FireproofKind kind) => kind switch
     {
-        FireproofKind.SprayedRockWool => "吹付ロックウール",
+        FireproofKind.SprayedRockwool => "吹付ロックウール",
         FireproofKind.Board => "耐火板",
         _ => "不要",
     };
@@ -166,7 +166,7 @@ public sealed class MarksDialog : DpiAwareForm
             mark.Painted = cells.Cells[ColPaint].Value is true;
             mark.Fireproof = cells.Cells[ColFire].Value?.ToString() switch
             {
-                "吹付ロックウール" => FireproofKind.SprayedRockWool,
+                "吹付ロックウール" => FireproofKind.SprayedRockwool,
                 "耐火板" => FireproofKind.Board,
                 _ => FireproofKind.None,
             };
@@ -193,7 +193,7 @@ public sealed class MarksDialog : DpiAwareForm
         var stem = kind.Role switch
         {
             KindRole.Column => "C", KindRole.Beam => "G", KindRole.Brace => "B",
-            KindRole.Post => "K", KindRole.Deck => "V", KindRole.Misc => "M",
+            KindRole.Post => "K", KindRole.Deck => "V", KindRole.Other => "M",
             _ => "S"
         };
         var n = 1;
@@ -286,6 +286,20 @@ internal sealed class FloorPickDialog : DpiAwareForm
     private readonly CheckedListBox _list;
     private readonly List<Floor> _floors;
     public List<Guid> Selected { get; private set; } = [];
+
+    public FloorPickDialog(IReadOnlyList<Floor> floors, IReadOnlyCollection<Guid> selected)
+    {
+        _floors = floors.ToList();
+        _list = new CheckedListBox { Width = 220, Height = 200, CheckOnClick = true, IntegralHeight = false };
+        foreach (var floor in _floors) _list.Items.Add(floor.Name, selected.Contains(floor.Id));
+        DialogStyle.Apply(this, "適用階");
+        var rows = new FormRows();
+        rows.AddSpan(_list);
+        rows.AddNote("どれにもチェックを付けなければ全階です。");
+        Controls.Add(rows.Panel);
+        DialogStyle.AddOkCancel(this);
+        FormClosing += StoreSelection;
+    }
 
     private void StoreSelection(object? sender, FormClosingEventArgs e)
     {
