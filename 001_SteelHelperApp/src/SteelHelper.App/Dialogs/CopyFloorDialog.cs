@@ -89,7 +89,7 @@ public sealed class CopyFloorDialog : DpiAwareForm
 
         Load += (_, _) =>
         {
-            DialogStyle.FitToItems(_page, extraHeight: 34, maxWidth: Dpi.Scale(PageComboMaxWidth, this));
+            DialogStyle.FitToItems(_page, extra: 34, maxWidth: Dpi.Scale(PageComboMaxWidth, this));
             DialogStyle.ShowFullTextOnHover(_page);
             FitToContent();
         };

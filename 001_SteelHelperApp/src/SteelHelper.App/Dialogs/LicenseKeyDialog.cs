@@ -1,4 +1,3 @@
-using SteelHelper.App.Branding;
 using System.Diagnostics;
 
 namespace SteelHelper.App.Dialogs;

@@ -129,14 +129,14 @@ public sealed class MastersDialog : DpiAwareForm
     internal static string ShapeName(SectionShape shape) => shape switch
     {
         SectionShape.H => "H形鋼",
-        SectionShape.Box => "角形鋼管",
-        SectionShape.Round => "円形鋼管",
-        SectionShape.C => "溝形鋼",
-        SectionShape.L => "山形鋼",
-        SectionShape.T => "CT鋼",
+        SectionShape.SquareTube => "角形鋼管",
+        SectionShape.RoundTube => "円形鋼管",
+        SectionShape.Channel => "溝形鋼",
+        SectionShape.Angle => "山形鋼",
+        SectionShape.Tee => "CT鋼",
         SectionShape.Flat => "平鋼",
         SectionShape.Plate => "鋼板",
-        SectionShape.LipC => "リップ溝形鋼",
+        SectionShape.LipChannel => "リップ溝形鋼",
         _ => "デッキ",
     };
 
@@ -187,7 +187,7 @@ public sealed class MastersDialog : DpiAwareForm
                     FireproofPerMeter = cells.Length > 8 ? NumberInput.Value(cells[8]) : 0,
                     AreaCm2 = cells.Length > 9 ? NumberInput.Value(cells[9]) : 0,
                     Category = cells.Length > 10 && cells[10].Contains("鋼板") ? SteelCategory.Plate
-                        : cells.Length > 10 && cells[10].Contains("ボルト") ? SteelCategory.Bolt : SteelCategory.Steel,
+                        : cells.Length > 10 && cells[10].Contains("ボルト") ? SteelCategory.Bolt : SteelCategory.Shape,
                 };
                 if (section.MassPerMeter <= 0 && section.AreaCm2 > 0) section.MassPerMeter = section.AreaCm2 * 0.785;
                 if (section.MassPerMeter <= 0) { skipped++; continue; }
@@ -412,7 +412,7 @@ public sealed class MastersDialog : DpiAwareForm
     {
         _bases.Rows.Clear();
         foreach (BaseType b in _baseRows)
-            _bases.Rows.Add(b.Name, b.Form == BaseForm.Exposed ? "露出型" : b.Form == BaseForm.Embedded ? "根巻き" : "埋込み",
+            _bases.Rows.Add(b.Name, b.Form == BaseForm.Exposed ? "露出型" : b.Form == BaseForm.Wrapped ? "根巻き" : "埋込み",
                 b.BasePlate.Thickness.ToString("0.#"), b.BasePlate.Width.ToString("0"), b.BasePlate.Length.ToString("0"),
                 b.RibPlate.Thickness.ToString("0.#"), b.RibPlate.Width.ToString("0"), b.RibPlate.Length.ToString("0"), b.RibPlate.Count.ToString(),
                 b.Anchor.ToString(), b.AnchorDiameter.ToString(), b.AnchorCount.ToString(), b.AnchorLength.ToString("0"),
@@ -432,7 +432,7 @@ public sealed class MastersDialog : DpiAwareForm
             DataGridViewRow row = _bases.Rows[i];
             BaseType b = _baseRows[i];
             b.Name = row.Cells[0].Value?.ToString() ?? "";
-            b.Form = row.Cells[1].Value?.ToString() switch { "根巻き" => BaseForm.Embedded, "埋込み" => BaseForm.Buried, _ => BaseForm.Exposed };
+            b.Form = row.Cells[1].Value?.ToString() switch { "根巻き" => BaseForm.Wrapped, "埋込み" => BaseForm.Embedded, _ => BaseForm.Exposed };
             b.BasePlate.Thickness = NumberInput.Value(row.Cells[2].Value?.ToString());
             b.BasePlate.Width = NumberInput.Value(row.Cells[3].Value?.ToString());
             b.BasePlate.Length = NumberInput.Value(row.Cells[4].Value?.ToString());
@@ -440,7 +440,7 @@ public sealed class MastersDialog : DpiAwareForm
             b.RibPlate.Width = NumberInput.Value(row.Cells[6].Value?.ToString());
             b.RibPlate.Length = NumberInput.Value(row.Cells[7].Value?.ToString());
             if (NumberInput.TryParseInt(row.Cells[8].Value?.ToString(), out int ribCount) && ribCount >= 0) b.RibPlate.Count = ribCount;
-            b.Anchor = row.Cells[9].Value?.ToString() == "ABM400" ? AnchorKind.Abm400 : AnchorKind.Abr400;
+            b.Anchor = row.Cells[9].Value?.ToString() == "ABM400" ? AnchorKind.ABM400 : AnchorKind.ABR400;
             if (NumberInput.TryParseInt(row.Cells[10].Value?.ToString(), out int anchorDia) && anchorDia > 0) b.AnchorDiameter = anchorDia;
             if (NumberInput.TryParseInt(row.Cells[11].Value?.ToString(), out int anchorCount) && anchorCount >= 0) b.AnchorCount = anchorCount;
             b.AnchorLength = NumberInput.Value(row.Cells[12].Value?.ToString());
@@ -456,7 +456,7 @@ public sealed class MastersDialog : DpiAwareForm
             DialogStyle.Number("ランク上げ数", 100), DialogStyle.Number("はみ出し mm", 100));
         _diaphragms.CellEndEdit += (_, _) => PullDiaphragms();
         foreach (DiaphragmType d in _diaphragmRows)
-            _diaphragms.Rows.Add(d.Name, d.Form == DiaphragmForm.Thru ? "通しダイア" : d.Form == DiaphragmForm.Inner ? "内ダイア" : "外ダイア",
+            _diaphragms.Rows.Add(d.Name, d.Form == DiaphragmForm.Through ? "通しダイア" : d.Form == DiaphragmForm.Inner ? "内ダイア" : "外ダイア",
                 d.RankUp.ToString(), d.Overhang.ToString("0"));
 
         var note = new Label
@@ -476,7 +476,7 @@ public sealed class MastersDialog : DpiAwareForm
             DataGridViewRow row = _diaphragms.Rows[i];
             DiaphragmType d = _diaphragmRows[i];
             d.Name = row.Cells[0].Value?.ToString() ?? "";
-            d.Form = row.Cells[1].Value?.ToString() switch { "内ダイア" => DiaphragmForm.Inner, "外ダイア" => DiaphragmForm.Outer, _ => DiaphragmForm.Thru };
+            d.Form = row.Cells[1].Value?.ToString() switch { "内ダイア" => DiaphragmForm.Inner, "外ダイア" => DiaphragmForm.Outer, _ => DiaphragmForm.Through };
             if (NumberInput.TryParseInt(row.Cells[2].Value?.ToString(), out int rank) && rank >= 0) d.RankUp = rank;
             d.Overhang = NumberInput.Value(row.Cells[3].Value?.ToString());
         }

@@ -88,7 +88,7 @@ public sealed class AboutDialog : DpiAwareForm
             var keyButton = new Button { Text = "ライセンスキー...", Width = 140 };
             keyButton.Click += (_, _) =>
             {
-                using var dialog = new LicenseKeyDialog(simple, licenseCode: null);
+                using var dialog = new LicenseKeyDialog(simple, feature: null);
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                     Close();
             };

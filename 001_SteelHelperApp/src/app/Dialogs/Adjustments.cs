@@ -87,7 +87,7 @@ public sealed class AdjustmentsDialog : DpiAwareForm
     /// <summary>鋼材区分の表示名。</summary>
     private static string CategoryName(SteelCategory category) => category switch
     {
-        SteelCategory.WideFlat => "広幅平鋼・鋼板",
+        SteelCategory.Plate => "広幅平鋼・鋼板",
         SteelCategory.Bolt => "ボルト類",
         _ => "形鋼・鋼管・平鋼"
     };
@@ -134,9 +134,9 @@ public sealed class AdjustmentsDialog : DpiAwareForm
             a.Expression = row.Cells[ColExpression].Value?.ToString() ?? "";
             a.Category = row.Cells[ColCategory].Value?.ToString() switch
             {
-                "広幅平鋼・鋼板" => SteelCategory.WideFlat,
+                "広幅平鋼・鋼板" => SteelCategory.Plate,
                 "ボルト類" => SteelCategory.Bolt,
-                _ => SteelCategory.General
+                _ => SteelCategory.Shape
             };
             string floor = row.Cells[ColFloor].Value?.ToString() ?? Any;
             a.FloorId = floor == Any ? null : model.Floors.FirstOrDefault(f => f.Name == floor)?.Id;

@@ -212,14 +212,14 @@ public sealed class MemberDialog : DpiAwareForm
 
     private static string BraceName(BraceForm form) => form switch
     {
-        BraceForm.Crossed => "たすき掛け（2 本）",
+        BraceForm.Cross => "たすき掛け（2 本）",
         BraceForm.Horizontal => "水平ブレース",
         _ => "片流し",
     };
 
     private static string FireproofName(FireproofKind kind) => kind switch
     {
-        FireproofKind.SprayRockwool => "吹付ロックウール",
+        FireproofKind.SprayedRockwool => "吹付ロックウール",
         FireproofKind.Board => "耐火板",
         _ => "不要",
     };
@@ -323,7 +323,7 @@ public sealed class MemberDialog : DpiAwareForm
             {
                 member.Fireproof = fireproofName == Inherit ? null : fireproofName switch
                 {
-                    "吹付ロックウール" => FireproofKind.SprayRockwool,
+                    "吹付ロックウール" => FireproofKind.SprayedRockwool,
                     "耐火板" => FireproofKind.Board,
                     _ => FireproofKind.None,
                 };
@@ -342,7 +342,7 @@ public sealed class MemberDialog : DpiAwareForm
             {
                 member.Brace = braceName switch
                 {
-                    "たすき掛け（2 本）" => BraceForm.Crossed,
+                    "たすき掛け（2 本）" => BraceForm.Cross,
                     "水平ブレース" => BraceForm.Horizontal,
                     _ => BraceForm.Single,
                 };
