@@ -35,10 +35,10 @@ public sealed class PageVectorIndex
         for (int i = 0; i < _segments.Count; i++)
         {
             (PointF a, PointF b) = _segments[i];
-            int minx = (int)MathF.Floor(MathF.Min(a.X, b.X) / Cell);
-            int maxx = (int)MathF.Floor(MathF.Max(a.X, b.X) / Cell);
-            int miny = (int)MathF.Floor(MathF.Min(a.Y, b.Y) / Cell);
-            int maxy = (int)MathF.Floor(MathF.Max(a.Y, b.Y) / Cell);
+            int minx = (int)Math.Floor(Math.Min(a.X, b.X) / Cell);
+            int maxx = (int)Math.Floor(Math.Max(a.X, b.X) / Cell);
+            int miny = (int)Math.Floor(Math.Min(a.Y, b.Y) / Cell);
+            int maxy = (int)Math.Floor(Math.Max(a.Y, b.Y) / Cell);
             for (int gx = minx; gx <= maxx; gx++)
             for (int gy = miny; gy <= maxy; gy++)
             {
@@ -145,10 +145,10 @@ public sealed class PageVectorIndex
     {
         var result = new List<int>();
         var seen = new HashSet<int>();
-        int cx0 = (int)MathF.Floor((p.X - tolerance) / Cell);
-        int cx1 = (int)MathF.Floor((p.X + tolerance) / Cell);
-        int cy0 = (int)MathF.Floor((p.Y - tolerance) / Cell);
-        int cy1 = (int)MathF.Floor((p.Y + tolerance) / Cell);
+        int cx0 = (int)Math.Floor((p.X - tolerance) / Cell);
+        int cx1 = (int)Math.Floor((p.X + tolerance) / Cell);
+        int cy0 = (int)Math.Floor((p.Y - tolerance) / Cell);
+        int cy1 = (int)Math.Floor((p.Y + tolerance) / Cell);
         for (int gx = cx0; gx <= cx1; gx++)
         for (int gy = cy0; gy <= cy1; gy++)
         {
@@ -186,7 +186,7 @@ public sealed class PageVectorIndex
         float d2x = seg2.B.X - seg2.A.X;
         float d2y = seg2.B.Y - seg2.A.Y;
         float cross = (d1x * d2y) - (d1y * d2x);
-        if (MathF.Abs(cross) < 1e-9f)
+        if (Math.Abs(cross) < 1e-9f)
             return null;
 
         float ex = seg2.A.X - seg1.A.X;
