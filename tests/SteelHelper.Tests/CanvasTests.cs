@@ -149,6 +149,8 @@ public class CanvasTests
         using PdfCanvas c = Canvas();
         c.ShowPage(new PdfDocumentSource(TinyPdf(), "tiny", "tiny.pdf"), 0, true); // 1pt = 2px、原点 (12,12)
         c.SnapEnabled = true;
+        c.ExtraSnapSegments = () => [(new PointF(188, 70), new PointF(188, 100))]; // 部材の線上より PDF の端点
+        c.RefreshExtraSnap();
         List<PointF>? got = null;
         c.StartPick(PickShape.Polyline, Color.Red, 2, 2, p => got = p, () => { });
         Click(c, 12 + 2 * 189, 12 + 2 * 88); // 横線（表示 y=90）の右端の近く

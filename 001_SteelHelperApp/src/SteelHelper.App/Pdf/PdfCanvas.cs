@@ -97,11 +97,13 @@ public sealed class PdfCanvas : Control
 
     public void ShowPage(PdfDocumentSource? doc, int page, bool fit)
     {
+        if (!ReferenceEquals(doc, Document) || page != PageIndex)
+        {
+            (_vectors, _vectorsTried) = (null, false);
+            _points.Clear(); // 別のページの点とはつながない
+        }
         Document = doc;
         PageIndex = doc is null ? 0 : page;
-        _vectors = null;
-        _vectorsTried = false;
-        _points.Clear(); // 別のページの点とはつながない
         RefreshExtraSnap();
         if (fit) FitToWindow();
         else Changed();
