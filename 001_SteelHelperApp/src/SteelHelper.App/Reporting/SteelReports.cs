@@ -230,7 +230,7 @@ public static class SteelReports
     {
         AttachmentKind.Joint => "仕口（ダイアフラム）",
         AttachmentKind.Splice => "継手（SPL）",
-        AttachmentKind.Base => "柱脚",
+        AttachmentKind.ColumnBase => "柱脚",
         _ => "ガセット"
     };
 
@@ -301,7 +301,7 @@ public static class SteelReports
             double floorD = 0, floorR = 0;
             foreach (MemberRank rank in Enum.GetValues<MemberRank>())
             {
-                var rankMembers = members.Where(r => (r.Kind?.Rank ?? MemberRank.Miscellaneous) == rank).ToList();
+                var rankMembers = members.Where(r => (r.Kind?.Rank ?? MemberRank.Misc) == rank).ToList();
                 if (rankMembers.Count == 0)
                 {
                     continue;
@@ -444,8 +444,8 @@ public static class SteelReports
         {
             var atts = result.Attachments.Where(a => a.SourceMemberId == r.Member.Id).ToList();
             var joint = atts.Where(a => a.Kind == AttachmentKind.Joint).Sum(a => a.Weight);
-            var splice = atts.Where(a => a.Kind is AttachmentKind.Splice or AttachmentKind.ShearConnector).Sum(a => a.Weight);
-            var baseW = atts.Where(a => a.Kind == AttachmentKind.Base).Sum(a => a.Weight);
+            var splice = atts.Where(a => a.Kind is AttachmentKind.Splice or AttachmentKind.Gusset).Sum(a => a.Weight);
+            var baseW = atts.Where(a => a.Kind == AttachmentKind.ColumnBase).Sum(a => a.Weight);
             var body = r.BodyWeight;
             var total = body + joint + splice + baseW + r.Adjust;
             tB += body;
@@ -627,7 +627,7 @@ public static class SteelReports
         };
 
         double total = 0;
-        foreach (var a in result.Attachments.Where(a => a.Kind == AttachmentKind.Base))
+        foreach (var a in result.Attachments.Where(a => a.Kind == AttachmentKind.ColumnBase))
         {
             var member = result.Members.GetValueOrDefault(a.SourceMemberId);
             var type = a.TypeId is { } id ? project.Model.BaseById.GetValueOrDefault(id) : null;
@@ -655,7 +655,7 @@ public static class SteelReports
     private static string FormName(BaseForm form) => form switch
     {
         BaseForm.Exposed => "露出型",
-        BaseForm.RootWound => "根巻き",
+        BaseForm.Wrapped => "根巻き",
         _ => "埋込み"
     };
 
@@ -674,7 +674,7 @@ public static class SteelReports
         var factor = project.Settings.BoltFactor;
         // 名称の括弧の前を径、括弧の中を種別として分ける。
         var rows = result.Attachments.Where(a => a.Bolts > 0 && a.BoltName.Length > 0)
-            .GroupBy(a => (Name: a.BoltName, Usage: a.Kind == AttachmentKind.Base ? "アンカーボルト" : "高力ボルト"))
+            .GroupBy(a => (Name: a.BoltName, Usage: a.Kind == AttachmentKind.ColumnBase ? "アンカーボルト" : "高力ボルト"))
             .OrderBy(g => g.Key.Usage).ThenBy(g => g.Key.Name);
         foreach (var g in rows)
         {
@@ -727,7 +727,7 @@ public static class SteelReports
         }
 
         double fireTotal = 0;
-        foreach (var kind in new[] { FireproofKind.SprayRockwool, FireproofKind.Board })
+        foreach (var kind in new[] { FireproofKind.SprayedRockwool, FireproofKind.Board })
         {
             foreach (var floor in project.Model.OrderedFloors)
             {
@@ -751,7 +751,7 @@ public static class SteelReports
 
     internal static string FireproofName(FireproofKind kind) => kind switch
     {
-        FireproofKind.SprayRockwool => "吹付ロックウール",
+        FireproofKind.SprayedRockwool => "吹付ロックウール",
         FireproofKind.Board => "耐火板",
         _ => "不要"
     };
@@ -905,8 +905,8 @@ public static class SteelReports
         var settings = project.Settings;
         section.Rows.Add(new ReportRow { Text = "", Small = true });
         section.Rows.Add(new ReportRow { Text = "── 拾いの前提（物件設定）──", Bold = true });
-        section.Rows.Add(new ReportRow { Text = $"拾い精度: {ModeName(settings.Mode)}" + (settings.Mode == PickupMode.AutoAttachment ? $"（付帯割増 {settings.AttachmentFactor:0.00}）" : ""), Small = true });
-        section.Rows.Add(new ReportRow { Text = $"長さの基準: {(settings.Basis == LengthBasis.Centerline ? "芯々長さ" : "製品長さ")}／丸め: {RoundingName(settings)}", Small = true });
+        section.Rows.Add(new ReportRow { Text = $"拾い精度: {ModeName(settings.Mode)}" + (settings.Mode == PickupMode.AutoAttachments ? $"（付帯割増 {settings.AttachmentFactor:0.00}）" : ""), Small = true });
+        section.Rows.Add(new ReportRow { Text = $"長さの基準: {(settings.Basis == LengthBasis.CenterToCenter ? "芯々長さ" : "製品長さ")}／丸め: {RoundingName(settings)}", Small = true });
         section.Rows.Add(new ReportRow { Text = $"接触許容差: {settings.Tolerance:0}mm／通り芯間距離を長さに使う: {(settings.UseGridDistance ? "する" : "しない")}", Small = true });
         section.Rows.Add(new ReportRow
         {
@@ -926,14 +926,14 @@ public static class SteelReports
     internal static string ModeName(PickupMode mode) => mode switch
     {
         PickupMode.BodyOnly => "本体のみ",
-        PickupMode.AutoAttachment => "付帯自動",
+        PickupMode.AutoAttachments => "付帯自動",
         _ => "付帯個別入力"
     };
 
     internal static string RoundingName(ProjectSettings settings) => settings.Rounding switch
     {
-        LengthRounding.RoundUp => $"{settings.RoundingUnit:0}mm 単位で切り上げ",
-        LengthRounding.UseStandardLength => "定尺で拾う",
+        LengthRounding.Millimeter => $"{settings.RoundingUnit:0}mm 単位で切り上げ",
+        LengthRounding.Stock => "定尺で拾う",
         _ => "なし（実長）"
     };
 

@@ -182,7 +182,7 @@ public sealed class ReportDocument : PrintDocument
         }
 
         var rowHeights = new int[section.Rows.Count];
-        Array.Fill(rowHeights, RowHeight);
+        for (var i = 0; i < rowHeights.Length; i++) rowHeights[i] = RowHeight;
         var headerHeight = HeaderRowHeight;
         var xs = ColumnEdges(section.Columns, bounds);
 
