@@ -100,8 +100,9 @@ public sealed class CopyFloorDialog : DpiAwareForm
         _page.SelectedIndexChanged += (_, _) => UpdatePreview();
         // チェックは ItemCheck のたびに直す。SelectedIndexChanged では、
         // スペースキーやチェック欄のクリックで変わらない。
-        _to.ItemCheck += (_, _) => BeginInvoke(UpdatePreview);
-        _members.ItemCheck += (_, _) => BeginInvoke(UpdatePreview);
+        // 窓がまだ無いうち（項目を足しながらチェックを付けたとき）は、足し終えたあとの UpdatePreview に任せる。
+        _to.ItemCheck += (_, _) => { if (IsHandleCreated) BeginInvoke(UpdatePreview); };
+        _members.ItemCheck += (_, _) => { if (IsHandleCreated) BeginInvoke(UpdatePreview); };
         _replace.CheckedChanged += (_, _) => UpdatePreview();
         FillTargets();
         FillMembers();

@@ -294,7 +294,7 @@ internal sealed class FloorPickDialog : DpiAwareForm
         foreach (var floor in _floors) _list.Items.Add(floor.Name, selected.Contains(floor.Id));
         DialogStyle.Apply(this, "適用階");
         var rows = new FormRows();
-        rows.AddSpan(_list);
+        rows.Add("階", _list);
         rows.AddNote("どれにもチェックを付けなければ全階です。");
         Controls.Add(rows.Panel);
         DialogStyle.AddOkCancel(this);
