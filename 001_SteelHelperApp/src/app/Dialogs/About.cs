@@ -32,6 +32,7 @@ public sealed class AboutDialog : DpiAwareForm
         {
             ColumnCount = 2,
             AutoSize = true,
+            MinimumSize = new Size(480, 0),
             Padding = new Padding(16, 14, 16, 8),
             Dock = DockStyle.Fill
         };
