@@ -2,6 +2,7 @@ using System.Reflection;
 using SteelHelper.App;
 using SteelHelper.App.Dialogs;
 using SteelHelper.App.Pdf;
+using SteelHelper.App.Printing;
 using SteelHelper.App.Project;
 using SteelHelper.Quantity;
 
@@ -237,11 +238,11 @@ public class DialogTests
 
         Field<TextBox>(dialog, "_shapeFactor").Text = "１.０５";
         Field<TextBox>(dialog, "_stock").Text = "6, 9, 12";
-        Field<TextBox>(dialog, "_minLength").Text = "1";
         Field<TextBox>(dialog, "_maxLength").Text = "20";
         Assert.Null(PressOk(dialog));
         Assert.Equal((PickupMode.BodyOnly, 1.05), (project.Settings.Mode, project.Settings.ShapeFactor));
         Assert.Equal(new[] { 6.0, 9.0, 12.0 }, project.Settings.StockLengths);
+        Assert.Equal(20000, project.Settings.MaxBeamLength); // 欄は m、物件は mm
     }
 
     [Fact]
@@ -374,6 +375,29 @@ public class DialogTests
         Assert.Null(PressOk(kind));
         page.Kind = Prop<DrawingKind>(kind, "Kind");
         Assert.Equal(DrawingKind.Reference, page.Kind);
+    }
+
+    // ---- 計測図 ---------------------------------------------------------------
+
+    [Fact]
+    public void MeasureDrawingDialog_CountsByFloorAndPrintNeedsKey()
+    {
+        var doc = new PdfDocumentSource(PdfPrintTests.TestPdf(), "test", "test.pdf");
+        var project = new SteelProject();
+        project.Drawings.Add(doc);
+        var kind = project.Model.Kinds.First(k => k.Role == KindRole.Girder);
+        project.AddMember(new Member { DrawingId = doc.Id, PageNumber = 0, KindId = kind.Id,
+            FloorId = project.Model.OrderedFloors[0].Id, RawPoints = [new Pt(20, 50), new Pt(180, 50)] });
+        using var dialog = Shown(new MeasureDrawingDialog(project, project.Calculate(), doc, 0, null, new KeyLicenseService()));
+        var count = Field<Label>(dialog, "_count");
+        Assert.Equal("1 ページ・部材 1 件を出します。", count.Text);
+        Field<ComboBox>(dialog, "_floor").SelectedItem = project.Model.OrderedFloors[1];
+        Assert.Equal("1 ページ・部材 0 件を出します。", count.Text);
+
+        string? reason = null;
+        WhenOpened(f => f is LicenseKeyDialog, key => { reason = All(key).OfType<Label>().First().Text; key.Close(); },
+            () => ButtonOf(dialog, "印刷...").PerformClick());
+        Assert.EndsWith("計測図の印刷は製品版の機能です。", reason);
     }
 
     // ---- ライセンス・設定ファイル --------------------------------------------

@@ -77,8 +77,8 @@ public sealed class ProjectSettingsDialog : DpiAwareForm
         _ranks.Text = string.Join(", ", _settings.PlateRanks);
         _bracket.Text = _settings.BracketLength.ToString("0.###");
 
-        _minLength.Text = _settings.MinBeamLength.ToString("0.###");
-        _maxLength.Text = _settings.MaxBeamLength.ToString("0.###");
+        _minLength.Text = (_settings.MinBeamLength / 1000).ToString("0.###");
+        _maxLength.Text = (_settings.MaxBeamLength / 1000).ToString("0.###");
 
         var picking = new FormRows(14, 12);
         picking.Add("モード", _mode);
@@ -179,8 +179,8 @@ public sealed class ProjectSettingsDialog : DpiAwareForm
         if (!Read(_boltFactor, "ボルトの割増率", 1.0, 2.0, v => settings.BoltFactor = v)) return false;
         if (!Read(_overhang, "はみ出し", 0, 500, v => settings.DiaphragmOverhang = v)) return false;
         if (!Read(_bracket, "ブラケット長さ", 0, 5000, v => settings.BracketLength = v)) return false;
-        if (!Read(_minLength, "梁の長さの下限", 0, 100, v => settings.MinBeamLength = v)) return false;
-        if (!Read(_maxLength, "梁の長さの上限", 0, 200, v => settings.MaxBeamLength = v)) return false;
+        if (!Read(_minLength, "梁の長さの下限", 0, 100, v => settings.MinBeamLength = v * 1000)) return false;
+        if (!Read(_maxLength, "梁の長さの上限", 0, 200, v => settings.MaxBeamLength = v * 1000)) return false;
 
         if (!NumberInput.TryParseInt(_rankUp.Text, out var rankUp) || rankUp < 0 || rankUp > 6)
         {

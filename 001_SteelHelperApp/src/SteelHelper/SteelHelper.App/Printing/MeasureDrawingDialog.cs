@@ -62,7 +62,7 @@ public sealed class MeasureDrawingDialog : DpiAwareForm
             ColumnCount = 1,
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            Dock = DockStyle.Top,
+            Dock = DockStyle.Fill,
             Padding = new Padding(14, 10, 14, 6),
         };
         int row = 0;
@@ -144,7 +144,7 @@ public sealed class MeasureDrawingDialog : DpiAwareForm
         Grids = _grids.Checked,
         Attachments = _attachments.Checked,
         FloorId = _floor.SelectedItem is Floor f ? f.Id : null,
-        ColorBy = _colorBy.SelectedIndex == 1 ? DrawingColorBy.Zone : DrawingColorBy.MemberType,
+        ColorBy = _colorBy.SelectedIndex == 1 ? DrawingColorBy.Zone : DrawingColorBy.Kind,
     };
 
     private void UpdateCount()
