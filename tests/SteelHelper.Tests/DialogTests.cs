@@ -48,9 +48,14 @@ public class DialogTests
     private static void WhenOpened(Func<Form, bool> which, Action<Form> act, Action run)
     {
         using var timer = new System.Windows.Forms.Timer { Interval = 30 };
+        var before = Application.OpenForms.Cast<Form>().ToList();
+        var ticks = 0;
         timer.Tick += (_, _) =>
         {
             var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f));
+            // 思わぬ窓で止まったままにならないよう、しばらく待って来なければ新しく開いた窓を閉じる
+            if (form is null && ++ticks > 200)
+                foreach (var other in Application.OpenForms.Cast<Form>().Except(before).ToList()) other.Close();
             if (form is null) return;
             timer.Stop();
             act(form);
@@ -77,6 +82,15 @@ public class DialogTests
         });
         if (warning is null) Assert.True(dialog.IsDisposed || !dialog.Visible, "OK で閉じない");
         return warning;
+    }
+
+    /// <summary>断られたら、その文面に key が入っているかを見て、文面を返す。</summary>
+    private static string Warning(string? text, string key)
+    {
+        Assert.NotNull(text);
+        var line = text!.Split('\n').FirstOrDefault(l => l.Contains(key));
+        Assert.NotNull(line);
+        return line!;
     }
 
     private static SteelProject ProjectWithMembers()
@@ -124,15 +138,6 @@ public class DialogTests
         Assert.Equal(("G1", section.Id, splice.Id), (mark.Name, mark.SectionId, mark.SpliceTypeId));
         Assert.Equal(new[] { m.OrderedFloors[1].Id }, mark.FloorIds);
         Assert.True(project.Dirty);
-    }
-
-    /// <summary>断られたら、その文面に key が入っているかを見て、文面を返す。</summary>
-    private static string Warning(string? text, string key)
-    {
-        Assert.NotNull(text);
-        var line = text!.Split('\n').FirstOrDefault(l => l.Contains(key));
-        Assert.NotNull(line);
-        return line!;
     }
 
     [Fact]
