@@ -161,9 +161,8 @@ internal sealed class FormRows
     public void AddHeading(string text)
     {
         var heading = new Label { Text = text, AutoSize = true, Margin = new Padding(0, 10, 0, 4) };
-        heading.Font = new Font(heading.Font, FontStyle.Bold);
-        // 字体は窓のものを継がせたいので、窓に載ってから太字にし直す。
-        heading.ParentChanged += (_, _) => { if (heading.Parent is { } p) heading.Font = new Font(p.Font, FontStyle.Bold); };
+        // 字体は窓のものを継がせたいので、窓に載って表示されるときに太字にする。
+        heading.HandleCreated += (_, _) => heading.Font = new Font(heading.Parent!.Font, FontStyle.Bold);
         AddSpan(heading);
     }
 
