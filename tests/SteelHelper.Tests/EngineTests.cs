@@ -140,7 +140,6 @@ public class EngineTests
         var (model, m) = Frame();
         model.Settings.Rounding = rounding;
         model.Settings.Basis = basis;
-        model.Settings.StockLengths = [6, 9];
         model.Settings.RoundingUnit = 250;
         var girder = QuantityEngine.Calculate(model).Members[m["G-a"].Id];
         Assert.Equal(expected, girder.Length, 3);

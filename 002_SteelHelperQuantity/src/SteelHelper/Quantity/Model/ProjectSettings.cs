@@ -15,7 +15,7 @@ public sealed class ProjectSettings
     public LengthRounding Rounding { get; set; } = LengthRounding.None;
     public double RoundingUnit { get; set; } = 100;
 
-    public List<double> StockLengths { get; set; } = [6000, 8000, 9000, 10000, 12000];
+    public List<double> StockLengths { get; set; } = [6, 8, 9, 10, 12];
 
     /// <summary>節点検出の許容差 (mm)</summary>
     public double Tolerance { get; set; } = 100;
