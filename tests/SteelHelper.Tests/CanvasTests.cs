@@ -8,29 +8,7 @@ namespace SteelHelper.Tests;
 public class CanvasTests
 {
     /// <summary>200×100pt の 1 ページ。PDF 座標（左下原点）で y=10 の横線と x=100 の縦線。</summary>
-    private static byte[] TinyPdf()
-    {
-        const string content = "1 w 10 10 m 190 10 l S 100 5 m 100 95 l S";
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Contents 4 0 R >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int o in offsets) pdf.Append($"{o:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
-    }
+    private static byte[] TinyPdf() => TestPdf.Make(200, 100, "1 w 10 10 m 190 10 l S 100 5 m 100 95 l S");
 
     private static PdfCanvas Canvas() => new() { Size = new Size(424, 224) };
 

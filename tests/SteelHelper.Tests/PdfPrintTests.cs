@@ -12,30 +12,8 @@ namespace SteelHelper.Tests;
 public class PdfPrintTests
 {
     /// <summary>200×100 pt のページ 2 枚（線 3 本）。2 枚目は /Rotate 90。</summary>
-    internal static byte[] TestPdf()
-    {
-        const string content = "2 w 10 10 m 190 10 l S 10 90 m 190 90 l S 100 10 m 100 90 l S";
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Contents 5 0 R >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Rotate 90 /Contents 5 0 R >>",
-            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (int i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        int xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
-    }
+    internal static byte[] TestPdf() =>
+        Tests.TestPdf.Make(200, 100, "2 w 10 10 m 190 10 l S 10 90 m 190 90 l S 100 10 m 100 90 l S", 0, 90);
 
     private static PdfDocumentSource TestDoc() => new(TestPdf(), "test", "test.pdf");
 
