@@ -13,6 +13,11 @@ public sealed class ElevationDialog : DpiAwareForm
     private readonly AppSettings _settings;
     private readonly TextBox _tolerance = new() { Width = 70, TextAlign = HorizontalAlignment.Right };
     private readonly Panel _canvas = new DrawingPanel { Dock = DockStyle.Fill, BackColor = Color.White };
+    private readonly Label _empty = new()
+    {
+        Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,
+        ForeColor = SystemColors.GrayText, BackColor = Color.White, Visible = false,
+    };
     private ElevationView? _view;
 
     public ElevationDialog(Func<double, ElevationView?> build, Action pickAgain, AppSettings settings)
@@ -47,6 +52,7 @@ public sealed class ElevationDialog : DpiAwareForm
         _canvas.Paint += (_, e) => Draw(e.Graphics, _canvas.ClientSize);
         var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 4, 10, 4) };
         host.Controls.Add(_canvas);
+        host.Controls.Add(_empty);
         Controls.Add(host);
         Controls.Add(bar);
         var close = new Button { Text = "閉じる", Width = 88 };
@@ -62,21 +68,19 @@ public sealed class ElevationDialog : DpiAwareForm
         var tolerance = NumberInput.TryParse(_tolerance.Text, out var t) && t >= 0 ? t : ElevationBuilder.DefaultTolerance;
         _tolerance.Text = tolerance.ToString("0.###");
         _view = _build(tolerance);
+        // 描くものが無ければ、そのわけをはっきり書く
+        _empty.Text = _view is null
+            ? "切る線がありません。「切る線を引き直す」で図面に線を引いてください。"
+            : $"切る線から {tolerance:0.###} mm 以内に部材がありません。許容差を広げるか、切る線を引き直してください。";
+        _empty.Visible = _view is not { IsEmpty: false };
+        _canvas.Visible = !_empty.Visible;
         _canvas.Invalidate();
     }
 
     private void Draw(Graphics g, Size size)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        if (_view is not { IsEmpty: false } view)
-        {
-            var message = _view is null
-                ? "切る線がありません。「切る線を引き直す」で図面に線を引いてください。"
-                : "切る線に沿った部材がありません。許容差を広げるか、切る線を引き直してください。";
-            TextRenderer.DrawText(g, message, Font, new Rectangle(Point.Empty, size), SystemColors.GrayText,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
-            return;
-        }
+        if (_view is not { IsEmpty: false } view) return;
 
         // 余白：左に階名、上に通り芯の丸
         const int left = 64, top = 44, right = 24, bottom = 24;

@@ -54,10 +54,20 @@ public sealed class FloorsDialog : DpiAwareForm
         _grid.Rows.Clear();
         foreach (var floor in _rows)
             _grid.Rows.Add(floor.Name, floor.Level.ToString("0.###"), floor.DefaultHeight.ToString("0.###"));
+        // 並べ直した後の欄の入力は、その欄の今の値から始める（古い入力を次の移動で書き戻さない）
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
+    }
+
+    /// <summary>行を選んで、その欄の入力を今の値から始める。</summary>
+    private void Select(int row, int column)
+    {
+        _grid.CurrentCell = _grid.Rows[row].Cells[column];
+        _grid.RefreshEdit();
     }
 
     private void Pull()
     {
+        if (_grid.IsCurrentCellInEditMode) _grid.EndEdit(); // 書きかけの欄も読む
         for (var i = 0; i < _rows.Count && i < _grid.Rows.Count; i++)
         {
             var row = _grid.Rows[i];
@@ -80,7 +90,7 @@ public sealed class FloorsDialog : DpiAwareForm
             DefaultHeight = top?.DefaultHeight ?? 3500,
         });
         Fill();
-        _grid.CurrentCell = _grid.Rows[_grid.Rows.Count - 1].Cells[0];
+        Select(_grid.Rows.Count - 1, 0);
     }
 
     private void MoveRow(int delta)
@@ -92,7 +102,7 @@ public sealed class FloorsDialog : DpiAwareForm
         if (from >= _rows.Count || to < 0 || to >= _rows.Count) return;
         (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
         Fill();
-        _grid.CurrentCell = _grid.Rows[to].Cells[0];
+        Select(to, 0);
     }
 
     /// <summary>部材の載っている階は消さない（部材が行き場を失う）。最後の 1 階も残す。</summary>

@@ -49,10 +49,20 @@ public sealed class ZonesDialog : DpiAwareForm
     {
         _grid.Rows.Clear();
         foreach (var zone in _rows) _grid.Rows.Add(zone.Name, zone.Memo);
+        // 並べ直した後の欄の入力は、その欄の今の値から始める（古い入力を次の移動で書き戻さない）
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
+    }
+
+    /// <summary>行を選んで、その欄の入力を今の値から始める。</summary>
+    private void Select(int row, int column)
+    {
+        _grid.CurrentCell = _grid.Rows[row].Cells[column];
+        _grid.RefreshEdit();
     }
 
     private void Pull()
     {
+        if (_grid.IsCurrentCellInEditMode) _grid.EndEdit(); // 書きかけの欄も読む
         for (var i = 0; i < _rows.Count && i < _grid.Rows.Count; i++)
         {
             _rows[i].Name = _grid.Rows[i].Cells[0].Value?.ToString() ?? "";
@@ -67,7 +77,7 @@ public sealed class ZonesDialog : DpiAwareForm
         while (_rows.Any(z => z.Name == $"{n}工区")) n++;
         _rows.Add(new Zone { Name = $"{n}工区" });
         Fill();
-        _grid.CurrentCell = _grid.Rows[_grid.Rows.Count - 1].Cells[0];
+        Select(_grid.Rows.Count - 1, 0);
     }
 
     private void MoveRow(int delta)
@@ -77,9 +87,10 @@ public sealed class ZonesDialog : DpiAwareForm
         var from = row.Index;
         var to = from + delta;
         if (from >= _rows.Count || to < 0 || to >= _rows.Count) return;
+        var column = _grid.CurrentCell?.ColumnIndex ?? 0;
         (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
         Fill();
-        _grid.CurrentCell = _grid.Rows[to].Cells[_grid.CurrentCell?.ColumnIndex ?? 0];
+        Select(to, column);
     }
 
     private void RemoveRow()
