@@ -16,7 +16,7 @@ public sealed class ElevationDialog : DpiAwareForm
     private readonly Label _empty = new()
     {
         Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,
-        ForeColor = SystemColors.GrayText, BackColor = Color.White, Visible = false,
+        ForeColor = Color.DimGray, BackColor = Color.White, Visible = false,
     };
     private ElevationView? _view;
 
@@ -72,8 +72,9 @@ public sealed class ElevationDialog : DpiAwareForm
         _empty.Text = _view is null
             ? "切る線がありません。「切る線を引き直す」で図面に線を引いてください。"
             : $"切る線から {tolerance:0.###} mm 以内に部材がありません。許容差を広げるか、切る線を引き直してください。";
-        _empty.Visible = _view is not { IsEmpty: false };
-        _canvas.Visible = !_empty.Visible;
+        var empty = _view is not { IsEmpty: false };
+        _empty.Visible = empty;
+        _canvas.Visible = !empty;
         _canvas.Invalidate();
     }
 
