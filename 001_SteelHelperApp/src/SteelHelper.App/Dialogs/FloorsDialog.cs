@@ -58,13 +58,6 @@ public sealed class FloorsDialog : DpiAwareForm
         if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
     }
 
-    /// <summary>行を選んで、その欄の入力を今の値から始める。</summary>
-    private void Select(int row, int column)
-    {
-        _grid.CurrentCell = _grid.Rows[row].Cells[column];
-        _grid.RefreshEdit();
-    }
-
     private void Pull()
     {
         if (_grid.IsCurrentCellInEditMode) _grid.EndEdit(); // 書きかけの欄も読む
@@ -90,7 +83,7 @@ public sealed class FloorsDialog : DpiAwareForm
             DefaultHeight = top?.DefaultHeight ?? 3500,
         });
         Fill();
-        Select(_grid.Rows.Count - 1, 0);
+        _grid.CurrentCell = _grid.Rows[_grid.Rows.Count - 1].Cells[0];
     }
 
     private void MoveRow(int delta)
@@ -102,7 +95,7 @@ public sealed class FloorsDialog : DpiAwareForm
         if (from >= _rows.Count || to < 0 || to >= _rows.Count) return;
         (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
         Fill();
-        Select(to, 0);
+        _grid.CurrentCell = _grid.Rows[to].Cells[0];
     }
 
     /// <summary>部材の載っている階は消さない（部材が行き場を失う）。最後の 1 階も残す。</summary>

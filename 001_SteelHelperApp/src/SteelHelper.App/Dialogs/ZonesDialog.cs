@@ -53,13 +53,6 @@ public sealed class ZonesDialog : DpiAwareForm
         if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
     }
 
-    /// <summary>行を選んで、その欄の入力を今の値から始める。</summary>
-    private void Select(int row, int column)
-    {
-        _grid.CurrentCell = _grid.Rows[row].Cells[column];
-        _grid.RefreshEdit();
-    }
-
     private void Pull()
     {
         if (_grid.IsCurrentCellInEditMode) _grid.EndEdit(); // 書きかけの欄も読む
@@ -77,7 +70,7 @@ public sealed class ZonesDialog : DpiAwareForm
         while (_rows.Any(z => z.Name == $"{n}工区")) n++;
         _rows.Add(new Zone { Name = $"{n}工区" });
         Fill();
-        Select(_grid.Rows.Count - 1, 0);
+        _grid.CurrentCell = _grid.Rows[_grid.Rows.Count - 1].Cells[0];
     }
 
     private void MoveRow(int delta)
@@ -90,7 +83,7 @@ public sealed class ZonesDialog : DpiAwareForm
         var column = _grid.CurrentCell?.ColumnIndex ?? 0;
         (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
         Fill();
-        Select(to, column);
+        _grid.CurrentCell = _grid.Rows[to].Cells[column];
     }
 
     private void RemoveRow()
