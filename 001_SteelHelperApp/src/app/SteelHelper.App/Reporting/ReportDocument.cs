@@ -451,7 +451,7 @@ public sealed class ReportDocument : PrintDocument
         base.OnBeginPrint(e);
         Paginate();
         _pageIndex = 0;
-        if (e.PrintAction != PrintAction.PrintToPreview && !_license.CanPrint)
+        if (e.PrintAction != PrintAction.PrintToPreview && PrintController is not { IsPreview: true } && !_license.CanPrint)
         {
             e.Cancel = true;
             MessageBox.Show("体験版では印刷できません。\nプレビューでの確認は、体験版でも制限なくお使いいただけます。", "印刷", MessageBoxButtons.OK, MessageBoxIcon.Information);
