@@ -23,8 +23,8 @@ public class ReportDialogTests
         var dialog = new ReportDialog(project, result, new KeyLicenseService());
         dialog.Show();
         Application.DoEvents();
-        var boxes = (Dictionary<ReportKind, CheckBox>)typeof(ReportDialog).GetField("_kinds", Private)!.GetValue(dialog)!;
-        foreach (var pair in boxes) pair.Value.Checked = kinds.Contains(pair.Key);
+        var boxes = (List<(ReportKind Kind, CheckBox Box)>)typeof(ReportDialog).GetField("_kinds", Private)!.GetValue(dialog)!;
+        foreach (var (kind, box) in boxes) box.Checked = kinds.Contains(kind);
         return dialog;
     }
 

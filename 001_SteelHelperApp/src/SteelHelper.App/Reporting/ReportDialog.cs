@@ -14,8 +14,10 @@ public sealed class ReportDialog : DpiAwareForm
     private readonly SteelProject _project;
     private readonly CalcResult _result;
     private readonly ILicenseService _license;
-    private readonly Dictionary<ReportKind, CheckBox> _kinds = [];
+    /// <summary>帳票のチェック。群ごとに並べた、画面と書類の順。</summary>
+    private readonly List<(ReportKind Kind, CheckBox Box)> _kinds = [];
     private readonly CheckBox _cover = new() { Text = "表紙を付ける", AutoSize = true, Checked = true };
+    private readonly Control _buttons;
 
     public ReportDialog(SteelProject project, CalcResult result, ILicenseService license)
     {
@@ -24,20 +26,20 @@ public sealed class ReportDialog : DpiAwareForm
         _license = license;
         DialogStyle.Apply(this, "帳票の印刷・書き出し", resizable: false);
 
-        // 帳票は群ごとに見出しを立てて並べる
-        var rows = new FormRows(14, 8);
+        // 帳票は群ごとにまとめ、群の名前を左に出す
+        var rows = new FormRows(14, 10);
         foreach (var group in SteelReports.All.GroupBy(SteelReports.GroupOf))
         {
-            rows.AddHeading(SteelReports.GroupName(group.Key));
+            var first = true;
             foreach (var kind in group)
             {
                 var box = new CheckBox { Text = SteelReports.Title(kind), AutoSize = true, Checked = SteelReports.DefaultChecked(kind) };
-                _kinds[kind] = box;
-                rows.AddSpan(box);
+                _kinds.Add((kind, box));
+                rows.Add(first ? SteelReports.GroupName(group.Key) : "", box);
+                first = false;
             }
         }
-        rows.AddHeading("表紙");
-        rows.AddSpan(_cover);
+        rows.Add("表紙", _cover);
         rows.AddNote("チェックした帳票を、この順に一つの書類として出します。");
 
         var preview = new Button { Text = "プレビュー", Width = 100 };
@@ -50,15 +52,24 @@ public sealed class ReportDialog : DpiAwareForm
         tab.Click += (_, _) => Export("\t");
         var close = new Button { Text = "閉じる", DialogResult = DialogResult.Cancel, Width = 88 };
 
+        _buttons = DialogButtons.Row([preview, print, csv, tab], close);
         Controls.Add(rows.Panel);
-        Controls.Add(DialogButtons.Row([preview, print, csv, tab], close));
+        Controls.Add(_buttons);
         CancelButton = close;
+    }
+
+    /// <summary>ボタンの段が隠れないよう、その幅より狭くはしない。</summary>
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        int need = _buttons.PreferredSize.Width + (Width - ClientSize.Width);
+        if (Width < need) MinimumSize = new Size(need, MinimumSize.Height);
     }
 
     /// <summary>チェックした帳票を組む。選んでいない・中身が無いときは断って null。</summary>
     private List<ReportSection>? Chosen()
     {
-        var kinds = SteelReports.All.Where(k => _kinds[k].Checked).ToList();
+        var kinds = _kinds.Where(k => k.Box.Checked).Select(k => k.Kind).ToList();
         if (kinds.Count == 0)
         {
             MessageBox.Show(this, "出す帳票にチェックを付けてください。", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
