@@ -1,4 +1,3 @@
-using System.Drawing.Printing;
 using System.Text;
 using SteelHelper.App.Dialogs;
 using SteelHelper.App.Project;
