@@ -49,7 +49,7 @@ public class ReportDialogTests
     [Fact]
     public void ChosenReportPreviewsAndExportsToCsv()
     {
-        var (project, result) = ((SteelProject, CalcResult))Call(null, typeof(ReportTests), "Computed")!;
+        var (project, result) = ReportTests.Computed();
         using var dialog = Open(project, result, ReportKind.MemberList);
 
         // 無料版でもプレビューはできる（断りの窓が出ない）: 表紙と部材一覧の 2 ページ

@@ -9,7 +9,7 @@ namespace SteelHelper.Tests;
 public class ReportTests
 {
     /// <summary>柱 2 本・大梁 1 本・デッキ 1 枚を 1 mm/pt の図面に置き、工区を 1 つ持つ計算済みの物件。</summary>
-    private static (SteelProject Project, CalcResult Result) Computed()
+    internal static (SteelProject Project, CalcResult Result) Computed()
     {
         var project = new SteelProject();
         var model = project.Model;
