@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using SteelHelper.App.Catalog;
-using SteelHelper.App.Elevation;
 using SteelHelper.App.Pdf;
 using SteelHelper.App.Project;
 using SteelHelper.Quantity;
@@ -43,7 +41,7 @@ public sealed partial class MainForm : DpiAwareForm
         _selectButton.ToolTipText = "選択モードに戻る（Esc）";
         _toolbar.Items.Add(_selectButton);
         _toolbar.Items.Add(ModeButton("柱", SteelIcons.Column, b => StartPoint(KindRole.Column, b)));
-        _toolbar.Items.Add(ModeButton("間柱", SteelIcons.Post, b => StartPoint(KindRole.Studwork, b)));
+        _toolbar.Items.Add(ModeButton("間柱", SteelIcons.Post, b => StartPoint(KindRole.Post, b)));
         _toolbar.Items.Add(ModeButton("大梁", SteelIcons.Girder, b => StartLine(KindRole.Girder, b)));
         _toolbar.Items.Add(ModeButton("小梁", SteelIcons.Beam, b => StartLine(KindRole.Beam, b)));
         _toolbar.Items.Add(ModeButton("継手", SteelIcons.Splice, StartSplice));
@@ -224,9 +222,9 @@ public sealed partial class MainForm : DpiAwareForm
         Shown += (_, _) =>
         {
             // 前回のスプリッタ位置を戻す
-            FitSplitter(main, main.Width - Dpi.Scale(_settings.SidePanelWidth, this), 320, 280);
-            FitSplitter(side, Dpi.Scale(_settings.MarkListHeight, this), 90, 200);
-            FitSplitter(lower, side.Panel2.Height - Dpi.Scale(_settings.SummaryHeight, this), 120, 120);
+            FitSplit(main, main.Width - Dpi.Scale(_settings.SidePanelWidth, this), 320, 280);
+            FitSplit(side, Dpi.Scale(_settings.MarkListHeight, this), 90, 200);
+            FitSplit(lower, side.Panel2.Height - Dpi.Scale(_settings.SummaryHeight, this), 120, 120);
         };
 
         SplitContainer Splitter(Orientation orientation) => new()
@@ -302,7 +300,7 @@ public sealed partial class MainForm : DpiAwareForm
         if (hit is Member hitMember)
         {
             // 複数選択中の部材なら選択を崩さず、それに対して操作する
-            if (!_selection.Contains(hitMember.Id)) SelectMember(hitMember, additive: false);
+            if (!_selection.Contains(hitMember.Id)) SelectMember(hitMember, add: false);
         }
         else if (hit is Grid hitGrid) SelectGrid(hitGrid);
         else if (hit == null) ClearSelection();

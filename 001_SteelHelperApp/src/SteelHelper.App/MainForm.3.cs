@@ -4,12 +4,9 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using SteelHelper.App.Excel;
-using SteelHelper.App.Forms;
 using SteelHelper.App.Pdf;
 using SteelHelper.App.Project;
 using SteelHelper.App.Reporting;
-using SteelHelper.App.UI;
 using SteelHelper.Quantity;
 using Font = System.Drawing.Font;
 using Rectangle = System.Drawing.Rectangle;
@@ -188,7 +185,7 @@ public sealed partial class MainForm : DpiAwareForm
             bool selected = _selection.Contains(member.Id);
             Color color = Color.FromArgb(inFloor ? 255 : 70,
                 Color.FromArgb(member.Color == 0 ? (r.Kind?.Color ?? unchecked((int)0xFF808080)) : member.Color));
-            float width = (r.Kind?.Shape == MemberShape.Column)
+            float width = (r.Kind?.Shape == MemberShape.Point)
                 ? (inFloor ? (selected ? 5.6f : 4f) : 2.2f)
                 : (inFloor ? (selected ? 4f : 2.4f) : 1.4f);
 
@@ -196,11 +193,11 @@ public sealed partial class MainForm : DpiAwareForm
             using var pen = new Pen(color, width) { LineJoin = LineJoin.Round };
             if (selected) Dash(pen);
 
-            if (r.Kind?.Shape == MemberShape.Column || points.Length == 1)
+            if (r.Kind?.Shape == MemberShape.Point || points.Length == 1)
             {
                 DrawColumn(g, r, points[0], color, selected, calibration);
             }
-            else if (r.Role == KindRole.Slab && points.Length >= 3)
+            else if (r.Role == KindRole.Deck && points.Length >= 3)
             {
                 using var fill = new SolidBrush(Color.FromArgb(inFloor ? 48 : 20, color));
                 g.FillPolygon(fill, points);
@@ -284,7 +281,7 @@ public sealed partial class MainForm : DpiAwareForm
     }
 
     private static double NodeWidth(Section section) =>
-        section.Shape != SectionShape.Pipe && !(section.B <= 0) ? section.B : section.A;
+        section.Shape != SectionShape.RoundTube && !(section.B <= 0) ? section.B : section.A;
 
     /// <summary>部材の始点→終点に直交する向き（画面上の単位ベクトル）。</summary>
     private PointF CrossDirection(Member member)
@@ -374,7 +371,7 @@ public sealed partial class MainForm : DpiAwareForm
             var p = SteelProject.FromBuilding(calibration, attachment.Location);
             if (p is null) continue;
             var s = _canvas.PageToScreen(p.Value);
-            if (attachment.Kind == AttachmentKind.Brace)
+            if (attachment.Kind == AttachmentKind.Splice)
             {
                 var dir = CrossDirection(source.Member);
                 g.DrawLine(pen, s.X - dir.X * 7, s.Y - dir.Y * 7, s.X + dir.X * 7, s.Y + dir.Y * 7);
@@ -383,7 +380,7 @@ public sealed partial class MainForm : DpiAwareForm
             {
                 g.DrawRectangle(pen, s.X - 4, s.Y - 4, 8, 8);
             }
-            if (attachment.Kind == AttachmentKind.Diaphragm && _selection.Contains(attachment.SourceMemberId))
+            if (attachment.Kind == AttachmentKind.Joint && _selection.Contains(attachment.SourceMemberId))
             {
                 var joint = _result.Joints.FirstOrDefault(j => j.Key == attachment.NodeKey);
                 var plate = attachment.Plates.FirstOrDefault();
@@ -403,7 +400,7 @@ public sealed partial class MainForm : DpiAwareForm
     private static bool OnActiveFloor(Attachment attachment, MemberResult source, Floor floor, Dictionary<string, double> jointLevels)
     {
         if (floor is null) return true;
-        if (attachment.Kind == AttachmentKind.Diaphragm)
+        if (attachment.Kind == AttachmentKind.Joint)
             return jointLevels.TryGetValue(attachment.NodeKey, out double level) && Math.Abs(level - floor.Level) < 1;
         return source.Member.FloorId == floor.Id;
     }

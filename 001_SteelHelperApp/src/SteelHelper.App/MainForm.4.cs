@@ -1,12 +1,8 @@
 using System.Runtime.InteropServices;
-using SteelHelper.App.Blueprint;
 using SteelHelper.App.Dialogs;
-using SteelHelper.App.Exporting;
 using SteelHelper.App.Pdf;
 using SteelHelper.App.Project;
-using SteelHelper.App.Properties;
 using SteelHelper.Quantity;
-using SteelHelper.Quantity.LegalSections;
 using Panel = System.Windows.Forms.Panel;
 using SizeF = System.Drawing.SizeF;
 
@@ -46,7 +42,7 @@ public sealed partial class MainForm : DpiAwareForm
                 var points = member.RawPoints.Select(p => new PointF((float)p.X, (float)p.Y)).ToList();
                 for (var i = 0; i + 1 < points.Count; i++)
                     segments.Add((points[i], points[i + 1]));
-                if (r.Role == KindRole.Area && points.Count >= 3)
+                if (r.Role == KindRole.Deck && points.Count >= 3)
                     segments.Add((points[^1], points[0]));
             }
         }

@@ -1,6 +1,4 @@
-using SteelHelper.App.CadImport;
 using SteelHelper.App.Dialogs;
-using SteelHelper.App.Output;
 using SteelHelper.App.Pdf;
 using SteelHelper.App.Printing;
 using SteelHelper.App.Project;
@@ -38,7 +36,7 @@ public sealed partial class MainForm : DpiAwareForm
         SetMode(button);
         _canvas.StartPick(PickShape.Polyline, Color.FromArgb(kind.Color), 3, null, points =>
         {
-            AddMember(kind, mark, MemberShape.DeckLayout, points);
+            AddMember(kind, mark, MemberShape.Area, points);
             RefreshData();
             StartDeck(button);
         }, EnterSelectMode);
@@ -74,11 +72,25 @@ public sealed partial class MainForm : DpiAwareForm
         }, EnterSelectMode);
     }
 
+    /// <summary>手動の附属部材を足す。中身（型・プレート・位置）は次の算定で AttachmentEngine.Fill が埋める</summary>
+    private Attachment AddAttachment(Member beam, AttachmentKind kind, JointClass joint, double position, (double Start, double End) span)
+    {
+        var attachment = new Attachment
+        {
+            Kind = kind, SourceMemberId = beam.Id, Joint = joint, Position = position,
+            Manual = true, FloorId = beam.FloorId, Location = beam.Start + (beam.End - beam.Start) * position,
+            Memo = $"区間 {span.Start:0.##}〜{span.End:0.##}",
+        };
+        _project.Model.Attachments.Add(attachment);
+        _project.Dirty = true;
+        return attachment;
+    }
+
     private JointClass AttachmentEngineDefault(Member beam)
     {
-        if (_project.Model.RoleOf(beam) != KindRole.SteelBeam)
+        if (_project.Model.RoleOf(beam) != KindRole.Girder)
             return JointClass.Pin;
-        return JointClass.Restricted;
+        return JointClass.Rigid;
     }
 
     /// <summary>図面・基準寸法・階が揃っているか確かめ、使う線種と印を決める</summary>
@@ -272,8 +284,8 @@ public sealed partial class MainForm : DpiAwareForm
     /// <summary>仕口の接合の種別を切り替える。手で入れ直した扱いにしておく</summary>
     private void ToggleJointClass()
     {
-        if (SelectedAttachment() is not { Kind: AttachmentKind.Outrigger } o) return;
-        o.Joint = o.Joint == JointClass.Pin ? JointClass.Restricted : JointClass.Pin;
+        if (SelectedAttachment() is not { Kind: AttachmentKind.Splice } o) return;
+        o.Joint = o.Joint == JointClass.Pin ? JointClass.Rigid : JointClass.Pin;
         o.TypeId = null;
         o.Manual = true;
         _project.Dirty = true;

@@ -170,7 +170,7 @@ public sealed partial class MainForm : DpiAwareForm
 			return;
 		}
 		List<Grid> list = (from g in _project.Model.Grids
-			where g.DrawingId == drawingId && g.PageNumber == page
+			where _project.GridGeometries.TryGetValue(g.Id, out var geo) && geo.DrawingId == drawingId && geo.PageNumber == page
 			select g).ToList();
 		List<Grid> list2 = list.Where((Grid g) => g.Axis == GridAxis.X).ToList();
 		List<Grid> list3 = list.Where((Grid g) => g.Axis == GridAxis.Y).ToList();
@@ -190,6 +190,17 @@ public sealed partial class MainForm : DpiAwareForm
 			pageCalibration.Alignment = new PageAlignment(new AlignmentAnchor(pdfOf.Value, anchor.Coordinate, item.Coordinate), new AlignmentAnchor(pdfOf2.Value, grid2.Coordinate, grid3.Coordinate));
 			_project.Dirty = true;
 		}
+	}
+
+	/// <summary>2 本の通り芯を図面で引いた線の交点（PDF 座標）。どちらかが図面で引いたものでなければ null</summary>
+	private System.Drawing.PointF? PdfPointOf(Grid a, Grid b)
+	{
+		if (!_project.GridGeometries.TryGetValue(a.Id, out GridGeometry ga) || !_project.GridGeometries.TryGetValue(b.Id, out GridGeometry gb))
+		{
+			return null;
+		}
+		Pt? p = Geo.LineIntersection(new Pt(ga.A.X, ga.A.Y), new Pt(ga.B.X - ga.A.X, ga.B.Y - ga.A.Y), new Pt(gb.A.X, gb.A.Y), new Pt(gb.B.X - gb.A.X, gb.B.Y - gb.A.Y));
+		return p.HasValue ? new System.Drawing.PointF((float)p.Value.X, (float)p.Value.Y) : null;
 	}
 
 	private void ChooseDrawingKind()
@@ -402,7 +413,7 @@ public sealed partial class MainForm : DpiAwareForm
 		RefreshAll();
 	}
 
-	private void OpenFile(string path)
+	private void OpenFile(string path = null)
 	{
 		if (!ConfirmDiscard())
 		{
@@ -437,7 +448,7 @@ public sealed partial class MainForm : DpiAwareForm
 		RefreshAll();
 	}
 
-	private bool Save(bool saveAs)
+	private bool Save(bool saveAs = false)
 	{
 		string text = _project.FilePath;
 		if (saveAs || text == null)

@@ -2,11 +2,9 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using SteelHelper.App.Dialogs;
-using SteelHelper.App.Helpers;
 using SteelHelper.App.Pdf;
 using SteelHelper.App.Project;
 using SteelHelper.Quantity;
-using shRect = SteelHelper.Quantity.Rect;
 
 namespace SteelHelper.App;
 
