@@ -149,6 +149,7 @@ public sealed partial class MainForm : DpiAwareForm
         RefreshAttachments();
         RefreshOverlays();
         RefreshDrawings();
+        RefreshZoneMenu();
         UpdateStatus();
         UpdateTitle();
         _warningsWindow?.Reload();
