@@ -234,4 +234,36 @@ public class MainFormTests
         }
         finally { Close(f); }
     }
+
+    [Fact]
+    public void HelpOpensTheSampleFromTheDocumentsFolderAndAsksTheSecondTime()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "建築鉄骨ヘルパー");
+        var target = Path.Combine(folder, "サンプル.sthp");
+        var kept = File.Exists(target) ? File.ReadAllBytes(target) : null;
+        if (kept is not null) File.Delete(target);
+        var f = Start();
+        try
+        {
+            Menu(f, "サンプル物件を開く");
+            var project = Project(f);
+            Assert.Equal(target, project.FilePath);
+            Assert.True(File.Exists(Path.Combine(folder, "サンプル構造図.pdf")));
+            Assert.NotEmpty(project.Model.Members);
+            Assert.True(Get<CalcResult>(f, "_result").TotalDesignWeight > 0);
+
+            // 二度目は聞く。「はい」で最初の状態に戻して開き直す
+            File.WriteAllBytes(target, []);
+            var answers = Answer(("MessageBoxForm", m => Press(m, DialogResult.Yes)));
+            Menu(f, "サンプル物件を開く");
+            Assert.Empty(answers);
+            Assert.NotSame(project, Project(f));
+            Assert.Equal(project.Model.Members.Count, Project(f).Model.Members.Count);
+        }
+        finally
+        {
+            Close(f);
+            if (kept is not null) File.WriteAllBytes(target, kept);
+        }
+    }
 }
