@@ -76,7 +76,10 @@ public sealed partial class MainForm : DpiAwareForm
         }
         try
         {
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            // Mono はシェル実行で文書を開けないので、Unix では xdg-open に渡す
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false }
+                : new ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Exception e)
         {
