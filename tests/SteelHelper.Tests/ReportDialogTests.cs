@@ -58,6 +58,8 @@ public class ReportDialogTests
         document.PrintController = preview;
         Assert.Empty(Closing(dialog, document.Print));
         Assert.Equal(2, preview.GetPreviewPageInfo().Length);
+        // 部材一覧は横向きの紙に描く（Mono のプレビューでも右が切れない）
+        Assert.True(preview.GetPreviewPageInfo()[1].Image is { } sheet && sheet.Width > sheet.Height);
         // プリンターへの印刷は無料版では断られる
         document.PrintController = new StandardPrintController();
         Assert.Contains("体験版では印刷できません", Assert.Single(Closing(dialog, document.Print)));

@@ -443,6 +443,9 @@ public sealed class ReportDocument : PrintDocument
         {
             // ページごとに縦横を切り替える
             e.PageSettings.Landscape = _pages[_pageIndex].Landscape;
+            // Mono のプレビューは横向きでも用紙を縦のまま描くので、用紙の縦横を入れ替えて渡す
+            if (Type.GetType("Mono.Runtime") is not null && e.PageSettings.Landscape && e.PageSettings.PaperSize is { } paper)
+                (e.PageSettings.Landscape, e.PageSettings.PaperSize) = (false, new PaperSize(paper.PaperName, paper.Height, paper.Width));
         }
     }
 
