@@ -78,7 +78,8 @@ public class PdfPrintTests
         var preview = new PreviewPrintController();
         printer.Document.PrintController = preview;
         printer.Document.Print();
-        Assert.Single(preview.GetPreviewPageInfo());
+        // 横長の図面はプレビューでも横向きの紙に描く（Mono でも切れない）
+        Assert.True(Assert.Single(preview.GetPreviewPageInfo()).Image is { } sheet && sheet.Width > sheet.Height);
     }
 
     [Fact]

@@ -117,6 +117,9 @@ public sealed class DrawingPrinter : IDisposable
         var (source, page) = _pages[_index];
         var size = source.PageSizes[page];
         e.PageSettings.Landscape = size.Width > size.Height;
+        // Mono のプレビューは横向きでも用紙を縦のまま描くので、用紙の縦横を入れ替えて渡す
+        if (Type.GetType("Mono.Runtime") is not null && e.PageSettings.Landscape && e.PageSettings.PaperSize is { } paper)
+            (e.PageSettings.Landscape, e.PageSettings.PaperSize) = (false, new PaperSize(paper.PaperName, paper.Height, paper.Width));
     }
 
     private void OnPrintPage(object? sender, PrintPageEventArgs e)
