@@ -126,12 +126,16 @@ public class DialogTests
         Set(grid, 0, 2, section.Name);
         Set(grid, 0, 5, splice.Name);
         // 適用階の欄をクリックすると階を選ぶ窓が開く。2F だけにチェックを付けて OK。
+        grid.CurrentCell = grid.Rows[0].Cells[4];
+        grid.BeginEdit(false); // クリックした欄は編集中になっている
         WhenOpened(f => f.GetType().Name == "FloorPickDialog", pick =>
         {
             Field<CheckedListBox>(pick, "_list").SetItemChecked(1, true);
             ((Button)pick.AcceptButton!).PerformClick();
         }, () => typeof(MarksDialog).GetMethod("EditFloors", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(dialog, [0]));
+        grid.CurrentCell = null;
+        Assert.Equal("2F", grid.Rows[0].Cells[4].Value);
         Assert.Null(PressOk(dialog));
 
         var mark = Assert.Single(m.Marks);

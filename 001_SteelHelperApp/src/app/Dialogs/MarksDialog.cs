@@ -257,6 +257,7 @@ public sealed class MarksDialog : DpiAwareForm
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         mark.FloorIds = dialog.Selected;
         _grid.Rows[rowIndex].Cells[ColFloors].Value = FloorLabel(mark);
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 開いていた欄の古い表示を書き戻さない
     }
 
     private bool Commit()
