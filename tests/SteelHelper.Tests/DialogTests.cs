@@ -172,11 +172,12 @@ public class DialogTests
         }
 
         var project = new SteelProject();
+        project.Model.Grids.Add(new Grid { Name = "Y1", Axis = GridAxis.Y });
         using var dialog = Shown(new GridsDialog(project));
         ButtonOf(dialog, "追加").PerformClick();
         Set(Field<DataGridView>(dialog, "_grid"), 0, 1, " ");
         Warning(PressOk(dialog), "名称が空の通り芯があります。");
-        Assert.Empty(project.Model.Grids);
+        Assert.Equal("Y1", Assert.Single(project.Model.Grids).Name); // OK するまで物件の通り芯は変わらない
     }
 
     [Theory]

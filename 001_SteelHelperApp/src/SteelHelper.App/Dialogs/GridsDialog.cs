@@ -15,6 +15,7 @@ public sealed class GridsDialog : DpiAwareForm
     {
         _project = project;
         _rows = project.Model.Grids
+            .Select(g => new Grid { Id = g.Id, Name = g.Name, Coordinate = g.Coordinate, Axis = g.Axis })
             .OrderBy(g => g.Axis).ThenBy(g => g.Coordinate).ToList();
         DialogStyle.Apply(this, "通り芯", true);
         ClientSize = new Size(640, 460);
