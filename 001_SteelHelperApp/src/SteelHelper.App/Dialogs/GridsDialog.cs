@@ -67,6 +67,8 @@ public sealed class GridsDialog : DpiAwareForm
                 grid.Name, grid.Coordinate.ToString("0.###"), derived?.ToString("0.###") ?? "");
             previous = grid;
         }
+        // 編集中の欄は今の値から始める（空の方向を次の移動で書き戻さない）
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
         Select(select);
     }
 
