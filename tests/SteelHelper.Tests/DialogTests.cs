@@ -124,6 +124,8 @@ public class DialogTests
         var splice = m.SpliceTypes[0];
         Set(grid, 0, 0, "G1");
         Set(grid, 0, 2, section.Name);
+        grid.CurrentCell = grid.Rows[0].Cells[2];
+        grid.BeginEdit(false); // 断面のコンボを開いて閉じても値は残る
         Set(grid, 0, 5, splice.Name);
         // 適用階の欄をクリックすると階を選ぶ窓が開く。2F だけにチェックを付けて OK。
         grid.CurrentCell = grid.Rows[0].Cells[4];

@@ -59,6 +59,8 @@ internal static class DialogStyle
         };
         // 一覧に無い値（未設定の断面など）が入った欄は、空として見せる（既定では一行ごとに警告窓が出る）。
         grid.DataError += (_, e) => e.ThrowException = false;
+        // Mono は初めてコンボの欄を編集するときに窓の BindingContext を作り、表を結び直して編集中の欄を空で閉じる。先に作っておく。
+        grid.HandleCreated += (_, _) => _ = grid.BindingContext;
         return grid;
     }
 
