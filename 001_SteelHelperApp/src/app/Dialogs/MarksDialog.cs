@@ -126,6 +126,7 @@ public sealed class MarksDialog : DpiAwareForm
                 SteelReportsName(mark.Fireproof),
                 mark.Memo);
         }
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
     }
 
     private static string SteelReportsName(FireproofKind kind) => kind switch
