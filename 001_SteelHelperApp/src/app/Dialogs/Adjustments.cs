@@ -106,6 +106,7 @@ public sealed class AdjustmentsDialog : DpiAwareForm
                 a.KindId is { } kid && model.KindById.TryGetValue(kid, out MemberKind? k) ? k.Name : Any,
                 a.Memo);
         }
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
         Refresh0();
     }
 
