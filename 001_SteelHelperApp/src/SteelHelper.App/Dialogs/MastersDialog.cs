@@ -335,6 +335,7 @@ public sealed class MastersDialog : DpiAwareForm
             _splices.Rows.Add(s.Name, s.Joint == JointClass.Rigid ? "剛" : "ピン", s.Bolt.ToString(),
                 s.BoltDiameter.ToString(), s.FlangeBolts.ToString(), s.WebBolts.ToString(),
                 PlateSummary(s.Plates), s.PlateWeight.ToString("0.0"));
+        if (_splices.IsCurrentCellInEditMode) _splices.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
     }
 
     internal static string PlateSummary(IReadOnlyList<PlateSpec> plates)
@@ -417,6 +418,7 @@ public sealed class MastersDialog : DpiAwareForm
                 b.RibPlate.Thickness.ToString("0.#"), b.RibPlate.Width.ToString("0"), b.RibPlate.Length.ToString("0"), b.RibPlate.Count.ToString(),
                 b.Anchor.ToString(), b.AnchorDiameter.ToString(), b.AnchorCount.ToString(), b.AnchorLength.ToString("0"),
                 b.MortarThickness.ToString("0"), b.PlateWeight.ToString("0.0"));
+        if (_bases.IsCurrentCellInEditMode) _bases.RefreshEdit();
     }
 
     private void UpdateBaseWeights()
