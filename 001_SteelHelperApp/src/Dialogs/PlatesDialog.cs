@@ -60,6 +60,7 @@ internal sealed class PlatesDialog : DpiAwareForm
                 p.Length.ToString("0"), p.Count.ToString(),
                 p.GradeId is { } gid && _model.GradeById.TryGetValue(gid, out var g)
                     ? g.Name : "（既定）", p.Weight.ToString("0.0"));
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
     }
 
     private void UpdateWeights()
