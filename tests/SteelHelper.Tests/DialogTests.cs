@@ -124,14 +124,20 @@ public class DialogTests
         var splice = m.SpliceTypes[0];
         Set(grid, 0, 0, "G1");
         Set(grid, 0, 2, section.Name);
+        grid.CurrentCell = grid.Rows[0].Cells[2];
+        grid.BeginEdit(false); // 断面のコンボを開いて閉じても値は残る
         Set(grid, 0, 5, splice.Name);
         // 適用階の欄をクリックすると階を選ぶ窓が開く。2F だけにチェックを付けて OK。
+        grid.CurrentCell = grid.Rows[0].Cells[4];
+        grid.BeginEdit(false); // クリックした欄は編集中になっている
         WhenOpened(f => f.GetType().Name == "FloorPickDialog", pick =>
         {
             Field<CheckedListBox>(pick, "_list").SetItemChecked(1, true);
             ((Button)pick.AcceptButton!).PerformClick();
         }, () => typeof(MarksDialog).GetMethod("EditFloors", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(dialog, [0]));
+        grid.CurrentCell = null;
+        Assert.Equal("2F", grid.Rows[0].Cells[4].Value);
         Assert.Null(PressOk(dialog));
 
         var mark = Assert.Single(m.Marks);
@@ -168,11 +174,12 @@ public class DialogTests
         }
 
         var project = new SteelProject();
+        project.Model.Grids.Add(new Grid { Name = "Y1", Axis = GridAxis.Y });
         using var dialog = Shown(new GridsDialog(project));
         ButtonOf(dialog, "追加").PerformClick();
         Set(Field<DataGridView>(dialog, "_grid"), 0, 1, " ");
         Warning(PressOk(dialog), "名称が空の通り芯があります。");
-        Assert.Empty(project.Model.Grids);
+        Assert.Equal("Y1", Assert.Single(project.Model.Grids).Name); // OK するまで物件の通り芯は変わらない
     }
 
     [Theory]

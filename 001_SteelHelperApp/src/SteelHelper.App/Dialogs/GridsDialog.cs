@@ -15,6 +15,7 @@ public sealed class GridsDialog : DpiAwareForm
     {
         _project = project;
         _rows = project.Model.Grids
+            .Select(g => new Grid { Id = g.Id, Name = g.Name, Coordinate = g.Coordinate, Axis = g.Axis })
             .OrderBy(g => g.Axis).ThenBy(g => g.Coordinate).ToList();
         DialogStyle.Apply(this, "通り芯", true);
         ClientSize = new Size(640, 460);
@@ -66,6 +67,8 @@ public sealed class GridsDialog : DpiAwareForm
                 grid.Name, grid.Coordinate.ToString("0.###"), derived?.ToString("0.###") ?? "");
             previous = grid;
         }
+        // 編集中の欄は今の値から始める（空の方向を次の移動で書き戻さない）
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit();
         Select(select);
     }
 

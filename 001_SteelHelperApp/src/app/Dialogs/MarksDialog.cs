@@ -126,6 +126,7 @@ public sealed class MarksDialog : DpiAwareForm
                 SteelReportsName(mark.Fireproof),
                 mark.Memo);
         }
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
     }
 
     private static string SteelReportsName(FireproofKind kind) => kind switch
@@ -257,6 +258,7 @@ public sealed class MarksDialog : DpiAwareForm
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         mark.FloorIds = dialog.Selected;
         _grid.Rows[rowIndex].Cells[ColFloors].Value = FloorLabel(mark);
+        if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 開いていた欄の古い表示を書き戻さない
     }
 
     private bool Commit()
