@@ -39,6 +39,42 @@ internal static class DialogStyle
         form.CancelButton = cancel;
     }
 
+    /// <summary>一覧を編集する窓：説明の下に表、下に「追加・削除・上へ・下へ」と OK・キャンセル。</summary>
+    public static void ListEditor(Form form, MasterGrid grid, string memo, Action add, Action remove, Action<int> move)
+    {
+        var addButton = new Button { Text = "追加", Width = 80 };
+        addButton.Click += (_, _) => add();
+        var removeButton = new Button { Text = "削除", Width = 80 };
+        removeButton.Click += (_, _) => remove();
+        var up = new Button { Text = "↑ 上へ", Width = 70 };
+        up.Click += (_, _) => move(-1);
+        var down = new Button { Text = "↓ 下へ", Width = 70 };
+        down.Click += (_, _) => move(+1);
+        var note = new Label
+        {
+            Text = memo, Dock = DockStyle.Top, AutoSize = false, Height = 40,
+            ForeColor = SystemColors.GrayText, Padding = new Padding(4, 6, 4, 4),
+        };
+        var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 6, 10, 4) };
+        host.Controls.Add(grid);
+        host.Controls.Add(note);
+        form.Controls.Add(host);
+        AddOkCancel(form, addButton, removeButton, up, down);
+    }
+
+    /// <summary>今の行を delta だけ動かし、表を作り直して同じ欄に戻る。</summary>
+    public static void MoveRow<T>(MasterGrid grid, List<T> rows, int delta, Action fill)
+    {
+        if (grid.CurrentRow is not { } row) return;
+        var from = row.Index;
+        var to = from + delta;
+        if (from >= rows.Count || to < 0 || to >= rows.Count) return;
+        var column = grid.CurrentCell?.ColumnIndex ?? 0;
+        (rows[from], rows[to]) = (rows[to], rows[from]);
+        fill();
+        grid.CurrentCell = grid.Rows[to].Cells[column];
+    }
+
     /// <summary>マスタを編集する表。</summary>
     public static MasterGrid Grid(int height)
     {

@@ -25,26 +25,9 @@ public sealed class FloorsDialog : DpiAwareForm
             DialogStyle.Number("基準高さ mm", 120), DialogStyle.Number("上階までの高さ mm", 150));
         _grid.CellEndEdit += (_, _) => Pull();
 
-        var add = new Button { Text = "追加", Width = 80 };
-        add.Click += (_, _) => AddRow();
-        var remove = new Button { Text = "削除", Width = 80 };
-        remove.Click += (_, _) => RemoveRow();
-        var up = new Button { Text = "↑ 上へ", Width = 70 };
-        up.Click += (_, _) => MoveRow(-1);
-        var down = new Button { Text = "↓ 下へ", Width = 70 };
-        down.Click += (_, _) => MoveRow(+1);
-
-        var memo = new Label
-        {
-            Text = "下の階から順に並べます。柱の長さは上の階の基準高さまで、最上階は「上階までの高さ」で取ります。",
-            Dock = DockStyle.Top, AutoSize = false, Height = 40,
-            ForeColor = SystemColors.GrayText, Padding = new Padding(4, 6, 4, 4),
-        };
-        var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 6, 10, 4) };
-        host.Controls.Add(_grid);
-        host.Controls.Add(memo);
-        Controls.Add(host);
-        DialogStyle.AddOkCancel(this, add, remove, up, down);
+        DialogStyle.ListEditor(this, _grid,
+            "下の階から順に並べます。柱の長さは上の階の基準高さまで、最上階は「上階までの高さ」で取ります。",
+            AddRow, RemoveRow, MoveRow);
         Fill();
         FormClosing += (_, e) => { if (DialogResult == DialogResult.OK && !Commit()) e.Cancel = true; };
     }
@@ -89,13 +72,7 @@ public sealed class FloorsDialog : DpiAwareForm
     private void MoveRow(int delta)
     {
         Pull();
-        if (_grid.CurrentRow is not { } row) return;
-        var from = row.Index;
-        var to = from + delta;
-        if (from >= _rows.Count || to < 0 || to >= _rows.Count) return;
-        (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
-        Fill();
-        _grid.CurrentCell = _grid.Rows[to].Cells[0];
+        DialogStyle.MoveRow(_grid, _rows, delta, Fill);
     }
 
     /// <summary>部材の載っている階は消さない（部材が行き場を失う）。最後の 1 階も残す。</summary>

@@ -21,26 +21,9 @@ public sealed class ZonesDialog : DpiAwareForm
         _grid.Columns.AddRange(DialogStyle.Text("工区名", 140), DialogStyle.Text("メモ", 300));
         _grid.CellEndEdit += (_, _) => Pull();
 
-        var add = new Button { Text = "追加", Width = 80 };
-        add.Click += (_, _) => AddRow();
-        var remove = new Button { Text = "削除", Width = 80 };
-        remove.Click += (_, _) => RemoveRow();
-        var up = new Button { Text = "↑ 上へ", Width = 70 };
-        up.Click += (_, _) => MoveRow(-1);
-        var down = new Button { Text = "↓ 下へ", Width = 70 };
-        down.Click += (_, _) => MoveRow(+1);
-
-        var memo = new Label
-        {
-            Text = "部材の工区は、部材を選んで「工区を当てる」で決めます。工区別集計表はここの並び順で分けます。",
-            Dock = DockStyle.Top, AutoSize = false, Height = 40,
-            ForeColor = SystemColors.GrayText, Padding = new Padding(4, 6, 4, 4),
-        };
-        var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 6, 10, 4) };
-        host.Controls.Add(_grid);
-        host.Controls.Add(memo);
-        Controls.Add(host);
-        DialogStyle.AddOkCancel(this, add, remove, up, down);
+        DialogStyle.ListEditor(this, _grid,
+            "部材の工区は、部材を選んで「工区を当てる」で決めます。工区別集計表はここの並び順で分けます。",
+            AddRow, RemoveRow, MoveRow);
         Fill();
         FormClosing += (_, e) => { if (DialogResult == DialogResult.OK && !Commit()) e.Cancel = true; };
     }
@@ -76,14 +59,7 @@ public sealed class ZonesDialog : DpiAwareForm
     private void MoveRow(int delta)
     {
         Pull();
-        if (_grid.CurrentRow is not { } row) return;
-        var from = row.Index;
-        var to = from + delta;
-        if (from >= _rows.Count || to < 0 || to >= _rows.Count) return;
-        var column = _grid.CurrentCell?.ColumnIndex ?? 0;
-        (_rows[from], _rows[to]) = (_rows[to], _rows[from]);
-        Fill();
-        _grid.CurrentCell = _grid.Rows[to].Cells[column];
+        DialogStyle.MoveRow(_grid, _rows, delta, Fill);
     }
 
     private void RemoveRow()
