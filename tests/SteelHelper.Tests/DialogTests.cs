@@ -200,30 +200,45 @@ public class DialogTests
     }
 
     [Fact]
-    public void MastersDialog_SpliceTypeAndPlates()
+    public void MastersDialog_CancelKeepsTheModelAndOkStoresTheEdits()
     {
         var project = new SteelProject();
         var m = project.Model;
-        using var dialog = Shown(new MastersDialog(project));
-        var splices = Field<DataGridView>(dialog, "_splices");
-        Set(splices, 0, 1, "ピン");
-        Set(splices, 0, 2, "F10T");
-        Set(splices, 0, 4, "８");
-        // 板の欄をクリックすると板の構成の窓が開く。1 枚目の板厚を 12 にする。
-        WhenOpened(f => f.GetType().Name == "PlatesDialog", plates =>
+        // 材質の単価、継手の接合・ボルト・本数・板、柱脚のアンカー本数を直した窓
+        MastersDialog Edited()
         {
-            Set(Field<DataGridView>(plates, "_grid"), 0, 1, "12");
-            ((Button)plates.AcceptButton!).PerformClick();
-        }, () => typeof(MastersDialog).GetMethod("EditPlates", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(dialog, [0]));
-        Set(Field<DataGridView>(dialog, "_grades"), 0, 0, "");
-        Warning(PressOk(dialog), "名称が空の材質があります。");
+            var dialog = Shown(new MastersDialog(project));
+            var splices = Field<DataGridView>(dialog, "_splices");
+            Set(splices, 0, 1, "ピン");
+            Set(splices, 0, 2, "F10T");
+            Set(splices, 0, 4, "１０");
+            // 板の欄をクリックすると板の構成の窓が開く。1 枚目の板厚を 12 にする。
+            WhenOpened(f => f.GetType().Name == "PlatesDialog", plates =>
+            {
+                Set(Field<DataGridView>(plates, "_grid"), 0, 1, "12");
+                ((Button)plates.AcceptButton!).PerformClick();
+            }, () => typeof(MastersDialog).GetMethod("EditPlates", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(dialog, [0]));
+            Set(Field<DataGridView>(dialog, "_grades"), 0, 1, "999");
+            Set(Field<DataGridView>(dialog, "_bases"), 0, 11, "6");
+            return dialog;
+        }
+        (double, JointClass, BoltKind, int, double, int) Values() => (m.Grades[0].UnitPrice, m.SpliceTypes[0].Joint,
+            m.SpliceTypes[0].Bolt, m.SpliceTypes[0].FlangeBolts, m.SpliceTypes[0].Plates[0].Thickness, m.BaseTypes[0].AnchorCount);
+        var before = Values();
 
-        Set(Field<DataGridView>(dialog, "_grades"), 0, 0, "SS400");
-        Assert.Null(PressOk(dialog));
-        var splice = m.SpliceTypes[0];
-        Assert.Equal((JointClass.Pin, BoltKind.F10T, 8, 12.0),
-            (splice.Joint, splice.Bolt, splice.FlangeBolts, splice.Plates[0].Thickness));
+        using (var dialog = Edited())
+        {
+            Set(Field<DataGridView>(dialog, "_grades"), 0, 0, "");
+            Warning(PressOk(dialog), "名称が空の材質があります。");
+            // 断られたあと（表は読み込み済み）キャンセルしても、物件は元のまま
+            dialog.CancelButton!.PerformClick();
+            dialog.Close();
+        }
+        Assert.Equal(before, Values());
+
+        using (var dialog = Edited()) Assert.Null(PressOk(dialog));
+        Assert.Equal((999.0, JointClass.Pin, BoltKind.F10T, 10, 12.0, 6), Values());
     }
 
     [Fact]

@@ -54,6 +54,13 @@ public sealed class SteelGrade
 
     public string Memo { get; set; } = "";
 
+    public SteelGrade Clone()
+    {
+        var clone = (SteelGrade)MemberwiseClone();
+        clone.Shapes = [.. Shapes];
+        return clone;
+    }
+
     public override string ToString() => Name;
 }
 

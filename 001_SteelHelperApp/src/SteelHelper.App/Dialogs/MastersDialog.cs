@@ -32,10 +32,11 @@ public sealed class MastersDialog : DpiAwareForm
     {
         _project = project;
         var m = project.Model;
-        _gradeRows = m.Grades.ToList();
-        _spliceRows = m.SpliceTypes.ToList();
-        _baseRows = m.BaseTypes.ToList();
-        _diaphragmRows = m.DiaphragmTypes.ToList();
+        // 写しを編集し、OK（Commit）で入れ替える。キャンセルなら物件は元のまま
+        _gradeRows = m.Grades.Select(g => g.Clone()).ToList();
+        _spliceRows = m.SpliceTypes.Select(s => s.Clone()).ToList();
+        _baseRows = m.BaseTypes.Select(b => b.Clone()).ToList();
+        _diaphragmRows = m.DiaphragmTypes.Select(d => d.Clone()).ToList();
         _userSections = m.Sections.Where(s => !s.Builtin).ToList();
 
         DialogStyle.Apply(this, "マスタ", true);

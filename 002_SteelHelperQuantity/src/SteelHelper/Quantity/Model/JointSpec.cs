@@ -44,6 +44,13 @@ public sealed class SpliceType
     public double PlateWeight => Plates.Sum(p => p.Weight);
     public string BoltName => $"M{BoltDiameter}({Bolt})";
 
+    public SpliceType Clone()
+    {
+        var clone = (SpliceType)MemberwiseClone();
+        clone.Plates = Plates.Select(p => p.Clone()).ToList();
+        return clone;
+    }
+
     public override string ToString() => Name;
 }
 
@@ -68,6 +75,14 @@ public sealed class BaseType
     public double PlateWeight => BasePlate.Weight + RibPlate.Weight;
     public string AnchorName => $"M{AnchorDiameter}({Anchor})";
 
+    public BaseType Clone()
+    {
+        var clone = (BaseType)MemberwiseClone();
+        clone.BasePlate = BasePlate.Clone();
+        clone.RibPlate = RibPlate.Clone();
+        return clone;
+    }
+
     public override string ToString() => Name;
 }
 
@@ -80,6 +95,8 @@ public sealed class DiaphragmType
     public double Overhang { get; set; } = 25;
     public DiaphragmForm Form { get; set; }
     public Guid? GradeId { get; set; }
+
+    public DiaphragmType Clone() => (DiaphragmType)MemberwiseClone();
 
     public override string ToString() => Name;
 }
