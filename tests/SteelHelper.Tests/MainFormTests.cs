@@ -203,6 +203,10 @@ public class MainFormTests
             Menu(f, "階の部材を複製...");
             Assert.Empty(answers);
             Assert.Equal(4, project.Model.Members.Count(m => m.FloorId == floors[1].Id));
+            // 一覧をいまの階だけにすると、状態欄が一覧の件数を添える
+            Menu(f, "部材一覧をいまの階だけにする");
+            Assert.Contains("部材 8 件（一覧 4 件）", Get<ToolStripStatusLabel>(f, "_statusTotal").Text);
+            Menu(f, "部材一覧をいまの階だけにする");
 
             // すべて選んで工区を当てる
             Menu(f, "すべて選択");

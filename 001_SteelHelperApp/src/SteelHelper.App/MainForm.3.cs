@@ -48,6 +48,7 @@ public sealed partial class MainForm : DpiAwareForm
         }
         RefreshMembers();
         SyncSelectionToList();
+        UpdateStatus();
         _canvas.Invalidate();
     }
 
