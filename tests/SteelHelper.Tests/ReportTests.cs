@@ -6,6 +6,8 @@ using SteelHelper.Quantity;
 
 namespace SteelHelper.Tests;
 
+/// <summary>帳票は PrintDocument を作る。Mono はプリンター一覧を並行に読むと壊れるので、印刷する窓のテストと順に走らせる。</summary>
+[Collection("UI")]
 public class ReportTests
 {
     /// <summary>柱 2 本・大梁 1 本・デッキ 1 枚を 1 mm/pt の図面に置き、工区を 1 つ持つ計算済みの物件。</summary>
