@@ -29,6 +29,26 @@ internal static class DialogStyle
         AppIcon.Apply(form);
     }
 
+    /// <summary>印刷プレビューを、親ウィンドウと同じ位置・大きさで開く（親がなければ既定の大きさ）。</summary>
+    public static void ShowPreview(Form form, System.Drawing.Printing.PrintDocument document)
+    {
+        using var dialog = new PrintPreviewDialog { Document = document };
+        var owner = form.Owner;
+        var target = owner is null
+            ? new Rectangle(form.Location, Dpi.Scale(new Size(1000, 750), form))
+            : owner.WindowState == FormWindowState.Normal ? owner.Bounds : owner.RestoreBounds;
+        bool maximized = owner?.WindowState == FormWindowState.Maximized;
+        dialog.Load += (_, _) =>
+        {
+            dialog.StartPosition = FormStartPosition.Manual;
+            dialog.Bounds = target;
+            if (maximized) dialog.WindowState = FormWindowState.Maximized;
+        };
+        form.Cursor = Cursors.WaitCursor;
+        try { dialog.ShowDialog(owner ?? form); }
+        finally { form.Cursor = Cursors.Default; }
+    }
+
     /// <summary>下端に OK / キャンセルを置く。extra は左に寄せて並べるボタン。</summary>
     public static void AddOkCancel(Form form, params Control[]? extra)
     {

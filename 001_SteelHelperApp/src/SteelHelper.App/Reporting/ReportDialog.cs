@@ -93,29 +93,9 @@ public sealed class ReportDialog : DpiAwareForm
 
     private void Preview()
     {
-        var document = BuildDocument();
+        using var document = BuildDocument();
         if (document is null) return;
-        using var dialog = new PrintPreviewDialog { Document = document };
-
-        // 親ウィンドウと同じ位置・大きさで開く（親がなければ既定の大きさ）
-        var owner = Owner;
-        var target = owner is null
-            ? new Rectangle(Location, Dpi.Scale(new Size(1000, 750), this))
-            : owner.WindowState == FormWindowState.Normal ? owner.Bounds : owner.RestoreBounds;
-        bool maximized = owner?.WindowState == FormWindowState.Maximized;
-        dialog.Load += (_, _) =>
-        {
-            dialog.StartPosition = FormStartPosition.Manual;
-            dialog.Bounds = target;
-            if (maximized) dialog.WindowState = FormWindowState.Maximized;
-        };
-        Cursor = Cursors.WaitCursor;
-        try { dialog.ShowDialog(owner ?? this); }
-        finally
-        {
-            Cursor = Cursors.Default;
-            document.Dispose();
-        }
+        DialogStyle.ShowPreview(this, document);
     }
 
     /// <summary>印刷する。無料版は ReportDocument が印刷の始めで断る。</summary>

@@ -175,29 +175,9 @@ public sealed class MeasureDrawingDialog : DpiAwareForm
 
     private void Preview()
     {
-        var printer = BuildPrinter();
+        using var printer = BuildPrinter();
         if (printer is null) return;
-        using var dialog = new PrintPreviewDialog { Document = printer.Document };
-
-        // 親ウィンドウと同じ位置・大きさで開く（親がなければ既定の大きさ）
-        var owner = Owner;
-        var target = owner is null
-            ? new Rectangle(Location, Dpi.Scale(new Size(1000, 750), this))
-            : owner.WindowState == FormWindowState.Normal ? owner.Bounds : owner.RestoreBounds;
-        bool maximized = owner?.WindowState == FormWindowState.Maximized;
-        dialog.Load += (_, _) =>
-        {
-            dialog.StartPosition = FormStartPosition.Manual;
-            dialog.Bounds = target;
-            if (maximized) dialog.WindowState = FormWindowState.Maximized;
-        };
-        Cursor = Cursors.WaitCursor;
-        try { dialog.ShowDialog(owner ?? this); }
-        finally
-        {
-            Cursor = Cursors.Default;
-            printer.Dispose();
-        }
+        DialogStyle.ShowPreview(this, printer.Document);
     }
 
     private void Print()
