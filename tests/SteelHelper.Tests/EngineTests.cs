@@ -92,6 +92,15 @@ public class EngineTests
         Assert.Equal([m["B-a"].Id], r.Warnings.Where(w => w.Kind == WarningKind.OddLength).Select(w => w.MemberId!.Value));
     }
 
+    [Fact]
+    public void CutTeeIsHalfOfItsH()
+    {
+        var sections = SectionLibrary.CreateDefaults();
+        var h = sections.Single(s => s.Name == "H-300x150x6.5x9");
+        var tee = sections.Single(s => s.Name == "CT-150x150x6.5x9");
+        Assert.Equal(h.SurfacePerMeter / 2, tee.SurfacePerMeter, 9);
+    }
+
     [Theory]
     [InlineData("2500+2800", 5300)]
     [InlineData("４．２×４", 16.8)]

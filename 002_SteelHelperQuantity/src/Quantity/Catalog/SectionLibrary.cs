@@ -179,7 +179,7 @@ public static class SectionLibrary
             double area = H * T1 + 2 * T2 * (B - T1) + .858 * R * R;
             double depth = H / 2;
             yield return Shaped(SectionShape.Tee, $"CT-{Dim(depth)}x{Dim(B)}x{Dim(T1)}x{Dim(T2)}",
-                depth, B, T1, T2, R, area / 2, 2 * depth + 3 * B - T1, 2 * (depth + B));
+                depth, B, T1, T2, R, area / 2, 2 * depth + 2 * B - T1, 2 * (depth + B));
         }
     }
 
@@ -262,5 +262,5 @@ public static class SectionLibrary
         Category = SteelCategory.Shape
     };
 
-    private static string Dim(double value) => value == Math.Floor(value) ? ((int)value).ToString() : value.ToString("0.#");
+    private static string Dim(double value) => value == Math.Floor(value) ? ((int)value).ToString() : value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
 }

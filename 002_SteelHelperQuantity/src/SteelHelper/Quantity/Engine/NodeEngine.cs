@@ -133,8 +133,8 @@ internal static class NodeEngine
         if (section.Shape == SectionShape.RoundTube) return section.A;
 
         double rad = rotationDeg * Math.PI / 180.0;
-        Pt e1 = new Pt(Math.Cos(rad), Math.Sin(rad));   // A 方向
-        Pt e2 = new Pt(-Math.Sin(rad), Math.Cos(rad));  // B 方向
+        Pt e1 = new Pt(Math.Cos(rad), Math.Sin(rad));   // B 方向（幅）
+        Pt e2 = new Pt(-Math.Sin(rad), Math.Cos(rad));  // A 方向（せい）
         double wB = ColumnWidth(section) / 2, hA = section.A / 2;
         return 2 * (wB * Math.Abs(d.Dot(e1)) + hA * Math.Abs(d.Dot(e2)));
     }
