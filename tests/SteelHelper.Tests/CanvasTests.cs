@@ -102,6 +102,24 @@ public class CanvasTests
         Assert.Equal([(new PointF(10, 20), new PointF(110, 20))], lines);
     }
 
+    [Fact]
+    public void MiddleDragPansDuringARectanglePickWithoutEndingIt()
+    {
+        using PdfCanvas c = Canvas();
+        c.ShowPage(new PdfDocumentSource(TinyPdf(), "tiny", "tiny.pdf"), 0, true);
+        c.ZoomBy(3);
+        List<PointF>? got = null;
+        c.StartPick(PickShape.Rectangle, Color.Red, 2, 2, p => got = p, () => { });
+        Click(c, 100, 100);
+        PointF before = c.PageToScreen(new PointF(100, 50));
+        Mouse(c, "Down", 200, 100, MouseButtons.Middle);
+        Mouse(c, "Move", 150, 60, MouseButtons.Middle);
+        Mouse(c, "Up", 150, 60, MouseButtons.Middle);
+        Assert.Null(got);
+        Assert.True(c.IsPicking);
+        Near(new PointF(before.X - 50, before.Y - 40), c.PageToScreen(new PointF(100, 50)));
+    }
+
     [Theory]
     [InlineData(true, 97, 52, 100, 50)]  // 端点は線上より優先
     [InlineData(true, 53, 46, 50, 50)]   // 交点は線上より優先

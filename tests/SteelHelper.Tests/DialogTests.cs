@@ -314,6 +314,11 @@ public class DialogTests
         Assert.Null(PressOk(dialog));
         Assert.Equal((m.Marks[0].Id, section.Id, FireproofKind.SprayedRockwool, 2),
             (member.MarkId!.Value, member.SectionOverrideId!.Value, member.Fireproof!.Value, member.Count));
+
+        // 符号のない部材は、符号の欄に触れずに OK しても符号のないまま
+        using var other = Shown(new MemberDialog(project, [m.Members[1]]));
+        Assert.Null(PressOk(other));
+        Assert.Null(m.Members[1].MarkId);
     }
 
     [Fact]

@@ -57,6 +57,15 @@ public class ReportTests
         Assert.All(list.Rows, r => Assert.Equal(list.Columns.Length, r.Cells!.Length));
     }
 
+    [Fact]
+    public void SummaryShowsAMemberWhoseMarkIsGoneAsUnassigned()
+    {
+        var (project, _) = Computed();
+        project.Model.Members[0].MarkId = Guid.NewGuid();
+        var summary = SteelReports.Build(ReportKind.MarkSummary, project, project.Calculate())!;
+        Assert.Contains(summary.Rows, r => r.Cells?[1] == "（未割当）");
+    }
+
     [Theory]
     [InlineData(",", "\"テスト, \"\"倉庫\"\"\"")]
     [InlineData("\t", "テスト, \"倉庫\"")]

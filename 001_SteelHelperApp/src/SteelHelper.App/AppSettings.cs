@@ -29,8 +29,8 @@ public sealed class AppSettings
     public int MarkListHeight { get; set; } = 220;
     public int SummaryHeight { get; set; } = 240;
 
-    // 窓の位置と大きさ。WindowX < 0 はまだ一度も保存していないしるし。
-    public int WindowX { get; set; } = -1;
+    // 窓の位置と大きさ。WindowX が int.MinValue ならまだ一度も保存していないしるし（左の画面では負になる）。
+    public int WindowX { get; set; } = int.MinValue;
     public int WindowY { get; set; } = -1;
     public int WindowWidth { get; set; } = 1400;
     public int WindowHeight { get; set; } = 860;

@@ -281,7 +281,7 @@ public sealed partial class MainForm : DpiAwareForm
     private Attachment? SelectedAttachment()
         => _attachments.SelectedItems.Count > 0 ? _attachments.SelectedItems[0].Tag as Attachment : null;
 
-    /// <summary>仕口の接合の種別を切り替える。手で入れ直した扱いにしておく</summary>
+    /// <summary>継手の接合の種別（剛・ピン）を切り替える。手で入れ直した扱いにしておく</summary>
     private void ToggleJointClass()
     {
         if (SelectedAttachment() is not { Kind: AttachmentKind.Splice } o) return;

@@ -112,7 +112,11 @@ public sealed partial class MainForm : DpiAwareForm
             }));
             help.DropDownItems.Add(new ToolStripSeparator());
         }
-        help.DropDownItems.Add(new ToolStripMenuItem("建築鉄骨ヘルパー について...", null, (_, _) => new AboutDialog(_license).ShowDialog(this)));
+        help.DropDownItems.Add(new ToolStripMenuItem("建築鉄骨ヘルパー について...", null, (_, _) =>
+        {
+            using var dialog = new AboutDialog(_license);
+            dialog.ShowDialog(this);
+        }));
 
         _menu.Items.AddRange([file, edit, settings, page, view, check, help]);
         MainMenuStrip = _menu;

@@ -330,7 +330,7 @@ public sealed partial class MainForm : DpiAwareForm
             Number(_result.Ordered.Sum(r => r.PerimeterM * r.Multiplier), "0.000"),
             (_result.TotalDesignWeight / 1000).ToString("0.000"),
             (_result.TotalRequiredWeight / 1000).ToString("0.000")])
-        { Font = new Font(_summary.Font, FontStyle.Bold), BackColor = Color.FromArgb(232, 240, 250) });
+        { Font = _summaryBold ??= new Font(_summary.Font, FontStyle.Bold), BackColor = Color.FromArgb(232, 240, 250) });
         _summary.EndUpdate();
     }
 }

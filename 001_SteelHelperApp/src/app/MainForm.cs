@@ -95,7 +95,7 @@ public sealed partial class MainForm : DpiAwareForm
         StartPosition = FormStartPosition.Manual;
 
         Size size = Dpi.Scale(new Size(_settings.WindowWidth, _settings.WindowHeight), this);
-        Bounds = _settings.WindowX < 0
+        Bounds = _settings.WindowX == int.MinValue
             ? new Rectangle(Screen.PrimaryScreen!.WorkingArea.X + 40,
                             Screen.PrimaryScreen.WorkingArea.Y + 40, size.Width, size.Height)
             : new Rectangle(_settings.WindowX, _settings.WindowY, size.Width, size.Height);

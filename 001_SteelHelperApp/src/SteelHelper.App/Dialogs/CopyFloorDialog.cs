@@ -219,8 +219,10 @@ public sealed class CopyFloorDialog : DpiAwareForm
         if (source is null || targets.Count == 0 || _members.Items.Count == 0) return "";
         var n = _members.Items.Count;
         var existing = _project.Model.Members.Count(m => targets.Any(f => f.Id == m.FloorId));
+        var page = _page.Items.OfType<PageChoice>().Select(p => p.Label).OrderByDescending(l => l.Length).FirstOrDefault();
         var text = $"{source.Name} の {n} 件を {string.Join("・", targets.Select(f => f.Name))} へ複製します"
-            + $"（合計 {n * targets.Count} 件）。";
+            + $"（合計 {n * targets.Count} 件）。"
+            + (page is null ? "" : Environment.NewLine + $"図面は「{page}」へ引き直します。");
         var note = $"コピー先にはすでに {existing} 件あります（残したまま足します）。";
         return text + Environment.NewLine + note;
     }

@@ -174,7 +174,7 @@ public sealed class MastersDialog : DpiAwareForm
                 string[] cells = line.Split(',');
                 if (cells.Length < 7 || cells[0].Trim().Length == 0) { skipped++; continue; }
                 string name = cells[0].Trim();
-                if (_project.Model.SectionByName(name) is not null || _userSections.Any(s => s.Name == name)) { skipped++; continue; }
+                if (_project.Model.SectionByName(name) is { Builtin: true } || _userSections.Any(s => s.Name == name)) { skipped++; continue; }
                 var section = new Section
                 {
                     Name = name,

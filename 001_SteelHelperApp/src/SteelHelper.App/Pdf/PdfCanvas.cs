@@ -280,7 +280,7 @@ public sealed class PdfCanvas : Control
         if (_dragFrom is { } from && (_dragged || Math.Abs(e.X - from.X) + Math.Abs(e.Y - from.Y) > DragPx))
         {
             _dragged = true;
-            if (!(IsPicking && _shape == PickShape.Rectangle))
+            if (!(IsPicking && _shape == PickShape.Rectangle && e.Button != MouseButtons.Middle))
             {
                 _origin = new PointF(_dragOrigin.X + e.X - from.X, _dragOrigin.Y + e.Y - from.Y);
                 Changed();
@@ -302,7 +302,7 @@ public sealed class PdfCanvas : Control
         if (IsPicking || pickClick)
         {
             // 範囲はドラッグでも指せる（離した所が 2 点目）
-            if (dragged && IsPicking && _shape == PickShape.Rectangle && _points.Count == 1) AddPoint(e.Location);
+            if (dragged && IsPicking && _shape == PickShape.Rectangle && _points.Count == 1 && e.Button == MouseButtons.Left) AddPoint(e.Location);
             else if (e.Button == MouseButtons.Right) FinishPick();
             return;
         }

@@ -54,7 +54,8 @@ public static class SteelProjectStore {
       Directory.CreateDirectory(dir);
       string name = Path.GetFileNameWithoutExtension(path);
       File.Copy(path, Path.Combine(dir, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.sthp"), true);
-      foreach (string old in Directory.GetFiles(dir, name + "_*.sthp").OrderByDescending(f => f).Skip(10))
+      // 「名前_日付_時刻」の長さのものだけ数える（「名前_…」という別の物件のバックアップは外す）
+      foreach (string old in Directory.GetFiles(dir, name + "_*.sthp").Where(f => Path.GetFileNameWithoutExtension(f).Length == name.Length + 16).OrderByDescending(f => f).Skip(10))
         TryDelete(old);
     } catch {
     }

@@ -208,11 +208,12 @@ public sealed class MarksDialog : DpiAwareForm
         Pull();
         var row = _grid.CurrentRow;
         if (row == null || row.Index >= _rows.Count) return;
-        var copy = Copy(_rows[row.Index]);
+        var index = row.Index; // Fill で行が作り直されると row.Index は -1 になる
+        var copy = Copy(_rows[index]);
         copy.Id = Guid.NewGuid();
-        _rows.Insert(row.Index + 1, copy);
+        _rows.Insert(index + 1, copy);
         Fill();
-        _grid.CurrentCell = _grid.Rows[row.Index + 1].Cells[ColName];
+        _grid.CurrentCell = _grid.Rows[index + 1].Cells[ColName];
     }
 
     private void MoveRow(int delta)

@@ -89,6 +89,7 @@ public sealed partial class MainForm : DpiAwareForm
     };
     private readonly TabControl _summaryTabs = new() { Dock = DockStyle.Fill };
     private readonly ListView _summary = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
+    private Font? _summaryBold; // 総計行の太字（集計を出し直すたびに作らない）
     private readonly ListView _attachments = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
 
     private readonly ToolStripMenuItem _zoneMenu = new("工区を当てる");

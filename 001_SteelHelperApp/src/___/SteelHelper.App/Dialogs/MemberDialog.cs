@@ -245,7 +245,7 @@ public sealed class MemberDialog : DpiAwareForm
     private void Select(ComboBox combo, string? value)
     {
         var index = value is null ? -1 : combo.Items.IndexOf(value);
-        combo.SelectedIndex = index >= 0 ? index : (_multiple ? 0 : Math.Min(0, combo.Items.Count - 1));
+        combo.SelectedIndex = index >= 0 ? index : (_multiple ? 0 : -1);
     }
 
     private void Set(TextBox box, bool same, double value) =>
@@ -268,6 +268,7 @@ public sealed class MemberDialog : DpiAwareForm
             || !ReadOptional(_rotation, "断面の向き", out var rotation)
             || !ReadOptional(_pitch, "ピッチ", out var pitch, min: 0)
             || !ReadOptional(_pitchSpan, "割り付け範囲", out var pitchSpan, min: 0)
+            || !ReadOptional(_pitchAngle, "割り付けの向き", out _)
             || !ReadOptional(_lengthOverride, "長さの上書き", out var lengthOverride, min: 0)
             || !ReadOptional(_directWeight, "直接入力の重量", out var directWeight)
             || !ReadOptional(_directPaint, "直接入力の塗装面積", out var directPaint, min: 0)

@@ -491,7 +491,7 @@ public sealed class ReportDocument : PrintDocument
     private void DrawCover(Graphics g, Rectangle bounds)
     {
         var info = _cover!;
-        var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+        using var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 
         g.DrawString(info.Title, _fontCoverTitle, Brushes.Black, new RectangleF(bounds.Left, bounds.Top + bounds.Height * 0.12f, bounds.Width, 80), center);
 
@@ -506,7 +506,8 @@ public sealed class ReportDocument : PrintDocument
                 return;
             }
             g.DrawString(label, _fontCoverItem, Brushes.Black, labelX, y);
-            g.DrawString(value, _fontCoverItem, Brushes.Black, new RectangleF(valueX, y, bounds.Right - valueX - bounds.Width * 0.1f, lineHeight), new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap });
+            using var format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+            g.DrawString(value, _fontCoverItem, Brushes.Black, new RectangleF(valueX, y, bounds.Right - valueX - bounds.Width * 0.1f, lineHeight), format);
             y += lineHeight;
         }
         Item("物 件 名", info.ProjectName);
