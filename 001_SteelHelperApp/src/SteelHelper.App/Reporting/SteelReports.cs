@@ -150,7 +150,7 @@ public static class SteelReports
                 kindRequired += required;
                 section.Rows.Add(Row(
                     kind.Name,
-                    first.Member.MarkId is { } m && model.MarkById.TryGetValue(m, out var mark) ? mark.Name : "（未割当）",
+                    model.MarkOf(first.Member)?.Name ?? "（未割当）",
                     first.Section?.Name ?? "",
                     first.Grade?.Name ?? "",
                     N(count),
