@@ -268,7 +268,7 @@ public sealed class MemberDialog : DpiAwareForm
             || !ReadOptional(_rotation, "断面の向き", out var rotation)
             || !ReadOptional(_pitch, "ピッチ", out var pitch, min: 0)
             || !ReadOptional(_pitchSpan, "割り付け範囲", out var pitchSpan, min: 0)
-            || !ReadOptional(_pitchAngle, "割り付けの向き", out _)
+            || !ReadOptional(_pitchAngle, "割り付けの向き", out var pitchAngle)
             || !ReadOptional(_lengthOverride, "長さの上書き", out var lengthOverride, min: 0)
             || !ReadOptional(_directWeight, "直接入力の重量", out var directWeight)
             || !ReadOptional(_directPaint, "直接入力の塗装面積", out var directPaint, min: 0)
@@ -330,9 +330,9 @@ public sealed class MemberDialog : DpiAwareForm
                 };
             }
 
-            if (_pitchAngle.Text.Trim().Length > 0 && NumberInput.TryParse(_pitchAngle.Text, out var pitchAngle))
+            if (pitchAngle is { } checkedAngle)
             {
-                member.PitchAngle = pitchAngle;
+                member.PitchAngle = checkedAngle;
             }
             else if (!_multiple && _pitchAngle.Text.Trim().Length == 0)
             {
