@@ -114,7 +114,7 @@ public static class ElevationBuilder
             if (m.Points.Count == 0 || member.Floor == null) continue;
 
             double story = model.StoryHeight(member.Floor);
-            var view_m = new ElevationMember
+            var elevationMember = new ElevationMember
             {
                 MemberId = m.Id,
                 Name = m.Name,
@@ -133,12 +133,12 @@ public static class ElevationBuilder
                 double along = AlongB(point);
                 if (along < -tolerance || along > length + tolerance) continue;
                 (double bottom, double top) = NodeEngine.ColumnSpan(model, member);
-                view_m.Shape = ElevationShape.Column;
-                view_m.From = view_m.To = along;
-                view_m.Bottom = bottom;
-                view_m.Top = top;
-                view_m.Width = ColumnWidth(member.Section);
-                view_m.Offset = offset;
+                elevationMember.Shape = ElevationShape.Column;
+                elevationMember.From = elevationMember.To = along;
+                elevationMember.Bottom = bottom;
+                elevationMember.Top = top;
+                elevationMember.Width = ColumnWidth(member.Section);
+                elevationMember.Offset = offset;
             }
             else
             {
@@ -152,17 +152,17 @@ public static class ElevationBuilder
                 bool brace = member.Role == KindRole.Brace && m.Brace != BraceForm.Horizontal;
                 double level = brace ? member.Floor.Level : NodeEngine.BeamLevel(model, member);
                 double depth = brace ? BraceWidth(member.Section) : BeamDepth(member.Section);
-                view_m.Shape = brace ? ElevationShape.Brace : ElevationShape.Beam;
-                view_m.From = d1;
-                view_m.To = d2;
-                view_m.Bottom = brace ? level : level - depth;
-                view_m.Top = brace ? level + story : level;
-                view_m.Width = depth;
-                view_m.Cross = brace && m.Brace == BraceForm.Cross;
-                view_m.Offset = Math.Max(offset1, offset2);
+                elevationMember.Shape = brace ? ElevationShape.Brace : ElevationShape.Beam;
+                elevationMember.From = d1;
+                elevationMember.To = d2;
+                elevationMember.Bottom = brace ? level : level - depth;
+                elevationMember.Top = brace ? level + story : level;
+                elevationMember.Width = depth;
+                elevationMember.Cross = brace && m.Brace == BraceForm.Cross;
+                elevationMember.Offset = Math.Max(offset1, offset2);
             }
 
-            view.Members.Add(view_m);
+            view.Members.Add(elevationMember);
         }
 
         AddSplices(view, result, AlongB);

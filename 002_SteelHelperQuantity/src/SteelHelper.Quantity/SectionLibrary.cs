@@ -195,7 +195,7 @@ public static class SectionLibrary
                     Shape = SectionShape.Flat,
                     Category = width > 125 ? SteelCategory.Plate : SteelCategory.Shape,
                     Name = $"FB-{Dim(t)}x{Dim(width)}",
-                    A = t, B = width, T1 = t, T2 = t, MassPerMeter = area * 0.001 * 7.85,
+                    A = t, B = width, T1 = t, T2 = t, MassPerMeter = area * 0.001 * PlateDensity,
                     SurfacePerMeter = 2 * (width + t) / 1000, FireproofPerMeter = 2 * (width + t) / 1000,
                     AreaCm2 = area / 100
                 };

@@ -35,42 +35,42 @@ public static class StandardLibrary
 
     public static SpliceType CreateSplice(Section section, JointClass joint, ProjectSettings settings, Guid? gradeId)
     {
-        double depth = section.A, h = section.B, tw = section.T1, tf = section.T2;
+        double depth = section.A, flangeWidth = section.B, tw = section.T1, tf = section.T2;
         int bolt = BoltDiameter(depth);
         double boltF = BoltCapacityKn(bolt) * 1000;
         double gauge = Math.Round(3d * bolt / 10) * 10;
         double end = Math.Round(2d * bolt / 10) * 10;
         // 必要ボルト本数（断面積 × F をボルト許容せん断 boltF で割る。最低2本）
-        int nut(double sectionArea) => Math.Max(2, (int)Math.Ceiling(sectionArea * F / boltF));
+        int boltCount(double sectionArea) => Math.Max(2, (int)Math.Ceiling(sectionArea * F / boltF));
         int cols(int n) => (int)Math.Ceiling(n / 2d);
         double plateL(int n) => 2d * (end + (cols(n) - 1) * gauge);
 
-        int webN = nut((depth - 2 * tf) * tw * 0.6);
+        int webN = boltCount((depth - 2 * tf) * tw * 0.6);
         double webW = Math.Max(100, depth - 2 * tf - 100);
         double webT = Rank.AtOrBelow(Math.Max(tw, 9), settings.PlateRanks);
 
         if (joint == JointClass.Rigid)
         {
-            int fanN = nut(h * tf);
-            int insideRows = h >= 250 ? 4 : 2;
-            int flangeCols = (int)Math.Ceiling((double)fanN / insideRows);
+            int flangeN = boltCount(flangeWidth * tf);
+            int insideRows = flangeWidth >= 250 ? 4 : 2;
+            int flangeCols = (int)Math.Ceiling((double)flangeN / insideRows);
             var flangePL = 2d * (end + (flangeCols - 1) * gauge);
-            var fanOuter = Rank.AtOrBelow(tf, settings.PlateRanks);
-            var fanInner = Rank.AtOrBelow(Math.Max(tf * 0.6, 6), settings.PlateRanks);
-            var gauss1 = Math.Max(40, (h - tw) / 2 - 10);
+            var flangeOuterT = Rank.AtOrBelow(tf, settings.PlateRanks);
+            var flangeInnerT = Rank.AtOrBelow(Math.Max(tf * 0.6, 6), settings.PlateRanks);
+            var innerWidth = Math.Max(40, (flangeWidth - tw) / 2 - 10);
             var rigidSplice = new SpliceType { Joint = joint, Bolt = BoltKind.S10T, BoltDiameter = bolt };
             rigidSplice.Name = section.Name + " 剛";
-            rigidSplice.FlangeBolts = fanN * 2 * 2; rigidSplice.WebBolts = webN * 2;
+            rigidSplice.FlangeBolts = flangeN * 2 * 2; rigidSplice.WebBolts = webN * 2;
             rigidSplice.Plates = new List<PlateSpec>
             {
-                new PlateSpec { Name = "フランジ外SPL", Thickness = fanOuter, Width = h, Length = flangePL, Count = 2, GradeId = gradeId },
-                new PlateSpec { Name = "フランジ内SPL", Thickness = fanInner, Width = gauss1, Length = flangePL, Count = 4, GradeId = gradeId },
+                new PlateSpec { Name = "フランジ外SPL", Thickness = flangeOuterT, Width = flangeWidth, Length = flangePL, Count = 2, GradeId = gradeId },
+                new PlateSpec { Name = "フランジ内SPL", Thickness = flangeInnerT, Width = innerWidth, Length = flangePL, Count = 4, GradeId = gradeId },
                 new PlateSpec { Name = "ウェブSPL", Thickness = webT, Width = webW, Length = plateL(webN), Count = 2, GradeId = gradeId }
             };
             return rigidSplice;
         }
 
-        int pinN = nut((depth - 2 * tf) * tw * 0.6 * 0.5);
+        int pinN = boltCount((depth - 2 * tf) * tw * 0.6 * 0.5);
         var pinSplice = new SpliceType { Joint = joint, Bolt = BoltKind.S10T, BoltDiameter = bolt };
         pinSplice.Name = section.Name + " ピン";
         pinSplice.FlangeBolts = 0; pinSplice.WebBolts = pinN * 2;

@@ -69,9 +69,9 @@ internal static class AttachmentEngine
         foreach (var joint in result.Joints)
         {
             if (joint.ColumnDepth <= 0) continue;
-            var rank = type?.RankUp ?? settings.DiaphragmRankUp;
+            var rankUp = type?.RankUp ?? settings.DiaphragmRankUp;
             var overhang = type?.Overhang ?? settings.DiaphragmOverhang;
-            var thickness = Rank.Up(joint.MaxFlangeThickness, rank, settings.PlateRanks);
+            var thickness = Rank.Up(joint.MaxFlangeThickness, rankUp, settings.PlateRanks);
             double width, length;
             if (settings.DiaphragmForm == DiaphragmForm.Inner)
             {

@@ -216,10 +216,10 @@ public static class QuantityEngine
             return;
         }
 
-        var store = r.Floor == null ? 0 : model.StoryHeight(r.Floor);
-        var slant = Math.Sqrt((horizontal * horizontal) + (store * store));
+        var story = r.Floor == null ? 0 : model.StoryHeight(r.Floor);
+        var slant = Math.Sqrt((horizontal * horizontal) + (story * story));
         r.Terms.Add(new LengthTerm("水平投影長", horizontal));
-        r.Terms.Add(new LengthTerm("階高", store));
+        r.Terms.Add(new LengthTerm("階高", story));
         r.RawLength = r.ProductLength = r.CenterLength = slant;
         if (m.Brace == BraceForm.Cross)
         {

@@ -141,18 +141,18 @@ namespace SteelHelper.Quantity
                 // 重複が 3 本以上でも 1 本ごとに知らせる。
                 // 先に見つけた部材を代表にして残りを警告する。いずれかの向きに
                 // 重なっていれば同じ位置とみなす。
-                var reported = new List<MemberResult>();
+                var representatives = new List<MemberResult>();
                 foreach (var r in g)
                 {
-                    var with = reported.FirstOrDefault(s => SamePlace(s, r, tol));
-                    if (with == null)
+                    var representative = representatives.FirstOrDefault(s => SamePlace(s, r, tol));
+                    if (representative == null)
                     {
-                        reported.Add(r);
+                        representatives.Add(r);
                         continue;
                     }
                     result.Warnings.Add(new Warning(
                         WarningKind.Duplicate,
-                        $"{r.Floor?.Name} の「{Label(r)}」は「{Label(with)}」と同じ位置に" +
+                        $"{r.Floor?.Name} の「{Label(r)}」は「{Label(representative)}」と同じ位置に" +
                         "重なっています",
                         r.Member.Id));
                 }
@@ -223,7 +223,7 @@ namespace SteelHelper.Quantity
             var yGrids = model.Grids.Where(g => g.Axis == GridAxis.Y).OrderBy(g => g.Coordinate).ToList();
             if (xGrids.Count == 0 || yGrids.Count == 0) return;
 
-            double tol = Math.Max(model.Settings.Tolerance, 150.0);
+            double tol = Math.Max(model.Settings.Tolerance, QuantityEngine.GridSnapTolerance);
             var floors = model.OrderedFloors;
             if (floors.Count == 0) return;
 

@@ -18,7 +18,7 @@ public sealed class PlateSpec
     public bool Circular { get; set; }
 
     /// <summary>単位重量 × 面積 × 枚数 (kg)</summary>
-    public double Weight => Thickness * (Width / 1000) * (Length / 1000) * 7.85 * Count * (Circular ? 0.7853981633974483 : 1);
+    public double Weight => Thickness * (Width / 1000) * (Length / 1000) * SectionLibrary.PlateDensity * Count * (Circular ? 0.7853981633974483 : 1);
 
     public PlateSpec Clone() => (PlateSpec)MemberwiseClone();
 
