@@ -1,141 +1,208 @@
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
 using SteelHelper.App.Dialogs;
+using SteelHelper.App.Pdf;
 using SteelHelper.App.Project;
+using SteelHelper.Quantity;
 
 namespace SteelHelper.App;
 
 /// <summary>
-/// メイン画面。
+/// メイン画面。4 領域 — メニュー / PDF が表示領域 / 配置図 / 部材データ。
 /// </summary>
 public sealed partial class MainForm : DpiAwareForm
 {
-    private void BuildMenu()
+    // ---- state ------------------------------------------------------------
+    private readonly AppSettings _settings = AppSettings.Load();
+    private readonly ILicenseService _license = LicenseFactory.Current;
+    private SteelProject _project = new();
+    private CalcResult _result;
+
+    private readonly PdfCanvas _canvas = new() { Dock = DockStyle.Fill };
+    private readonly MenuStrip _menu = new();
+    private readonly ToolStrip _toolbar = new()
     {
-        var file = new ToolStripMenuItem("ファイル(&F)");
-        file.DropDownItems.Add(new ToolStripMenuItem("新規作成", null, (_, _) => NewProject()) { ShortcutKeys = Keys.Control | Keys.N });
-        file.DropDownItems.Add(new ToolStripMenuItem("開く...", null, (_, _) => OpenFile()) { ShortcutKeys = Keys.Control | Keys.O });
-        file.DropDownItems.Add(new ToolStripMenuItem("上書き保存", null, (_, _) => Save()) { ShortcutKeys = Keys.Control | Keys.S });
-        file.DropDownItems.Add(new ToolStripMenuItem("名前を付けて保存...", null, (_, _) => Save(true)));
-        file.DropDownItems.Add(new ToolStripSeparator());
-        file.DropDownItems.Add(new ToolStripMenuItem("PDF 図面を追加...", null, (_, _) => AddPdf()));
-        file.DropDownItems.Add(new ToolStripMenuItem("この PDF 図面を削除する", null, (_, _) => RemovePdf()));
-        file.DropDownItems.Add(new ToolStripSeparator());
-        file.DropDownItems.Add(new ToolStripMenuItem("帳票の印刷・書き出し...", null, (_, _) => ShowReports()) { ShortcutKeys = Keys.Control | Keys.P });
-        file.DropDownItems.Add(new ToolStripSeparator());
-        file.DropDownItems.Add(new ToolStripMenuItem("計測図の印刷・書き出し(&M)...", null, (_, _) => ShowMeasureDrawing()));
-        file.DropDownItems.Add(new ToolStripSeparator());
-        file.DropDownItems.Add(new ToolStripMenuItem("終了", null, (_, _) => Close()));
+        ImageScalingSize = new Size(32, 32),
+        GripStyle = ToolStripGripStyle.Hidden,
+        TextDirection = ToolStripTextDirection.Horizontal,
+    };
+    private readonly StatusStrip _status = new();
+    private readonly ToolStripStatusLabel _statusMode = new() { AutoSize = true, Font = new Font("Yu Gothic UI", 9f, FontStyle.Bold) };
+    private readonly ToolStripStatusLabel _statusScale = new() { AutoSize = true };
+    private readonly ToolStripStatusLabel _statusCursor = new() { AutoSize = true };
+    private readonly ToolStripStatusLabel _statusPick = new() { AutoSize = true };
+    private readonly ToolStripStatusLabel _statusNoImage = new()
+    {
+        AutoSize = true,
+        Visible = false,
+        ForeColor = Color.FromArgb(0x96, 0x28, 0x28),
+        Font = new Font("Yu Gothic UI", 9f, FontStyle.Bold),
+        Text = "図面を隠しています（Ctrl + H で戻す）",
+    };
+    private readonly ToolStripStatusLabel _statusTotal = new()
+    {
+        Spring = true,
+        TextAlign = System.Drawing.ContentAlignment.MiddleRight,
+    };
 
-        var edit = new ToolStripMenuItem("編集(&E)");
-        edit.DropDownItems.Add(new ToolStripMenuItem("選択モードに戻る", null, (_, _) => EnterSelectMode()));
-        edit.DropDownItems.Add(new ToolStripSeparator());
-        edit.DropDownItems.Add(new ToolStripMenuItem("部材の編集...", null, (_, _) => EditSelected()) { ShortcutKeys = Keys.F2 });
-        edit.DropDownItems.Add(new ToolStripMenuItem("削除（部材・通り芯）", null, (_, _) => DeleteSelected()) { ShortcutKeys = Keys.Delete });
-        edit.DropDownItems.Add(new ToolStripMenuItem("すべて選択", null, (_, _) => SelectAll()) { ShortcutKeys = Keys.Control | Keys.A });
-        edit.DropDownItems.Add(new ToolStripSeparator());
-        edit.DropDownItems.Add(new ToolStripMenuItem("通り芯の交点に柱をまとめて置く...", null, (_, _) => PlaceColumnsOnGrid()));
-        edit.DropDownItems.Add(new ToolStripSeparator());
-        edit.DropDownItems.Add(new ToolStripMenuItem("階の部材を複製...", null, (_, _) => CopyFloor()));
-        edit.DropDownItems.Add(new ToolStripSeparator());
-        edit.DropDownItems.Add(new ToolStripMenuItem("選択に符号を当てる...", null, (_, _) => EditSelected()));
+    // 表示領域の下に敷くバー。左から右へ「図面（資料）を選ぶ → ページを選ぶ」の順に並べる。
+    private readonly StatusStrip _navBar = new()
+    {
+        SizingGrip = false,
+        Dock = DockStyle.Bottom,
+        BackColor = Color.FromArgb(0xF0, 0xF3, 0xF7),
+    };
+    private readonly ToolStripComboBox _drawingBox = new()
+    {
+        Width = 190,
+        DropDownStyle = ComboBoxStyle.DropDownList,
+    };
+    private readonly ToolStripLabel _pageLabel = new("- / -");
+    private readonly ToolStripLabel _zoomLabel = new() { Text = "-", Margin = new Padding(6, 0, 0, 0) };
+    private ToolStripButton _firstPage;
+    private ToolStripButton _prevPage;
+    private ToolStripButton _nextPage;
+    private ToolStripButton _lastPage;
+    private readonly ToolStripComboBox _floorBox = new()
+    {
+        Width = 90,
+        DropDownStyle = ComboBoxStyle.DropDownList,
+    };
+    private readonly ToolStripButton _snapButton = new() { CheckOnClick = true };
 
-        var settings = new ToolStripMenuItem("設定(&S)");
-        settings.DropDownItems.Add(new ToolStripMenuItem("符号リスト...", null, (_, _) => ShowMarks()));
-        settings.DropDownItems.Add(new ToolStripMenuItem("階の設定...", null, (_, _) => ShowFloors()));
-        settings.DropDownItems.Add(new ToolStripMenuItem("通り芯...", null, (_, _) => ShowGrids()));
-        settings.DropDownItems.Add(new ToolStripMenuItem("工区...", null, (_, _) => ShowZones()));
-        settings.DropDownItems.Add(new ToolStripSeparator());
-        settings.DropDownItems.Add(new ToolStripMenuItem("鋼材断面・材質・継手・柱脚...", null, (_, _) => ShowMasters()));
-        settings.DropDownItems.Add(new ToolStripSeparator());
-        settings.DropDownItems.Add(new ToolStripMenuItem("物件情報...", null, (_, _) => ShowProjectInfo()));
-        settings.DropDownItems.Add(new ToolStripMenuItem("物件設定...", null, (_, _) => ShowSettings()));
-        settings.DropDownItems.Add(new ToolStripMenuItem("重量の増減...", null, (_, _) => ShowAdjustments()));
+    private readonly ListView _marks = new()
+    {
+        Dock = DockStyle.Fill,
+        View = View.Details,
+        FullRowSelect = true,
+        HideSelection = false,
+        MultiSelect = false,
+    };
+    private readonly ListView _members = new()
+    {
+        Dock = DockStyle.Fill,
+        View = View.Details,
+        FullRowSelect = true,
+        HideSelection = false,
+        MultiSelect = true,
+    };
+    private readonly TabControl _summaryTabs = new() { Dock = DockStyle.Fill };
+    private readonly ListView _summary = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
+    private Font? _summaryBold; // 総計行の太字（集計を出し直すたびに作らない）
+    private readonly ListView _attachments = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
 
-        var page = new ToolStripMenuItem("ページ(&G)");
-        page.DropDownItems.Add(new ToolStripMenuItem("傾き補正（水平にする 2 点）", null, (_, _) => PickSkew()));
-        page.DropDownItems.Add(new ToolStripMenuItem("傾き補正を消す", null, (_, _) => ClearSkew()));
-        page.DropDownItems.Add(new ToolStripSeparator());
-        page.DropDownItems.Add(new ToolStripMenuItem("基準寸法...", null, (_, _) => PickReference()));
-        page.DropDownItems.Add(new ToolStripSeparator());
-        page.DropDownItems.Add(new ToolStripMenuItem("通り芯を図面から設定", null, (_, _) => { if (_gridButton is not null) { PickGrid(_gridButton); } }));
-        page.DropDownItems.Add(new ToolStripMenuItem("建物の原点を図面で指定...", null, (_, _) => PickOrigin()));
-        page.DropDownItems.Add(new ToolStripMenuItem("このページの図面種別...", null, (_, _) => ChooseDrawingKind()));
+    private readonly ToolStripMenuItem _zoneMenu = new("工区を当てる");
+    private readonly ToolStripMenuItem _canvasZoneMenu = new("工区を当てる");
+    private ContextMenuStrip _canvasMenu;
+    private ToolStripMenuItem _canvasHeader;
+    private ToolStripMenuItem _canvasEdit;
+    private ToolStripMenuItem _canvasElevation;
+    private ToolStripMenuItem _canvasDelete;
+    private ContextMenuStrip _canvasEmptyMenu;
+    private ToolStripMenuItem _canvasHideImage;
+    private WarningsDialog _warningsWindow;
+    private ElevationDialog _elevationWindow;
+    /// <summary>立面図が作図を求めている切り口（符号側から並べ直す側へ渡す）。</summary>
+    private (Guid Attachment, int Page, PointF Start, PointF End, Pt Length, Pt Height)? _elevationCut;
+    private readonly HashSet<Guid> _selection = new();
+    private (Guid Id, int Page)? _listedPage;   // 部材一覧が並べている設計図の頁
+    private ToolStripMenuItem _floorOnlyItem;
+    private Func<int, string> _pickHint;
 
-        var view = new ToolStripMenuItem("表示(&V)");
-        view.DropDownItems.Add(new ToolStripMenuItem("先頭のページ", null, (_, _) => GoToPage(0)) { ShortcutKeyDisplayString = "Home" });
-        view.DropDownItems.Add(new ToolStripMenuItem("前のページ", null, (_, _) => MovePage(-1)) { ShortcutKeyDisplayString = "PageUp" });
-        view.DropDownItems.Add(new ToolStripMenuItem("次のページ", null, (_, _) => MovePage(1)) { ShortcutKeyDisplayString = "PageDown" });
-        view.DropDownItems.Add(new ToolStripMenuItem("末尾のページ", null, (_, _) => { if (Current is { } d) { GoToPage(d.PageCount - 1); } }) { ShortcutKeyDisplayString = "End" });
-        view.DropDownItems.Add(new ToolStripSeparator());
-        view.DropDownItems.Add(new ToolStripMenuItem("拡大", null, (_, _) => _canvas.ZoomBy(1.25)) { ShortcutKeyDisplayString = "Ctrl + +" });
-        view.DropDownItems.Add(new ToolStripMenuItem("縮小", null, (_, _) => _canvas.ZoomBy(0.8)) { ShortcutKeyDisplayString = "Ctrl + -" });
-        view.DropDownItems.Add(new ToolStripMenuItem("全体表示", null, (_, _) => _canvas.FitToWindow()) { ShortcutKeyDisplayString = "Ctrl + 0" });
-        view.DropDownItems.Add(new ToolStripSeparator());
-        view.DropDownItems.Add(new ToolStripMenuItem("軸組図...", null, (_, _) => OpenElevation()));
-        view.DropDownItems.Add(new ToolStripSeparator());
-        _hideImageItem.ShortcutKeys = Keys.Control | Keys.H;
-        _hideImageItem.ShortcutKeyDisplayString = "Ctrl + H";
-        _hideImageItem.CheckOnClick = true;
-        _hideImageItem.CheckedChanged += (_, _) => ApplyPageImageVisibility();
-        view.DropDownItems.Add(_hideImageItem);
-        view.DropDownItems.Add(new ToolStripSeparator());
-        view.DropDownItems.Add(Toggle("通り芯を表示", _settings.ShowGrids, v => { _settings.ShowGrids = v; RefreshOverlays(); }));
-        view.DropDownItems.Add(Toggle("符号ラベルを表示", _settings.ShowLabels, v => { _settings.ShowLabels = v; _canvas.Invalidate(); }));
-        view.DropDownItems.Add(Toggle("節点マーカーを表示", _settings.ShowNodes, v => { _settings.ShowNodes = v; _canvas.Invalidate(); }));
-        view.DropDownItems.Add(Toggle("付帯部材を表示", _settings.ShowAttachments, v => { _settings.ShowAttachments = v; _canvas.Invalidate(); }));
-        _floorOnlyItem = Toggle("部材一覧をいまの階だけにする", _settings.MemberListActiveFloorOnly,
-            v => { _settings.MemberListActiveFloorOnly = v; RefreshMemberScope(); });
-        _floorOnlyItem.Enabled = !_settings.MemberListActivePageOnly;
-        view.DropDownItems.Add(_floorOnlyItem);
-        view.DropDownItems.Add(Toggle("部材一覧をいまのページだけにする", _settings.MemberListActivePageOnly,
-            v => { _settings.MemberListActivePageOnly = v; RefreshMemberScope(); }));
-        view.DropDownItems.Add(Toggle("他の階を薄く表示", _settings.ShowOtherFloors, v => { _settings.ShowOtherFloors = v; _canvas.Invalidate(); }));
-        view.DropDownItems.Add(Toggle("基準線・位置合わせを表示", _settings.ShowCalibration, v => { _settings.ShowCalibration = v; RefreshOverlays(); }));
+    private Guid? _selectedGrid;
+    private readonly Dictionary<PdfDocumentSource, int> _lastPages = new();
+    private bool _syncing;
 
-        var check = new ToolStripMenuItem("検証(&C)");
-        check.DropDownItems.Add(new ToolStripMenuItem("未割当・未確認の一覧...", null, (_, _) => ShowWarnings()) { ShortcutKeys = Keys.F5 });
-        check.DropDownItems.Add(new ToolStripSeparator());
-        check.DropDownItems.Add(new ToolStripMenuItem("集計を積算ヘルパーへコピー（t）", null, (_, _) => CopyFormula(FormulaUnit.Ton, FormulaGranularity.FloorKind)));
-        check.DropDownItems.Add(new ToolStripMenuItem("選択部材を積算ヘルパーへコピー（t）", null, (_, _) => CopyFormula(FormulaUnit.Ton, FormulaGranularity.Member)));
-        check.DropDownItems.Add(new ToolStripMenuItem("ボルト本数をコピー（本）", null, (_, _) => CopyFormula(FormulaUnit.Piece, FormulaGranularity.FloorKind)));
-        check.DropDownItems.Add(new ToolStripMenuItem("塗装・耐火被覆をコピー（m2）", null, (_, _) => CopyFormula(FormulaUnit.Area, FormulaGranularity.FloorKind)));
+    /// <summary>選択モード（選択/作図の 2 ボタン）。</summary>
+    private readonly List<ToolStripButton> _modeButtons = new();
+    private ToolStripButton _selectButton;
+    private ToolStripButton _gridButton;
 
-        var help = new ToolStripMenuItem("ヘルプ(&H)");
-        help.DropDownItems.Add(new ToolStripMenuItem("操作説明書を開く", null, (_, _) => OpenManual()));
-        help.DropDownItems.Add(new ToolStripMenuItem("サンプル物件を開く", null, (_, _) => OpenSample()));
-        help.DropDownItems.Add(new ToolStripSeparator());
-        if (_license is KeyLicenseService key)
+    private readonly ToolStripMenuItem _hideImageItem = new("図面を隠す（部材だけ表示）");
+
+    /// <summary>位置図ビューの図面名欄に出すアイコン寸法。</summary>
+    private const int NavIconSize = 16;
+
+    /// <summary>部材一覧と概要/添付図面の間の仕切り幅（掴みどころなので、見た目が払う幅より広くする）。</summary>
+    private const int SplitterPx = 8;
+    /// <summary>継ぎ手箇所のバツ印の寸法。</summary>
+    private const float SpliceTickPx = 7f;
+    /// <summary>通り芯線の太さ。</summary>
+    private const float GridLinePx = 1.5f;
+    /// <summary>選択中の通り芯線の太さ。</summary>
+    private const float GridSelectedPx = 3.5f;
+
+    // ---- ctor -------------------------------------------------------------
+    public MainForm(string openPath = null)
+    {
+        Text = AppInfo.WindowTitle(null, false);
+        Font = new Font("Yu Gothic UI", 9.5f);
+        MinimumSize = new Size(1000, 640);
+        AppIcon.Apply(this);
+
+        _result = _project.Calculate();
+
+        BuildMenu();
+        BuildToolbar();
+        BuildNavBar();
+        BuildLayout();
+        WireCanvas();
+        RestoreWindow();
+
+        _canvas.SnapTolerancePx = _settings.SnapDistancePx;
+        _canvas.SnapEnabled = _settings.SnapEnabled;
+        _snapButton.Checked = _settings.SnapEnabled;
+
+        SetMode(_selectButton);
+        RefreshZoneMenu();
+        RefreshAll();
+
+        Shown += (_, _) =>
         {
-            help.DropDownItems.Add(new ToolStripMenuItem("ライセンスキーの入力(&K)...", null, (_, _) =>
+            ToolbarStyle.AlignButtonWidths(_toolbar);
+            if (openPath != null)
+                OpenFile(openPath);
+        };
+        FormClosing += (_, e) =>
+        {
+            if (!ConfirmDiscard())
             {
-                using var dialog = new LicenseKeyDialog(key);
-                dialog.ShowDialog(this);
-            }));
-            help.DropDownItems.Add(new ToolStripSeparator());
-        }
-        help.DropDownItems.Add(new ToolStripMenuItem("建築鉄骨ヘルパー について...", null, (_, _) =>
+                e.Cancel = true;
+                return;
+            }
+
+            SaveWindow();
+        };
+    }
+
+    // ---- model accessors --------------------------------------------------
+    private PdfDocumentSource Current => _canvas.Document;
+
+    private Floor ActiveFloor
+    {
+        get
         {
-            using var dialog = new AboutDialog(_license);
-            dialog.ShowDialog(this);
-        }));
+            if (_floorBox.SelectedIndex >= 0 && _floorBox.SelectedIndex < _project.Model.OrderedFloors.Count)
+                return _project.Model.OrderedFloors[_floorBox.SelectedIndex];
 
-        _menu.Items.AddRange([file, edit, settings, page, view, check, help]);
-        MainMenuStrip = _menu;
+            return _project.Model.OrderedFloors.FirstOrDefault();
+        }
     }
 
-    /// <summary>
-    /// 図面の画像を隠す。隠している間はステータスバーに表示する。
-    /// </summary>
-    private void ApplyPageImageVisibility()
+    private MemberMark ActiveMark
     {
-        var hide = _hideImageItem.Checked;
-        _canvas.ShowPageImage = !hide;
-        _statusNoImage.Visible = hide;
+        get
+        {
+            if (_marks.SelectedItems.Count == 0)
+                return null;
+
+            return _marks.SelectedItems[0].Tag as MemberMark;
+        }
     }
 
-    private static ToolStripMenuItem Toggle(string text, bool initial, Action<bool> apply)
-    {
-        var item = new ToolStripMenuItem(text) { CheckOnClick = true, Checked = initial };
-        item.CheckedChanged += (s, _) => apply(((ToolStripMenuItem)s!).Checked);
-        return item;
-    }
+    private PageCalibration Calibration => Current is null
+        ? null
+        : _project.CalibrationOf(Current.Id, _canvas.PageIndex);
+
 }
