@@ -61,7 +61,7 @@ public sealed partial class MainForm : DpiAwareForm
             var added = false;
             foreach (var spot in SpliceLocator.FindSpots(_project.Model, beam, pt))
             {
-                _ = AddAttachment(beam, AttachmentKind.Splice, AttachmentEngineDefault(beam), spot.Position, spot.Spans);
+                _ = AddAttachment(beam, AttachmentKind.Splice, AttachmentEngineDefault(beam), spot.Position, spot.Span);
                 added = true;
             }
             if (!added)

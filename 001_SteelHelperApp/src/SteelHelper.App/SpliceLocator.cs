@@ -10,7 +10,7 @@ public static class KindRoles
 }
 
 /// <summary>継手の位置（梁芯長に対する 0〜1）と、それが入る区間（柱で区切った梁の区間の比）</summary>
-public sealed record SpliceSpot(double Position, (double Start, double End) Spans);
+public sealed record SpliceSpot(double Position, (double Start, double End) Span);
 
 /// <summary>
 /// 梁の上で指した点に継手の位置を出す。梁を柱で区切った区間（BeamSplitter）のうち指した区間の両端で、

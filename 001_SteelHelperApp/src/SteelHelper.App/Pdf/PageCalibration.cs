@@ -99,12 +99,12 @@ public sealed class PageCalibration
         var a = Rotate(reference.A);
         var b = Rotate(reference.B);
 
-        double pdf = Math.Abs(axis == CalibrationAxis.X ? b.X - a.X : b.Y - a.Y);
+        double points = Math.Abs(axis == CalibrationAxis.X ? b.X - a.X : b.Y - a.Y);
 
-        if (pdf < 1e-6) pdf = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
-        if (pdf < 1e-6) return null;
+        if (points < 1e-6) points = Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2));
+        if (points < 1e-6) return null;
 
-        return reference.ActualMm / pdf;
+        return reference.ActualMm / points;
     }
 
     /// <summary>도면 좌표 하나를 실제 mm로 — 축척을 모르면 null.</summary>

@@ -45,7 +45,7 @@ public sealed class PdfDocumentSource
         for (int i = 0; i < PageCount; i++)
         {
             using IPageReader page = reader.GetPageReader(i);
-            sizes.Add(new SizeF((float)page.GetPageWidth(), (float)page.GetPageHeight()));
+            sizes.Add(new SizeF(page.GetPageWidth(), page.GetPageHeight()));
         }
 
         IReadOnlyList<SizeF>? normalized = PdfPageTileRenderer.TryGetPageSizes(_bytes);
@@ -60,10 +60,10 @@ public sealed class PdfDocumentSource
     public Bitmap RenderPage(int pageIndex, double scale)
     {
         using IDocReader reader = DocLib.Instance.GetDocReader(_bytes, new PageDimensions(scale));
-        using IPageReader refPage = reader.GetPageReader(pageIndex);
-        int w = refPage.GetPageWidth();
-        int h = refPage.GetPageHeight();
-        byte[] bgr = refPage.GetImage();
+        using IPageReader page = reader.GetPageReader(pageIndex);
+        int w = page.GetPageWidth();
+        int h = page.GetPageHeight();
+        byte[] bgr = page.GetImage();
 
         using var raw = new Bitmap(w, h, PixelFormat.Format32bppArgb);
         var rect = new Rectangle(0, 0, w, h);

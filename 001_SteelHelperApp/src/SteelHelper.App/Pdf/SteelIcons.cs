@@ -14,9 +14,9 @@ namespace SteelHelper.App.Pdf;
 /// </remarks>
 public static class SteelIcons
 {
-    private static readonly Color Line = System.Drawing.Color.FromArgb(64, 72, 84);
-    private static readonly Color Accent = System.Drawing.Color.FromArgb(64, 122, 186);
-    private static readonly Color ColumnAccent = System.Drawing.Color.FromArgb(208, 60, 50);
+    private static readonly Color Line = Color.FromArgb(64, 72, 84);
+    private static readonly Color Accent = Color.FromArgb(64, 122, 186);
+    private static readonly Color ColumnAccent = Color.FromArgb(208, 60, 50);
 
     private const int Grid = 16;
 
@@ -140,12 +140,12 @@ public static class SteelIcons
     public static Bitmap Section(int size) => Draw(size, g =>
     {
         // 一条矩形外框（构件平面）+ 中间竖向剖切虚线（强调标识）+ 顶部箭头
-        using var fill = new Pen(Accent, 1.4f) { DashStyle = DashStyle.Dash };
+        using var cut = new Pen(Accent, 1.4f) { DashStyle = DashStyle.Dash };
         using var pen = LinePen(1.2f);
         g.DrawRectangle(pen, 2.5f, 5f, 11f, 8f);
-        g.DrawLine(fill, 8f, 1.5f, 8f, 14.5f);
-        using var arr = new Pen(Accent, 1.4f);
-        g.DrawLines(arr, new[] { new PointF(5.5f, 4f), new PointF(8f, 1.5f), new PointF(10.5f, 4f) });
+        g.DrawLine(cut, 8f, 1.5f, 8f, 14.5f);
+        using var arrow = new Pen(Accent, 1.4f);
+        g.DrawLines(arrow, new[] { new PointF(5.5f, 4f), new PointF(8f, 1.5f), new PointF(10.5f, 4f) });
     });
 
     /// <summary>作图约束 / 吸附：捕捉瞄准镜。</summary>
@@ -569,8 +569,8 @@ public static class SteelIcons
     {
         // 一条梯形波折线，水平铺设钢屋面效果
         using var pen = LinePen(1.4f);
-        PointF[] half1 = { new(1.5f, 11), new(4, 11), new(5.2f, 6), new(7.6f, 6), new(8.8f, 11), new(11.2f, 11), new(12.4f, 6), new(14.5f, 6) };
-        g.DrawLines(pen, half1);
+        PointF[] wave = { new(1.5f, 11), new(4, 11), new(5.2f, 6), new(7.6f, 6), new(8.8f, 11), new(11.2f, 11), new(12.4f, 6), new(14.5f, 6) };
+        g.DrawLines(pen, wave);
     });
 
     /// <summary>立面：框架立面 + 地坪线。</summary>
@@ -661,9 +661,9 @@ public static class SteelIcons
         g.DrawLine(pen, 10, 1.5f, 10, 10);
         using var fill = new SolidBrush(Line);
         g.FillRectangle(fill, 2.5f, 10f, 11f, 1.8f);        // 柱脚底板实心矩形
-        using var foot = new Pen(Accent, 1.4f);
-        g.DrawLine(foot, 4, 11.8f, 4, 14.5f);                // 左锚栓
-        g.DrawLine(foot, 12, 11.8f, 12, 14.5f);              // 右锚栓
+        using var anchor = new Pen(Accent, 1.4f);
+        g.DrawLine(anchor, 4, 11.8f, 4, 14.5f);                // 左锚栓
+        g.DrawLine(anchor, 12, 11.8f, 12, 14.5f);              // 右锚栓
     });
 
     /// <summary>楼层：三条整宽楼板 + 左侧竖向连接。</summary>
@@ -673,14 +673,14 @@ public static class SteelIcons
     {
         // 上下三条整宽实心横条 + 左侧层间竖线
         // 横条颜色 Line，竖线 Accent
-        using var sock = new SolidBrush(Line);
+        using var slab = new SolidBrush(Line);
         foreach (var y in new[] { 3f, 7.1f, 11.2f })
         {
-            g.FillRectangle(sock, 2, y, 12, 1.8f);
+            g.FillRectangle(slab, 2, y, 12, 1.8f);
         }
-        using var dash = new Pen(Accent, 1.2f);
-        g.DrawLine(dash, 3.5f, 4.8f, 3.5f, 7.1f);
-        g.DrawLine(dash, 3.5f, 8.9f, 3.5f, 11.2f);
+        using var riser = new Pen(Accent, 1.2f);
+        g.DrawLine(riser, 3.5f, 4.8f, 3.5f, 7.1f);
+        g.DrawLine(riser, 3.5f, 8.9f, 3.5f, 11.2f);
     });
 
     /// <summary>标记表：表格外框 + 表头分隔 + 列分隔 + 强调色表头。</summary>

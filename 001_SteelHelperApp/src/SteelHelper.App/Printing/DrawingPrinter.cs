@@ -167,7 +167,7 @@ public sealed class DrawingPrinter : IDisposable
     {
         // printer units are 1/100 inch
         double scale = target.Width / 100.0 * MaxDpi / pagePt.Width;
-        scale = Math.Clamp(scale, 1, 300.0 / 72.0);
+        scale = Math.Clamp(scale, 1, MaxDpi / 72.0);
         double pixels = pagePt.Width * scale * pagePt.Height * scale;
         if (pixels > MaxPixels)
             scale *= Math.Sqrt(MaxPixels / pixels);

@@ -66,35 +66,35 @@ public sealed class MeasureDrawingDialog : DpiAwareForm
             Padding = new Padding(14, 10, 14, 6),
         };
         int row = 0;
-        static void Add(Control control, ref TableLayoutPanel list, ref int row)
+        static void Add(Control control, TableLayoutPanel list, ref int row)
             => list.Controls.Add(control, 0, row++);
         Add(new Label
         {
             Text = "図面に拾った部材を重ねて印刷します。",
             AutoSize = true,
             Margin = new Padding(0, 0, 0, 4),
-        }, ref list, ref row);
-        Add(_thisPage, ref list, ref row);
-        Add(_withMembers, ref list, ref row);
-        Add(_thisDrawing, ref list, ref row);
+        }, list, ref row);
+        Add(_thisPage, list, ref row);
+        Add(_withMembers, list, ref row);
+        Add(_thisDrawing, list, ref row);
         Add(new Label
         {
             Text = "印刷する階",
             AutoSize = true,
             Margin = new Padding(0, 10, 0, 0),
-        }, ref list, ref row);
-        Add(_floor, ref list, ref row);
+        }, list, ref row);
+        Add(_floor, list, ref row);
         Add(new Label
         {
             Text = "色分け",
             AutoSize = true,
             Margin = new Padding(0, 10, 0, 0),
-        }, ref list, ref row);
-        Add(_colorBy, ref list, ref row);
-        Add(_legend, ref list, ref row);
-        Add(_grids, ref list, ref row);
-        Add(_attachments, ref list, ref row);
-        Add(_count, ref list, ref row);
+        }, list, ref row);
+        Add(_colorBy, list, ref row);
+        Add(_legend, list, ref row);
+        Add(_grids, list, ref row);
+        Add(_attachments, list, ref row);
+        Add(_count, list, ref row);
 
         foreach (var pick in new[] { _thisPage, _withMembers, _thisDrawing })
             pick.CheckedChanged += (_, _) => UpdateCount();

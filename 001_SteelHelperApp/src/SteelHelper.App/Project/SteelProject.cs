@@ -34,7 +34,7 @@ public sealed class SteelProject
         ? (FilePath is null ? "無題" : Path.GetFileNameWithoutExtension(FilePath))
         : Info.Name;
 
-    public SteelHelper.Quantity.ProjectSettings Settings => Model.Settings;
+    public ProjectSettings Settings => Model.Settings;
 
     // ==================================================================
     //  位置キャリブレーション
@@ -114,8 +114,7 @@ public sealed class SteelProject
     {
         var mm = calibration.ToMm(new PointF((float)raw.X, (float)raw.Y));
         if (mm is not { } p) return default;
-        var building = calibration.Transform.ToBuilding(new Pt(p.X, p.Y));
-        return building;
+        return calibration.Transform.ToBuilding(new Pt(p.X, p.Y));
     }
 
     /// <summary>建物座標 → そのページのドキュメント mm。</summary>

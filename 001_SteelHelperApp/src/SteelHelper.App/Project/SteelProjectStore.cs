@@ -64,7 +64,7 @@ public static class SteelProjectStore {
   private static void TryDelete(string path) { try { File.Delete(path); } catch { } }
 
   public static Member Copy(Member member) {
-    Member copy = SteelProjectStore.MemberDto.From(member).ToMember();
+    Member copy = MemberDto.From(member).ToMember();
     copy.Id = Guid.NewGuid();
     return copy;
   }
@@ -75,7 +75,7 @@ public static class SteelProjectStore {
     using (StreamReader reader = new((zip.GetEntry(EntryProject) ?? throw new InvalidDataException("物件ファイルの中身が見つかりません。")).Open())) {
       dto = JsonSerializer.Deserialize<ProjectDto>(reader.ReadToEnd(), Json) ?? throw new InvalidDataException("物件ファイルを読めません。");
     }
-    if (dto.FormatVersion > 1) throw new InvalidDataException("この物件ファイルは、より新しいバージョンの 建築鉄骨ヘルパー で保存されています。アプリを更新してください。");
+    if (dto.FormatVersion > SteelProject.FormatVersion) throw new InvalidDataException("この物件ファイルは、より新しいバージョンの 建築鉄骨ヘルパー で保存されています。アプリを更新してください。");
 
     SteelProject project = FromDto(dto);
 
@@ -92,8 +92,8 @@ public static class SteelProjectStore {
     return project;
   }
 
-  private static SteelProjectStore.ProjectDto ToDto(SteelProject p) => new() {
-    FormatVersion = 1,
+  private static ProjectDto ToDto(SteelProject p) => new() {
+    FormatVersion = SteelProject.FormatVersion,
     Info = p.Info,
     Settings = p.Settings,
     Floors = p.Model.Floors,
@@ -107,25 +107,25 @@ public static class SteelProjectStore {
     DiaphragmTypes = p.Model.DiaphragmTypes,
     StandardSplices = p.Model.StandardSplices,
     Adjustments = p.Model.Adjustments,
-    Grids = [.. p.Model.Grids.Select(g => new SteelProjectStore.GridDto {
+    Grids = [.. p.Model.Grids.Select(g => new GridDto {
       Id = g.Id,
       Axis = g.Axis,
       Name = g.Name,
       Coordinate = g.Coordinate,
       Geometry = p.GridGeometries.GetValueOrDefault(g.Id),
     })],
-    Members = [.. p.Model.Members.Select(SteelProjectStore.MemberDto.From)],
-    Attachments = [.. p.Model.Attachments.Where(a => a.Manual).Select(SteelProjectStore.AttachmentDto.From)],
-    Drawings = [.. p.Drawings.Select(d => new SteelProjectStore.DrawingDto { Id = d.Id, DisplayName = d.DisplayName, SourcePath = d.SourcePath })],
-    Pages = [.. p.Pages.Select(kv => new SteelProjectStore.PageDto {
+    Members = [.. p.Model.Members.Select(MemberDto.From)],
+    Attachments = [.. p.Model.Attachments.Where(a => a.Manual).Select(AttachmentDto.From)],
+    Drawings = [.. p.Drawings.Select(d => new DrawingDto { Id = d.Id, DisplayName = d.DisplayName, SourcePath = d.SourcePath })],
+    Pages = [.. p.Pages.Select(kv => new PageDto {
       Drawing = kv.Key.Item1,
       Page = kv.Key.Item2,
       Kind = kv.Value.Kind,
-      Calibration = SteelProjectStore.CalibrationDto.From(kv.Value.Calibration),
+      Calibration = CalibrationDto.From(kv.Value.Calibration),
     })],
   };
 
-  private static SteelProject FromDto(SteelProjectStore.ProjectDto dto) {
+  private static SteelProject FromDto(ProjectDto dto) {
     SteelProject project = new() { Info = dto.Info ?? new ProjectInfo() };
     SteelModel model = project.Model;
     model.Settings = dto.Settings ?? new ProjectSettings();
@@ -141,13 +141,13 @@ public static class SteelProjectStore {
     if (dto.StandardSplices is { Count: > 0 }) model.StandardSplices = dto.StandardSplices;
     model.Adjustments = dto.Adjustments ?? [];
     model.Grids = [];
-    foreach (SteelProjectStore.GridDto g in dto.Grids ?? []) {
+    foreach (GridDto g in dto.Grids ?? []) {
       model.Grids.Add(new Grid { Id = g.Id, Axis = g.Axis, Name = g.Name, Coordinate = g.Coordinate });
       if (g.Geometry != null) project.GridGeometries[g.Id] = g.Geometry;
     }
     model.Members = [.. (dto.Members ?? []).Select(m => m.ToMember())];
     model.Attachments = [.. (dto.Attachments ?? []).Select(a => a.ToAttachment())];
-    foreach (SteelProjectStore.PageDto p in dto.Pages ?? [])
+    foreach (PageDto p in dto.Pages ?? [])
       project.Pages[(p.Drawing, p.Page)] = new PageSetting { Kind = p.Kind, Calibration = p.Calibration?.ToCalibration() ?? new PageCalibration() };
     model.InvalidateLookups();
     return project;

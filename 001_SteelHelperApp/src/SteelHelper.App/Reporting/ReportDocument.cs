@@ -41,7 +41,7 @@ public sealed class ReportDocument : PrintDocument
     private readonly CoverInfo? _cover;
     private readonly List<IReportPart> _sections;
     private readonly ILicenseService _license;
-    private readonly string _headerText;
+    private readonly string _footerText;
 
     private List<PageSpec> _pages = [];
     private int _pageIndex;
@@ -66,13 +66,13 @@ public sealed class ReportDocument : PrintDocument
         Trimming = StringTrimming.None
     };
 
-    public ReportDocument(CoverInfo? cover, List<IReportPart> sections, ILicenseService license, string headerText)
+    public ReportDocument(CoverInfo? cover, List<IReportPart> sections, ILicenseService license, string footerText)
     {
         _cover = cover;
         _sections = sections;
         _license = license;
         DefaultPageSettings.PaperSize = new PaperSize("A4", 827, 1169) { RawKind = (int)PaperKind.A4 };
-        _headerText = headerText;
+        _footerText = footerText;
         DocumentName = "積算書";
     }
 
@@ -695,7 +695,7 @@ public sealed class ReportDocument : PrintDocument
     private void DrawFooter(Graphics g, Rectangle bounds)
     {
         float baseline = bounds.Bottom - FooterHeight + 10;
-        g.DrawString(_headerText, _fontSmall, Brushes.Black, bounds.Left, baseline);
+        g.DrawString(_footerText, _fontSmall, Brushes.Black, bounds.Left, baseline);
         using var format = new StringFormat { Alignment = StringAlignment.Center };
         g.DrawString($"- {_pageIndex + 1} / {_pages.Count} -", _fontSmall, Brushes.Black, new RectangleF(bounds.Left, baseline, bounds.Width, FooterHeight), format);
         using var right = new StringFormat { Alignment = StringAlignment.Far };

@@ -138,7 +138,7 @@ public static class SteelReports
 
             double kindDesign = 0, kindRequired = 0;
             var groups = members.GroupBy(r => (r.Member.MarkId, r.Section?.Id, r.Grade?.Id, Math.Round(r.Length)))
-                .OrderBy(g => model.MarkById.TryGetValue(g.Key.Item1 ?? Guid.Empty, out var mark) ? mark.Name : "");
+                .OrderBy(g => model.MarkById.TryGetValue(g.Key.MarkId ?? Guid.Empty, out var mark) ? mark.Name : "");
             foreach (var g in groups)
             {
                 var first = g.First();
@@ -252,12 +252,12 @@ public static class SteelReports
         foreach (var g in byGrade)
         {
             double gd = 0, gr = 0, gc = 0;
-            var cost1 = g.First().Grade?.UnitPrice ?? 0;
+            var unitPrice = g.First().Grade?.UnitPrice ?? 0;
             foreach (var s in g.GroupBy(r => r.Section!.Name).OrderBy(x => x.Key))
             {
                 var design = s.Sum(r => r.DesignWeight);
                 var req = s.Sum(r => r.RequiredWeight);
-                var cost = req / 1000.0 * cost1;
+                var cost = req / 1000.0 * unitPrice;
                 gd += design;
                 gr += req;
                 gc += cost;
