@@ -53,7 +53,7 @@ public sealed class AdjustmentsDialog : DpiAwareForm
             DialogStyle.Text("メモ", 120));
         _grid.Columns[ColValue].ReadOnly = true;
         _grid.Columns[ColValue].DefaultCellStyle.BackColor = SystemColors.Control;
-        _grid.CellEndEdit += (_, _) => { Pull(); Refresh0(); };
+        _grid.CellEndEdit += (_, _) => { Pull(); RefreshResults(); };
 
         var add = new Button { Text = "追加", Width = 80 };
         add.Click += (_, _) => AddRow();
@@ -107,11 +107,11 @@ public sealed class AdjustmentsDialog : DpiAwareForm
                 a.Memo);
         }
         if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
-        Refresh0();
+        RefreshResults();
     }
 
     /// <summary>計算結果の欄だけ入れなおす。表を作りなおすと編集中の文字を捨てるので、結果欄だけに留める。</summary>
-    private void Refresh0()
+    private void RefreshResults()
     {
         for (int r = 0; r < _rows.Count && r < _grid.Rows.Count; r++)
         {

@@ -13,18 +13,18 @@ internal static class DialogStyle
     public static void Apply(Form form, string title, bool resizable = false,
         bool sizable = false, bool wide = false, bool dpiAware = true)
     {
-        var size = resizable || sizable || wide;
+        var canResize = resizable || sizable || wide;
         form.Text = title;
         form.Font = new Font("Yu Gothic UI", 9.5f);
         form.StartPosition = FormStartPosition.CenterParent;
         form.ShowInTaskbar = false;
         form.MinimizeBox = false;
-        form.MaximizeBox = size;
-        form.FormBorderStyle = size ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
+        form.MaximizeBox = canResize;
+        form.FormBorderStyle = canResize ? FormBorderStyle.Sizable : FormBorderStyle.FixedDialog;
         // 固定の窓は中身に合わせて伸び縮みさせる。寸法を変えられる窓は呼ぶ側が ClientSize を決める。
-        form.AutoSize = !size;
+        form.AutoSize = !canResize;
         form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        if (size) form.MinimumSize = new Size(wide ? 640 : 480, 320);
+        if (canResize) form.MinimumSize = new Size(wide ? 640 : 480, 320);
         if (!dpiAware) form.AutoScaleMode = AutoScaleMode.None;
         AppIcon.Apply(form);
     }

@@ -5,8 +5,8 @@ namespace SteelHelper.App.Dialogs;
 // 通り芯をピッチで一括生成する。
 //
 // 座標系を決められないときは、1 本の座標だけを動かす矛盾した値を入れるのではなく、
-// 通り芯の順番だけを決めて、原点はどこで描いても一意に決まる相対配置に保つ（NUISANCE-001）。
-// 道具は原点を持たない幾何ルールだけを作り、実座標は最初の 1 点を指して与える（REQ-P3_0-DIM-001）。
+// 通り芯の順番だけを決めて、原点はどこで描いても一意に決まる相対配置に保つ。
+// 道具は原点を持たない幾何ルールだけを作り、実座標は最初の 1 点を指して与える。
 internal sealed class GridPitchDialog : DpiAwareForm
 {
     private readonly ComboBox _axis = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 };
@@ -21,7 +21,7 @@ internal sealed class GridPitchDialog : DpiAwareForm
     public string FirstName => _name.Text.Trim();
     private int AnchorIndex => Math.Max(0, _anchor.SelectedIndex);
     // 作業座標系の原点を基準の通り芯がある位置だと取り違えないよう、基準の座標から
-    // 最初の通り芯までの設計上の距離を逆算して最初の通り芯へ渡す（NUISANCE-001）。
+    // 最初の通り芯までの設計上の距離を逆算して最初の通り芯へ渡す。
     public double Origin
     {
         get
@@ -61,12 +61,12 @@ internal sealed class GridPitchDialog : DpiAwareForm
         Controls.Add(rows.Panel);
         DialogStyle.AddOkCancel(this);
 
-        _axis.SelectedIndexChanged += (_, _) => Refresh0();
-        _name.TextChanged += (_, _) => Refresh0();
-        _pitches.TextChanged += (_, _) => Refresh0();
+        _axis.SelectedIndexChanged += (_, _) => FillAnchors();
+        _name.TextChanged += (_, _) => FillAnchors();
+        _pitches.TextChanged += (_, _) => FillAnchors();
         _anchor.SelectedIndexChanged += (_, _) => UpdatePreview();
         _anchorCoordinate.TextChanged += (_, _) => UpdatePreview();
-        Refresh0();
+        FillAnchors();
 
         FormClosing += (_, e) =>
         {
@@ -101,7 +101,7 @@ internal sealed class GridPitchDialog : DpiAwareForm
         return values;
     }
 
-    private void Refresh0()
+    private void FillAnchors()
     {
         var previous = _anchor.SelectedIndex;
         var names = Names();
@@ -133,7 +133,7 @@ internal sealed class GridPitchDialog : DpiAwareForm
         {
             if (i > 0) coordinate += pitches[i - 1];
             // どの通り芯の座標だけを入れたのかが分からないと、基準の座標を得損ねた値を
-            // 設計上の値に貼ってしまう（NUISANCE-001）。
+            // 設計上の値に貼ってしまう。
             shown.Add(i == AnchorIndex ? $"[{names[i]}={coordinate:0.###}]" : $"{names[i]}={coordinate:0.###}");
             if (shown.Count >= 12) { shown.Add("…"); break; }
         }

@@ -120,16 +120,16 @@ public sealed class MarksDialog : DpiAwareForm
                 FloorLabel(mark),
                 mark.SpliceTypeId is { } jid && model.SpliceById.TryGetValue(jid, out var splice)
                     ? splice.Name : StandardSpliceLabel,
-                mark.BaseTypeId is { } pid && model.BaseById.TryGetValue(pid, out var bse)
-                    ? bse.Name : StandardBaseLabel,
+                mark.BaseTypeId is { } bid && model.BaseById.TryGetValue(bid, out var baseType)
+                    ? baseType.Name : StandardBaseLabel,
                 mark.Painted,
-                SteelReportsName(mark.Fireproof),
+                FireproofName(mark.Fireproof),
                 mark.Memo);
         }
         if (_grid.IsCurrentCellInEditMode) _grid.RefreshEdit(); // 作り直した表の編集中の欄は今の値から始める
     }
 
-    private static string SteelReportsName(FireproofKind kind) => kind switch
+    private static string FireproofName(FireproofKind kind) => kind switch
     {
         FireproofKind.SprayedRockwool => "吹付ロックウール",
         FireproofKind.Board => "耐火板",
@@ -146,32 +146,32 @@ public sealed class MarksDialog : DpiAwareForm
     private void Pull()
     {
         var model = _project.Model;
-        for (var row = 0; row < _rows.Count && row < _grid.Rows.Count; row++)
+        for (var r = 0; r < _rows.Count && r < _grid.Rows.Count; r++)
         {
-            var cells = _grid.Rows[row];
-            var mark = _rows[row];
-            mark.Name = cells.Cells[ColName].Value?.ToString() ?? "";
+            var row = _grid.Rows[r];
+            var mark = _rows[r];
+            mark.Name = row.Cells[ColName].Value?.ToString() ?? "";
             mark.KindId = model.Kinds.FirstOrDefault(
-                k => k.Name == cells.Cells[ColKind].Value?.ToString())?.Id ?? mark.KindId;
-            mark.SectionId = model.SectionByName(cells.Cells[ColSection].Value?.ToString() ?? "")?.Id;
-            mark.GradeId = model.GradeByName(cells.Cells[ColGrade].Value?.ToString() ?? "")?.Id;
+                k => k.Name == row.Cells[ColKind].Value?.ToString())?.Id ?? mark.KindId;
+            mark.SectionId = model.SectionByName(row.Cells[ColSection].Value?.ToString() ?? "")?.Id;
+            mark.GradeId = model.GradeByName(row.Cells[ColGrade].Value?.ToString() ?? "")?.Id;
             // 「適用階」の欄はクリックで開く（セル直編集は使わない）
-            var splice = cells.Cells[ColSplice].Value?.ToString() ?? "";
+            var splice = row.Cells[ColSplice].Value?.ToString() ?? "";
             mark.SpliceTypeId = splice == StandardSpliceLabel
                 ? null
                 : model.SpliceTypes.FirstOrDefault(s => s.Name == splice)?.Id;
-            var columnBase = cells.Cells[ColBase].Value?.ToString() ?? "";
+            var columnBase = row.Cells[ColBase].Value?.ToString() ?? "";
             mark.BaseTypeId = columnBase == StandardBaseLabel
                 ? null
                 : model.BaseTypes.FirstOrDefault(b => b.Name == columnBase)?.Id;
-            mark.Painted = cells.Cells[ColPaint].Value is true;
-            mark.Fireproof = cells.Cells[ColFire].Value?.ToString() switch
+            mark.Painted = row.Cells[ColPaint].Value is true;
+            mark.Fireproof = row.Cells[ColFire].Value?.ToString() switch
             {
                 "吹付ロックウール" => FireproofKind.SprayedRockwool,
                 "耐火板" => FireproofKind.Board,
                 _ => FireproofKind.None,
             };
-            mark.Memo = cells.Cells[ColMemo].Value?.ToString() ?? "";
+            mark.Memo = row.Cells[ColMemo].Value?.ToString() ?? "";
         }
     }
 

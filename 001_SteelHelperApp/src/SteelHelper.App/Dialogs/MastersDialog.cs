@@ -190,7 +190,7 @@ public sealed class MastersDialog : DpiAwareForm
                     Category = cells.Length > 10 && cells[10].Contains("鋼板") ? SteelCategory.Plate
                         : cells.Length > 10 && cells[10].Contains("ボルト") ? SteelCategory.Bolt : SteelCategory.Shape,
                 };
-                if (section.MassPerMeter <= 0 && section.AreaCm2 > 0) section.MassPerMeter = section.AreaCm2 * 0.785;
+                if (section.MassPerMeter <= 0 && section.AreaCm2 > 0) section.MassPerMeter = section.AreaCm2 * SectionLibrary.MassFactor;
                 if (section.MassPerMeter <= 0) { skipped++; continue; }
                 _userSections.Add(section);
                 added++;
