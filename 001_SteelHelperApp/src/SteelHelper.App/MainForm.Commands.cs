@@ -26,7 +26,7 @@ public sealed partial class MainForm : DpiAwareForm
 			return;
 		}
 		SetMode(button);
-		_canvas.StartTwoPointPick(System.Drawing.Color.FromArgb(64, 122, 186), delegate(System.Drawing.PointF a, System.Drawing.PointF b)
+		_canvas.StartTwoPointPick(OverlayColors.GridPicked, delegate(System.Drawing.PointF a, System.Drawing.PointF b)
 		{
 			Grid grid = _project.Model.Grids.LastOrDefault();
 			GridAxis axis = ((Math.Abs(b.X - a.X) < Math.Abs(b.Y - a.Y)) ? GridAxis.X : GridAxis.Y);
@@ -59,9 +59,8 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return null;
 		}
-		Pt p = new Pt((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0);
-		Pt pt = SteelProject.ToBuilding(c, p);
-		return (axis == GridAxis.X) ? new double?(pt.X) : new double?(pt.Y);
+		Pt building = SteelProject.ToBuilding(c, new Pt((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0));
+		return (axis == GridAxis.X) ? building.X : building.Y;
 	}
 
 	private double? MeasureGridSpacing(System.Drawing.PointF a, System.Drawing.PointF b, Grid baseGrid)
@@ -71,7 +70,7 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return null;
 		}
-		if (!_project.GridGeometries.TryGetValue(baseGrid.Id, out GridGeometry value))
+		if (!_project.GridGeometries.TryGetValue(baseGrid.Id, out GridGeometry baseGeometry))
 		{
 			return null;
 		}
@@ -80,34 +79,34 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return null;
 		}
-		if (value.DrawingId != current.Id || value.PageNumber != _canvas.PageIndex)
+		if (baseGeometry.DrawingId != current.Id || baseGeometry.PageNumber != _canvas.PageIndex)
 		{
 			return null;
 		}
 		Pt p = new Pt((a.X + b.X) / 2.0, (a.Y + b.Y) / 2.0);
 		if (c.IsAligned)
 		{
-			Pt pt = SteelProject.ToBuilding(c, p);
-			Pt pt2 = SteelProject.ToBuilding(c, new Pt((value.A.X + value.B.X) / 2.0, (value.A.Y + value.B.Y) / 2.0));
-			return (baseGrid.Axis == GridAxis.X) ? new double?(pt.X - pt2.X) : new double?(pt.Y - pt2.Y);
+			Pt pickedAt = SteelProject.ToBuilding(c, p);
+			Pt baseAt = SteelProject.ToBuilding(c, new Pt((baseGeometry.A.X + baseGeometry.B.X) / 2.0, (baseGeometry.A.Y + baseGeometry.B.Y) / 2.0));
+			return (baseGrid.Axis == GridAxis.X) ? pickedAt.X - baseAt.X : pickedAt.Y - baseAt.Y;
 		}
-		if (!c.ToMm(new System.Drawing.PointF((float)p.X, (float)p.Y)).HasValue || !c.ToMm(value.A).HasValue || !c.ToMm(value.B).HasValue)
+		if (!c.ToMm(new System.Drawing.PointF((float)p.X, (float)p.Y)).HasValue || !c.ToMm(baseGeometry.A).HasValue || !c.ToMm(baseGeometry.B).HasValue)
 		{
 			return null;
 		}
 		System.Drawing.PointF picked = c.ToMm(new System.Drawing.PointF((float)p.X, (float)p.Y)).Value;
-		System.Drawing.PointF pointF = c.ToMm(value.A).Value;
-		System.Drawing.PointF pointF2 = c.ToMm(value.B).Value;
-		Pt a2 = new Pt(pointF2.X - pointF.X, pointF2.Y - pointF.Y);
-		if (a2.Length < 1E-06)
+		System.Drawing.PointF baseA = c.ToMm(baseGeometry.A).Value;
+		System.Drawing.PointF baseB = c.ToMm(baseGeometry.B).Value;
+		Pt baseDirection = new Pt(baseB.X - baseA.X, baseB.Y - baseA.Y);
+		if (baseDirection.Length < 1E-06)
 		{
 			return null;
 		}
-		Pt pt3 = new Pt(picked.X - pointF.X, picked.Y - pointF.Y);
-		Pt pt4 = a2.Normalized();
-		double num = pt3.Dot(pt4);
-		Pt pt5 = new Pt(pointF.X + pt4.X * num, pointF.Y + pt4.Y * num);
-		return (new Pt(picked.X, picked.Y) - pt5).Length;
+		Pt toPicked = new Pt(picked.X - baseA.X, picked.Y - baseA.Y);
+		Pt unit = baseDirection.Normalized();
+		double along = toPicked.Dot(unit);
+		Pt foot = new Pt(baseA.X + unit.X * along, baseA.Y + unit.Y * along);
+		return (new Pt(picked.X, picked.Y) - foot).Length;
 	}
 
 	private void PickOrigin()
@@ -152,13 +151,13 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return false;
 		}
-		System.Drawing.PointF pointF = calibration.ToMm(pdf).Value;
-		if (!calibration.FromMm(new System.Drawing.PointF((float)(pointF.X + 1000.0), pointF.Y)).HasValue)
+		System.Drawing.PointF mm = calibration.ToMm(pdf).Value;
+		if (!calibration.FromMm(new System.Drawing.PointF((float)(mm.X + 1000.0), mm.Y)).HasValue)
 		{
 			return false;
 		}
-		System.Drawing.PointF pointF2 = calibration.FromMm(new System.Drawing.PointF((float)(pointF.X + 1000.0), pointF.Y)).Value;
-		calibration.Alignment = new PageAlignment(new AlignmentAnchor(pdf, x, y), new AlignmentAnchor(pointF2, x + 1000.0, y));
+		System.Drawing.PointF xPdf = calibration.FromMm(new System.Drawing.PointF((float)(mm.X + 1000.0), mm.Y)).Value;
+		calibration.Alignment = new PageAlignment(new AlignmentAnchor(pdf, x, y), new AlignmentAnchor(xPdf, x + 1000.0, y));
 		return true;
 	}
 
@@ -169,25 +168,24 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return;
 		}
-		List<Grid> list = (from g in _project.Model.Grids
+		List<Grid> onPage = (from g in _project.Model.Grids
 			where _project.GridGeometries.TryGetValue(g.Id, out var geo) && geo.DrawingId == drawingId && geo.PageNumber == page
 			select g).ToList();
-		List<Grid> list2 = list.Where((Grid g) => g.Axis == GridAxis.X).ToList();
-		List<Grid> list3 = list.Where((Grid g) => g.Axis == GridAxis.Y).ToList();
-		if (list2.Count == 0 || list3.Count == 0 || (list2.Count < 2 && list3.Count < 2))
+		List<Grid> xs = onPage.Where((Grid g) => g.Axis == GridAxis.X).ToList();
+		List<Grid> ys = onPage.Where((Grid g) => g.Axis == GridAxis.Y).ToList();
+		if (xs.Count == 0 || ys.Count == 0 || (xs.Count < 2 && ys.Count < 2))
 		{
 			return;
 		}
-		Grid grid = list2[0];
-		Grid item = list3[0];
-		Grid anchor = grid;
-		Grid grid2 = ((list2.Count < 2) ? list2[0] : list2[1]);
-		Grid grid3 = ((list2.Count < 2) ? list3[1] : list3[0]);
-		System.Drawing.PointF? pdfOf = PdfPointOf(anchor, item);
-		System.Drawing.PointF? pdfOf2 = PdfPointOf(grid2, grid3);
-		if (pdfOf.HasValue && pdfOf2.HasValue)
+		Grid anchorX = xs[0];
+		Grid anchorY = ys[0];
+		Grid otherX = ((xs.Count < 2) ? xs[0] : xs[1]);
+		Grid otherY = ((xs.Count < 2) ? ys[1] : ys[0]);
+		System.Drawing.PointF? anchorPdf = PdfPointOf(anchorX, anchorY);
+		System.Drawing.PointF? otherPdf = PdfPointOf(otherX, otherY);
+		if (anchorPdf.HasValue && otherPdf.HasValue)
 		{
-			pageCalibration.Alignment = new PageAlignment(new AlignmentAnchor(pdfOf.Value, anchor.Coordinate, item.Coordinate), new AlignmentAnchor(pdfOf2.Value, grid2.Coordinate, grid3.Coordinate));
+			pageCalibration.Alignment = new PageAlignment(new AlignmentAnchor(anchorPdf.Value, anchorX.Coordinate, anchorY.Coordinate), new AlignmentAnchor(otherPdf.Value, otherX.Coordinate, otherY.Coordinate));
 			_project.Dirty = true;
 		}
 	}
@@ -236,7 +234,7 @@ public sealed partial class MainForm : DpiAwareForm
 	private void RefreshOverlays()
 	{
 		_canvas.RefreshExtraSnap();
-		List<OverlaySegment> list = new List<OverlaySegment>();
+		List<OverlaySegment> overlays = new List<OverlaySegment>();
 		PdfDocumentSource current = Current;
 		if (current != null)
 		{
@@ -245,49 +243,49 @@ public sealed partial class MainForm : DpiAwareForm
 			{
 				if (pageCalibration.SkewA.HasValue && pageCalibration.SkewB.HasValue)
 				{
-					list.Add(new OverlaySegment(pageCalibration.SkewA.Value, pageCalibration.SkewB.Value, OverlayColors.Skew, "傾き補正", OverlayLabelPlacement.Middle, false, 2f));
+					overlays.Add(new OverlaySegment(pageCalibration.SkewA.Value, pageCalibration.SkewB.Value, OverlayColors.Skew, "傾き補正", OverlayLabelPlacement.Middle, false, 2f));
 				}
 				if (pageCalibration.RefX != null)
 				{
-					list.Add(new OverlaySegment(pageCalibration.RefX.A, pageCalibration.RefX.B, OverlayColors.RefX, $"基準X {pageCalibration.RefX.ActualMm:0} mm", OverlayLabelPlacement.Middle, false, 2f));
+					overlays.Add(new OverlaySegment(pageCalibration.RefX.A, pageCalibration.RefX.B, OverlayColors.RefX, $"基準X {pageCalibration.RefX.ActualMm:0} mm", OverlayLabelPlacement.Middle, false, 2f));
 				}
 				if (pageCalibration.RefY != null)
 				{
-					list.Add(new OverlaySegment(pageCalibration.RefY.A, pageCalibration.RefY.B, OverlayColors.RefY, $"基準Y {pageCalibration.RefY.ActualMm:0} mm", OverlayLabelPlacement.Middle, false, 2f));
+					overlays.Add(new OverlaySegment(pageCalibration.RefY.A, pageCalibration.RefY.B, OverlayColors.RefY, $"基準Y {pageCalibration.RefY.ActualMm:0} mm", OverlayLabelPlacement.Middle, false, 2f));
 				}
 			}
 			if (_elevationCut.HasValue)
 			{
-				var (item, num, start, end, _, _) = _elevationCut.Value;
-				if (item == current.Id && num == _canvas.PageIndex)
+				var (drawingId, page, start, end, _, _) = _elevationCut.Value;
+				if (drawingId == current.Id && page == _canvas.PageIndex)
 				{
-					list.Add(new OverlaySegment(start, end, OverlayColors.Section, "軸組図", OverlayLabelPlacement.Middle, false, 2f));
+					overlays.Add(new OverlaySegment(start, end, OverlayColors.Section, "軸組図", OverlayLabelPlacement.Middle, false, 2f));
 				}
 			}
 			if (_settings.ShowGrids)
 			{
 				foreach (Grid grid in _project.Model.Grids)
 				{
-					if (_project.GridGeometries.TryGetValue(grid.Id, out var value) && value.DrawingId == current.Id && value.PageNumber == _canvas.PageIndex)
+					if (_project.GridGeometries.TryGetValue(grid.Id, out var geometry) && geometry.DrawingId == current.Id && geometry.PageNumber == _canvas.PageIndex)
 					{
-						list.Add(new OverlaySegment(value.A, value.B, OverlayColors.GridPicked, grid.Name, OverlayLabelPlacement.Middle, true, _selectedGrid == grid.Id ? GridSelectedPx : GridLinePx));
+						overlays.Add(new OverlaySegment(geometry.A, geometry.B, OverlayColors.GridPicked, grid.Name, OverlayLabelPlacement.Middle, true, _selectedGrid == grid.Id ? GridSelectedPx : GridLinePx));
 						continue;
 					}
 					System.Drawing.SizeF? currentPageSize = CurrentPageSize;
 					if (currentPageSize.HasValue)
 					{
-						System.Drawing.SizeF value2 = currentPageSize.GetValueOrDefault();
-						(System.Drawing.PointF, System.Drawing.PointF)? tuple = SteelProject.GridLineOnPage(pageCalibration, grid, value2);
-						if (tuple.HasValue)
+						System.Drawing.SizeF pageSize = currentPageSize.GetValueOrDefault();
+						(System.Drawing.PointF, System.Drawing.PointF)? line = SteelProject.GridLineOnPage(pageCalibration, grid, pageSize);
+						if (line.HasValue)
 						{
-							var (a, b) = tuple.Value;
-							list.Add(new OverlaySegment(a, b, OverlayColors.GridFromMaster, grid.Name, OverlayLabelPlacement.Ends, true, GridLinePx));
+							var (a, b) = line.Value;
+							overlays.Add(new OverlaySegment(a, b, OverlayColors.GridFromMaster, grid.Name, OverlayLabelPlacement.Ends, true, GridLinePx));
 						}
 					}
 				}
 			}
 		}
-		_canvas.Overlays = list;
+		_canvas.Overlays = overlays;
 	}
 
 	private void AddPdf()
@@ -310,9 +308,9 @@ public sealed partial class MainForm : DpiAwareForm
 				return;
 			}
 			{
-				foreach (string path2 in openFileDialog.FileNames)
+				foreach (string file in openFileDialog.FileNames)
 				{
-					AddPdf(path2);
+					AddPdf(file);
 				}
 				return;
 			}
@@ -345,14 +343,14 @@ public sealed partial class MainForm : DpiAwareForm
 		{
 			return;
 		}
-		int num = _project.Model.Members.Count((Member m) => m.DrawingId == drawing.Id);
-		if (MessageBox.Show(this, "「" + drawing.DisplayName + "」を物件から削除します。" + ((num > 0) ? $"{Environment.NewLine}この図面で拾った部材 {num} 件も消えます。" : ""), "建築鉄骨ヘルパー", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) != DialogResult.OK)
+		int memberCount = _project.Model.Members.Count((Member m) => m.DrawingId == drawing.Id);
+		if (MessageBox.Show(this, "「" + drawing.DisplayName + "」を物件から削除します。" + ((memberCount > 0) ? $"{Environment.NewLine}この図面で拾った部材 {memberCount} 件も消えます。" : ""), "建築鉄骨ヘルパー", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation) != DialogResult.OK)
 		{
 			return;
 		}
 		_project.Model.Members.RemoveAll((Member m) => m.DrawingId == drawing.Id);
 		_project.Drawings.Remove(drawing);
-		foreach (var key in _project.Pages.Keys.Where<(Guid, int)>(((Guid Drawing, int Page) k) => k.Drawing == drawing.Id).ToList())
+		foreach (var key in _project.Pages.Keys.Where(k => k.DrawingId == drawing.Id).ToList())
 		{
 			_project.Pages.Remove(key);
 		}
@@ -450,32 +448,32 @@ public sealed partial class MainForm : DpiAwareForm
 
 	private bool Save(bool saveAs = false)
 	{
-		string text = _project.FilePath;
-		if (saveAs || text == null)
+		string path = _project.FilePath;
+		if (saveAs || path == null)
 		{
 			using SaveFileDialog saveFileDialog = new SaveFileDialog
 			{
 				Title = "物件を保存",
 				Filter = "建築鉄骨ヘルパー物件 (*.sthp)|*.sthp",
-				DefaultExt = ".sthp".TrimStart('.'),
+				DefaultExt = "sthp",
 				FileName = _project.DisplayName + ".sthp"
 			};
 			if (saveFileDialog.ShowDialog(this) != DialogResult.OK)
 			{
 				return false;
 			}
-			text = saveFileDialog.FileName;
+			path = saveFileDialog.FileName;
 		}
 		try
 		{
-			SteelProjectStore.Save(_project, text);
+			SteelProjectStore.Save(_project, path);
 		}
 		catch (Exception ex)
 		{
 			MessageBox.Show(this, "保存できません: " + ex.Message, "建築鉄骨ヘルパー", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			return false;
 		}
-		_settings.LastFilePath = text;
+		_settings.LastFilePath = path;
 		UpdateTitle();
 		return true;
 	}

@@ -61,7 +61,7 @@ public sealed partial class MainForm : DpiAwareForm
             var added = false;
             foreach (var spot in SpliceLocator.FindSpots(_project.Model, beam, pt))
             {
-                _ = AddAttachment(beam, AttachmentKind.Splice, AttachmentEngineDefault(beam), spot.Position, spot.Span);
+                _ = AddAttachment(beam, AttachmentKind.Splice, DefaultJointClass(beam), spot.Position, spot.Span);
                 added = true;
             }
             if (!added)
@@ -86,7 +86,7 @@ public sealed partial class MainForm : DpiAwareForm
         return attachment;
     }
 
-    private JointClass AttachmentEngineDefault(Member beam)
+    private JointClass DefaultJointClass(Member beam)
     {
         if (_project.Model.RoleOf(beam) != KindRole.Girder)
             return JointClass.Pin;
@@ -396,7 +396,7 @@ public sealed partial class MainForm : DpiAwareForm
     private ElevationView? BuildElevation(double tolerance)
     {
         if (_elevationCut is not { } cut) return null;
-        return ElevationBuilder.Build(_project.Model, _result, cut.Item5, cut.Item6, tolerance);
+        return ElevationBuilder.Build(_project.Model, _result, cut.BuildingStart, cut.BuildingEnd, tolerance);
     }
 
     /// <summary>傾いた図面を真っ直ぐにする線を 1 本引く</summary>

@@ -231,7 +231,7 @@ public sealed partial class MainForm : DpiAwareForm
         {
             Dock = DockStyle.Fill,
             Orientation = orientation,
-            SplitterWidth = 8,
+            SplitterWidth = SplitterPx,
             BackColor = SystemColors.Control,
         };
 

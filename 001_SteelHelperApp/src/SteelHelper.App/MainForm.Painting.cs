@@ -30,8 +30,8 @@ public sealed partial class MainForm : DpiAwareForm
     /// </summary>
     private bool ListedInMembers(Member member)
     {
-        if (_settings.MemberListActivePageOnly && Current is { } page)
-            return member.DrawingId == page.Id && member.PageNumber == _canvas.PageIndex;
+        if (_settings.MemberListActivePageOnly && Current is { } drawing)
+            return member.DrawingId == drawing.Id && member.PageNumber == _canvas.PageIndex;
         if (_settings.MemberListActiveFloorOnly && ActiveFloor is { } floor)
             return member.FloorId == floor.Id;
         return true;
@@ -97,9 +97,9 @@ public sealed partial class MainForm : DpiAwareForm
         _syncing = true;
         _drawingBox.Items.Clear();
         foreach (var drawing in _project.Drawings) _drawingBox.Items.Add(drawing.DisplayName);
-        if (Current is { } page)
+        if (Current is { } current)
         {
-            int index = _project.Drawings.IndexOf(page);
+            int index = _project.Drawings.IndexOf(current);
             if (index >= 0) _drawingBox.SelectedIndex = index;
         }
         else if (_drawingBox.Items.Count > 0) _drawingBox.SelectedIndex = 0;
@@ -125,8 +125,7 @@ public sealed partial class MainForm : DpiAwareForm
 
     private void UpdateStatus()
     {
-        var calibration = Calibration;
-        _statusScale.Text = calibration?.ScaleDenominator(CalibrationAxis.X) is { } denom
+        _statusScale.Text = Calibration?.ScaleDenominator(CalibrationAxis.X) is { } denom
             ? $"縮尺 約 1/{denom:0}　拡大 {_canvas.ZoomPercent:0}%"
             : $"基準寸法 未設定　拡大 {_canvas.ZoomPercent:0}%";
         // 一覧の絞りで外れた部材があれば、その件数を隠さず示す
@@ -221,8 +220,8 @@ public sealed partial class MainForm : DpiAwareForm
                 using var edge = new Pen(color, 1.6f);
                 foreach (var p in points)
                 {
-                    g.FillRectangle(vertex, p.X - GridSelectedPx, p.Y - GridSelectedPx, 7, 7);
-                    g.DrawRectangle(edge, p.X - GridSelectedPx, p.Y - GridSelectedPx, 7, 7);
+                    g.FillRectangle(vertex, p.X - 3.5f, p.Y - 3.5f, 7, 7);
+                    g.DrawRectangle(edge, p.X - 3.5f, p.Y - 3.5f, 7, 7);
                 }
             }
 
@@ -238,7 +237,7 @@ public sealed partial class MainForm : DpiAwareForm
     private static void Dash(Pen pen)
     {
         pen.DashStyle = DashStyle.Custom;
-        pen.DashPattern = [GridLinePx, 1];
+        pen.DashPattern = [1.5f, 1];
         pen.DashCap = DashCap.Flat;
     }
 
@@ -331,9 +330,9 @@ public sealed partial class MainForm : DpiAwareForm
         var size = g.MeasureString(text, font);
         var rect = new RectangleF(a.X - size.Width / 2, a.Y - size.Height - 4, size.Width + 4, size.Height);
         using var back = new SolidBrush(Color.FromArgb(215, Color.White));
-        using var text2 = new SolidBrush(color);
+        using var textBrush = new SolidBrush(color);
         g.FillRectangle(back, rect);
-        g.DrawString(text, font, text2, rect.X + 2, rect.Y);
+        g.DrawString(text, font, textBrush, rect.X + 2, rect.Y);
     }
 
     private void DrawNodes(Graphics g, PdfDocumentSource drawing, PageCalibration calibration)
@@ -375,7 +374,7 @@ public sealed partial class MainForm : DpiAwareForm
             if (attachment.Kind == AttachmentKind.Splice)
             {
                 var dir = CrossDirection(source.Member);
-                g.DrawLine(pen, s.X - dir.X * 7, s.Y - dir.Y * 7, s.X + dir.X * 7, s.Y + dir.Y * 7);
+                g.DrawLine(pen, s.X - dir.X * SpliceTickPx, s.Y - dir.Y * SpliceTickPx, s.X + dir.X * SpliceTickPx, s.Y + dir.Y * SpliceTickPx);
             }
             else
             {

@@ -111,14 +111,14 @@ public sealed partial class MainForm : DpiAwareForm
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
-        Keys ctrlNone = keyData & ~Keys.Shift;
+        Keys withoutShift = keyData & ~Keys.Shift;
         Keys modifiers = keyData & Keys.Modifiers;
-        if (_canvas.Document != null && ctrlNone is (Keys.Control | Keys.Oemplus) or (Keys.Control | Keys.Add))
+        if (_canvas.Document != null && withoutShift is (Keys.Control | Keys.Oemplus) or (Keys.Control | Keys.Add))
         {
             _canvas.ZoomBy(1.25);
             return true;
         }
-        if (_canvas.Document != null && ctrlNone is (Keys.Control | Keys.OemMinus) or (Keys.Control | Keys.Subtract))
+        if (_canvas.Document != null && withoutShift is (Keys.Control | Keys.OemMinus) or (Keys.Control | Keys.Subtract))
         {
             _canvas.ZoomBy(0.8);
             return true;
@@ -235,9 +235,9 @@ public sealed partial class MainForm : DpiAwareForm
         foreach (MemberResult r in _result.Ordered)
         {
             if (!ListedInMembers(r.Member)) continue;
-            bool ragged = r.Member.MarkId == null && !r.Member.IsDirect;
+            bool unassigned = r.Member.MarkId == null && !r.Member.IsDirect;
             var item = new ListViewItem([r.Member.Name,
-                ragged ? "（未割当）" : r.Member.MarkId is Guid id && m.MarkById.TryGetValue(id, out MemberMark? mark) ? mark.Name : "",
+                unassigned ? "（未割当）" : r.Member.MarkId is Guid id && m.MarkById.TryGetValue(id, out MemberMark? mark) ? mark.Name : "",
                 r.Kind?.Name ?? "",
                 r.Floor?.Name ?? "",
                 r.Section?.Name ?? "",
@@ -251,7 +251,7 @@ public sealed partial class MainForm : DpiAwareForm
             {
                 Tag = r.Member,
             };
-            if (ragged || r.Section == null) item.BackColor = Color.FromArgb(255, 244, 220);
+            if (unassigned || r.Section == null) item.BackColor = Color.FromArgb(255, 244, 220);
             if (r.DesignWeight < 0) item.ForeColor = Color.Firebrick;
             item.Selected = _selection.Contains(r.Member.Id);
             _members.Items.Add(item);
@@ -289,18 +289,18 @@ public sealed partial class MainForm : DpiAwareForm
         {
             List<MemberResult> rows = _result.Ordered.Where(r => r.Member.KindId == kind.Id).ToList();
             if (rows.Count == 0) continue;
-            foreach (IGrouping<Guid?, MemberResult> sizeGroup in rows.GroupBy(r => r.Member.MarkId).OrderBy(g => model.MarkById.TryGetValue(g.Key ?? Guid.Empty, out MemberMark? mk) ? mk.Name : ""))
+            foreach (IGrouping<Guid?, MemberResult> markGroup in rows.GroupBy(r => r.Member.MarkId).OrderBy(g => model.MarkById.TryGetValue(g.Key ?? Guid.Empty, out MemberMark? mk) ? mk.Name : ""))
             {
-                MemberResult first = sizeGroup.First();
-                double area = sizeGroup.Sum(r => r.Area * r.Multiplier);
-                double perim = sizeGroup.Sum(r => r.PerimeterM * r.Multiplier);
+                MemberResult first = markGroup.First();
+                double area = markGroup.Sum(r => r.Area * r.Multiplier);
+                double perim = markGroup.Sum(r => r.PerimeterM * r.Multiplier);
                 _summary.Items.Add(new ListViewItem([kind.Name,
-                    model.MarkById.TryGetValue(sizeGroup.Key ?? Guid.Empty, out MemberMark? mark) ? $"{mark.Name}　{first.Section?.Name}" : "（未割当）",
-                    sizeGroup.Sum(r => r.Multiplier).ToString(),
-                    Number(sizeGroup.Sum(r => r.LengthM * r.Multiplier), "0.000"),
+                    model.MarkById.TryGetValue(markGroup.Key ?? Guid.Empty, out MemberMark? mark) ? $"{mark.Name}　{first.Section?.Name}" : "（未割当）",
+                    markGroup.Sum(r => r.Multiplier).ToString(),
+                    Number(markGroup.Sum(r => r.LengthM * r.Multiplier), "0.000"),
                     Number(area, "0.00"), Number(perim, "0.000"),
-                    (sizeGroup.Sum(r => r.DesignWeight) / 1000).ToString("0.000"),
-                    (sizeGroup.Sum(r => r.RequiredWeight) / 1000).ToString("0.000")]));
+                    (markGroup.Sum(r => r.DesignWeight) / 1000).ToString("0.000"),
+                    (markGroup.Sum(r => r.RequiredWeight) / 1000).ToString("0.000")]));
             }
         }
 

@@ -64,7 +64,7 @@ public sealed partial class MainForm : DpiAwareForm
             else if (CurrentPageSize is { } pageSize
                      && SteelProject.GridLineOnPage(calibration, grid, pageSize) is { } line)
             {
-                segments.Add((line.Item1, line.Item2));
+                segments.Add(line);
             }
         }
     }

@@ -103,8 +103,8 @@ public sealed partial class MainForm : DpiAwareForm
     private ToolStripMenuItem _canvasHideImage;
     private WarningsDialog _warningsWindow;
     private ElevationDialog _elevationWindow;
-    /// <summary>立面図が作図を求めている切り口（符号側から並べ直す側へ渡す）。</summary>
-    private (Guid Attachment, int Page, PointF Start, PointF End, Pt Length, Pt Height)? _elevationCut;
+    /// <summary>軸組図を切る線（図面・頁・図面上の両端と、その建物座標）。</summary>
+    private (Guid DrawingId, int Page, PointF Start, PointF End, Pt BuildingStart, Pt BuildingEnd)? _elevationCut;
     private readonly HashSet<Guid> _selection = new();
     private (Guid Id, int Page)? _listedPage;   // 部材一覧が並べている設計図の頁
     private ToolStripMenuItem _floorOnlyItem;
@@ -114,14 +114,14 @@ public sealed partial class MainForm : DpiAwareForm
     private readonly Dictionary<PdfDocumentSource, int> _lastPages = new();
     private bool _syncing;
 
-    /// <summary>選択モード（選択/作図の 2 ボタン）。</summary>
+    /// <summary>モードのボタン（選択と各配置）。</summary>
     private readonly List<ToolStripButton> _modeButtons = new();
     private ToolStripButton _selectButton;
     private ToolStripButton _gridButton;
 
     private readonly ToolStripMenuItem _hideImageItem = new("図面を隠す（部材だけ表示）");
 
-    /// <summary>位置図ビューの図面名欄に出すアイコン寸法。</summary>
+    /// <summary>ページ送りのバーに出すアイコン寸法。</summary>
     private const int NavIconSize = 16;
 
     /// <summary>部材一覧と概要/添付図面の間の仕切り幅（掴みどころなので、見た目が払う幅より広くする）。</summary>
