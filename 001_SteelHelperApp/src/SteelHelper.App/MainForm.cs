@@ -124,7 +124,7 @@ public sealed partial class MainForm : DpiAwareForm
     /// <summary>ページ送りのバーに出すアイコン寸法。</summary>
     private const int NavIconSize = 16;
 
-    /// <summary>部材一覧と概要/添付図面の間の仕切り幅（掴みどころなので、見た目が払う幅より広くする）。</summary>
+    /// <summary>画面を分ける仕切りの幅（掴みどころなので、見た目が払う幅より広くする）。</summary>
     private const int SplitterPx = 8;
     /// <summary>継ぎ手箇所のバツ印の寸法。</summary>
     private const float SpliceTickPx = 7f;
